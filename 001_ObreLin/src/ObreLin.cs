@@ -94,6 +94,7 @@ namespace ObreLin
             Log.Init(logEnabled, fileName);
             // Runs after logging is configured, so database setup can already write log entries.
             GtDbManager.Instance.Init(newDatabase);
+            IsInit = true;
         }
 
         /// <summary>
@@ -113,6 +114,7 @@ namespace ObreLin
             string fileName = Path.Combine(AppDataFolder, $"{name}.log");
             Log.Init(logEnabled, fileName);
             GtDbManager.Instance.Init(false);
+            IsInit = true;
         }
 
         internal static void CheckInitialized()

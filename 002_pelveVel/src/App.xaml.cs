@@ -14,6 +14,7 @@ namespace pelveVel
     {
         private CultureInfo mCulture;
         private Mutex mSingletonMutex;
+        private RegisteredWaitHandle mBringToTopWait;
 
         public static List<string> old_dev_AlreadyClearLogList = new List<string>();
         public static List<string> old_dev_NeedClearLogList = new List<string>();
@@ -85,17 +86,35 @@ namespace pelveVel
             mSingletonMutex = new Mutex(true, @"com.example.pelveVel.SingletonMutex", out var createdNew);
             BringToTopEvent = new EventWaitHandle(false, EventResetMode.AutoReset, @"com.example.pelveVel.BringToTopEvent");
             bool onlineLogEnabled = false;
-            ObreLin.ObreLin.Init("Sample Vendor\\i-gotU_GPS", false, "pelveVel.log", onlineLogEnabled);
+            // The 4th parameter is newDatabase, which deletes the database when true.
+            ObreLin.ObreLin.Init("Sample Vendor\\i-gotU_GPS", onlineLogEnabled, "pelveVel.log", false);
             ObreLin.Log.IsEnabled = AppSettingProfile.IsDebugEnabledOrDefault;
 
             if (createdNew || e.Args.Any(p => p.Equals("/restart", StringComparison.OrdinalIgnoreCase)))
+            {
+                // A second instance sets BringToTopEvent before it shuts down: bring this one's window to the front.
+                mBringToTopWait = ThreadPool.RegisterWaitForSingleObject(BringToTopEvent,
+                    (state, timedOut) => Dispatcher.BeginInvoke(new Action(BringMainWindowToTop)), null, Timeout.Infinite, false);
                 return;
+            }
 
 
             BringToTopEvent.Set();
             AppSettingProfile.IsAlwaysSave = false;
             Shutdown();
         }
+
+        private void BringMainWindowToTop()
+        {
+            if (MainWindow == null)
+                return;
+            if (MainWindow.WindowState == WindowState.Minimized)
+                MainWindow.WindowState = WindowState.Normal;
+            MainWindow.Activate();
+            MainWindow.Topmost = true;
+            MainWindow.Topmost = false;
+        }
+
         private static SettingProfile _appProfile = null;
 
         public SettingProfile AppSettingProfile
@@ -116,6 +135,7 @@ namespace pelveVel
             {
                 AppSettingProfile.Save();
             }
+            mBringToTopWait?.Unregister(null);
             mSingletonMutex.Dispose();
             BringToTopEvent.Dispose();
         }

@@ -124,7 +124,7 @@ namespace ObreLin.Data
             {
                 var comp = Compatibility;
                 Log.D(TAG, $"MigrateDatabase, comp={comp}");
-                if (comp != GtCompatibility.DATA_UPGRADABLE) return ret = GtStatus.ERR_UNSUPPORTED;
+                if (comp != GtCompatibility.DATA_UPGRADABLE) return ret = GtStatus.ERR_NOT_SUPPORT;
 
                 ret = await Task.Run(() =>
                                      {

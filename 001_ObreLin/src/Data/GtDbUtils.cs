@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ObreLin.Device;
-using ObreLin.Lib;
 using ObreLin.Utilities;
 
 namespace ObreLin.Data
@@ -20,7 +19,9 @@ namespace ObreLin.Data
             DAY,
             WEEK,
             MONTH,
-            YEAR
+            YEAR,
+            /// <summary> by session only </summary>
+            NONE
         }
         
         /// <summary> Default maximum rows to be queried for each time </summary>
@@ -325,7 +326,7 @@ namespace ObreLin.Data
             }
         }
         
-        internal static void SetDeviceSettings(GtDbContext dbContext, long deviceRowID, GtSettings settings)
+        internal static void SetDeviceSettings(this GtDbContext dbContext, long deviceRowID, GtSettings settings)
         {
             try {
                 var item = new GtEvent(GtEventType.SETTINGS, deviceRowID, 0, settings.ToJson(false));
@@ -340,7 +341,7 @@ namespace ObreLin.Data
         #region WaypointItem
         //<editor-fold desc="WaypointItem">
 
-        public static int AddWaypointItem(GtDbContext dbContext, GtWaypoint point)
+        public static int AddWaypointItem(this GtDbContext dbContext, GtWaypoint point)
         {
             return AddWaypointItems(dbContext, new[] { point }, batch: false);
         }
@@ -350,7 +351,7 @@ namespace ObreLin.Data
         /// <param name="points">记录集</param>
         /// <param name="batch">是否整批操作（OneTrack）</param>
         /// <returns></returns>
-        public static int AddWaypointItems(GtDbContext dbContext, IEnumerable<GtWaypoint> points, bool batch = false)
+        public static int AddWaypointItems(this GtDbContext dbContext, IEnumerable<GtWaypoint> points, bool batch = false)
         {
             GtDbContext.EnsureCompatibility(true);
 
@@ -395,7 +396,7 @@ namespace ObreLin.Data
             return GetMaxSessionID(dbContext, sDeviceIdMap[deviceId]?.RowID ?? 0);
         }
         
-        public static long GetMaxSessionID(GtDbContext dbContext, long deviceRowId)
+        public static long GetMaxSessionID(this GtDbContext dbContext, long deviceRowId)
         {
             var sqlText = "SELECT MAX(Session) FROM Waypoints " +
                           $"WHERE DevRowID={deviceRowId} AND Session<{SESSION_DIVIDED}";
@@ -414,7 +415,7 @@ namespace ObreLin.Data
         /// <summary> 判断是否某设备的记录中有还没下载的记录 </summary>
         /// <param name="dbContext">DbContext</param>
         /// <param name="deviceRowId">目标设备 DB-RowID (物理关联)</param>
-        public static GtWaypointFlag GetDownloadPendingFlag(GtDbContext dbContext, long deviceRowId)
+        public static GtWaypointFlag GetDownloadPendingFlag(this GtDbContext dbContext, long deviceRowId)
         {
             var sqlText = $"SELECT Flags FROM Waypoints " +
                           $"WHERE DevRowID={deviceRowId} " +
@@ -435,7 +436,7 @@ namespace ObreLin.Data
         /// <summary> 清除某设备的停留点记录中的 下载待执行 标记 </summary>
         /// <param name="dbContext">DbContext</param>
         /// <param name="deviceRowId">目标设备 DB-RowID (物理关联)</param>
-        public static void ClearDownloadPendingFlag(GtDbContext dbContext, long deviceRowId)
+        public static void ClearDownloadPendingFlag(this GtDbContext dbContext, long deviceRowId)
         {
             RemoveWaypointItems(dbContext, deviceRowId, default);
         }
@@ -454,7 +455,7 @@ namespace ObreLin.Data
             bool timeAsc = true, bool incHidden = false, CancellationToken cancelToken = default)
         {
             // NOTE: strftime will treat timestamp, either `INT` or `TEXT`, in UTC timezone
-            var tsFrom = timeRange.Min != default ? new DateTimeOffset(timeRange.Min.ToUniversalTime()).ToUnixTimeMilliseconds() : 0L;
+            var tsFrom = timeRange.Min != default ? new DateTimeOffset(timeRange.Min.ToUniversalTime()).ToUnixTimeMilliseconds() : 1L;  // not the pending-flag row (Timestamp 0)
             var tsTo   = timeRange.Max != default ? new DateTimeOffset(timeRange.Max.ToUniversalTime()).ToUnixTimeMilliseconds() : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
             string whatDateFormat;
@@ -470,6 +471,9 @@ namespace ObreLin.Data
                 break;
             case DateGroup.YEAR:
                 whatDateFormat = $"strftime('%Y,-1,-1', Timestamp/1000+UtcOffset, 'unixepoch')";
+                break;
+            case DateGroup.NONE:
+                whatDateFormat = "''";
                 break;
             default:
                 whatDateFormat = $"strftime('%Y,%m,%d', Timestamp/1000+UtcOffset, 'unixepoch')";
@@ -671,7 +675,7 @@ namespace ObreLin.Data
             Range<int> trimRange = default, bool timeAsc = true, bool incHidden = false,
             long queryToken = 0, int maxCount = DEFAULT_QUERY_ITEMS, CancellationToken cancelToken = default)
         {
-            var tsFrom = timeRange.Min != default ? new DateTimeOffset(timeRange.Min.ToUniversalTime()).ToUnixTimeMilliseconds() : 0L;
+            var tsFrom = timeRange.Min != default ? new DateTimeOffset(timeRange.Min.ToUniversalTime()).ToUnixTimeMilliseconds() : 1L;  // not the pending-flag row (Timestamp 0)
             var tsTo   = timeRange.Max != default ? new DateTimeOffset(timeRange.Max.ToUniversalTime()).ToUnixTimeMilliseconds() : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             var filterFlags = incHidden ? "" : $"AND Flags<{(int)GtWaypointFlag.MASK_HIDDEN} ";
             var orderDir = timeAsc ? "" : "DESC ";
@@ -716,7 +720,7 @@ namespace ObreLin.Data
         /// <param name="dbContext">DbContext</param>
         /// <param name="deviceRowId">Device RowID</param>
         /// <returns>GtWaypoint</returns>
-        internal static GtWaypoint GetLastWaypoint(GtDbContext dbContext, long deviceRowId)
+        internal static GtWaypoint GetLastWaypoint(this GtDbContext dbContext, long deviceRowId)
         {
             var sqlText = $"SELECT * FROM Waypoints WHERE DevRowID={deviceRowId} " +
                           $"ORDER BY Timestamp DESC";
@@ -797,7 +801,7 @@ namespace ObreLin.Data
         /// <param name="timeRange">Time range. null for all</param>
         /// <returns></returns>
         /// DELETE does not physically de-allocate its file pages, NOTE: see "Incremental Vacuum"
-        public static bool RemoveWaypointItems(GtDbContext dbContext, long deviceRowId, Range<DateTime> timeRange)
+        public static bool RemoveWaypointItems(this GtDbContext dbContext, long deviceRowId, Range<DateTime> timeRange)
         {
             var sqlText = "DELETE FROM Waypoints " +
                           "WHERE DevRowID=@devRowId AND Timestamp BETWEEN @fromTs AND @endTs";
@@ -943,7 +947,7 @@ namespace ObreLin.Data
         }
 
         /// <summary> update waypoint user settable field </summary>
-        public static async Task<int> UpdateWaypointItemsAsync(GtDbContext dbContext, IEnumerable<GtWaypoint> points)
+        public static async Task<int> UpdateWaypointItemsAsync(this GtDbContext dbContext, IEnumerable<GtWaypoint> points)
         {
             var sqlText = $"UPDATE Waypoints " +
                           $"SET {nameof(GtWaypoint.Flags)}=@flags, " +

@@ -7,7 +7,7 @@ using System.Data;
 using System.Data.SQLite;
 using System.Text;
 using ObreLin.Utilities;
-using Log = ObreLin.Utilities.Log;
+using Log = ObreLin.Log;
 
 namespace ObreLin.Data
 {

@@ -2,7 +2,7 @@ namespace ObreLin.Device
 {
     using System;
     using System.IO;
-    using ObreLin.Utilities;
+    using global::ObreLin.Utilities;
     using Newtonsoft.Json;
 
 

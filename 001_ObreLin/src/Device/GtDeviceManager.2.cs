@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using ObreLin.Data;
 using ObreLin.Device.Dfu;
 using ObreLin.Utilities;
-using ObreLin.Utilities.Bit;
 
 namespace ObreLin.Device
 {
@@ -97,7 +96,7 @@ namespace ObreLin.Device
 
         readonly List<GtDevice> mLiveDevices = new();
         readonly Dictionary<GtDevice, DevLiveInfo> mLiveCache = new();
-        private readonly ObreLin.Utilities.Handler mHandler = new();
+        private readonly global::ObreLin.Utilities.Handler mHandler = new();
 
         /// <summary>
         /// Internal GtDevice live information, mainly the cached secret key.
@@ -592,7 +591,7 @@ namespace ObreLin.Device
             }
 
             // Query property ok, match device by model
-            if (info.Model != GtModel.GT_UNKNOW)
+            if (info.Model != GtModel.UNKNOWN)
             {
                 if (Enum.IsDefined(typeof(GtModel), info.Model) && isProduct)
                     _ = GtDbUtils.AddDeviceItem(info, true);

@@ -6,10 +6,9 @@ namespace ObreLin.Device
     using System.Threading;
     using System.Threading.Tasks;
     using System.Windows;
-    using ObreLin.Data;
-    using ObreLin.Device.Legacy;
-    using ObreLin.UI;
-    using ObreLin.Utilities;
+    using global::ObreLin.Data;
+    using global::ObreLin.Device.Legacy;
+    using global::ObreLin.Utilities;
 
 
     public class GtMemUsage

@@ -581,7 +581,7 @@ namespace ObreLin.Device
 
             try
             {
-                mXfer.Device.OnDeviceDetached += OnDeviceAttached;
+                mXfer.Device.OnDeviceDetached += OnDeviceDetached;
 
                 using (var db = GtDbManager.Instance.NewDbContext)
                 {
@@ -598,11 +598,11 @@ namespace ObreLin.Device
             }
             finally
             {
-                mXfer.Device.OnDeviceDetached -= OnDeviceAttached;
+                mXfer.Device.OnDeviceDetached -= OnDeviceDetached;
             }
         }
 
-        void OnDeviceAttached(object sender, GtDeviceEventArgs e)
+        void OnDeviceDetached(object sender, GtDeviceEventArgs e)
         {
             LastStatus = GtStatus.ERR_DEVICE_DETACHED;
 

@@ -39,16 +39,16 @@ namespace ObreLin.Device
             Log.D(TAG, "DoGetSettings");
 
             var status = CheckRunable(GtMode.CONFIG, nameof(DoGetSettings));
-            if (status != GtStatus.SUCCESS)
+            if (status != GtStatus.ERR_NONE)
                 return status;
 
             int configRegion = mMemConfig.ConfigRegion.Location;
             int scheduleRegion = configRegion + SECTOR_SIZE;
             var buffConf = new byte[System.Runtime.InteropServices.Marshal.SizeOf(typeof(g2s.MY_CONF_T))];
             var buffSche = new byte[System.Runtime.InteropServices.Marshal.SizeOf(typeof(g2s.MY_SCH_TAB_T))];
-            if ((status = DoFlashRead(configRegion, buffConf, 0, buffConf.Length)) == GtStatus.SUCCESS)
+            if ((status = DoFlashRead(configRegion, buffConf, 0, buffConf.Length)) == GtStatus.ERR_NONE)
             {
-                if ((status = DoFlashRead(scheduleRegion, buffSche, 0, buffSche.Length)) == GtStatus.SUCCESS)
+                if ((status = DoFlashRead(scheduleRegion, buffSche, 0, buffSche.Length)) == GtStatus.ERR_NONE)
                 {
                     if (buffConf.IsFilled(0xff, 0, 16))
                     {
@@ -81,7 +81,7 @@ namespace ObreLin.Device
             Log.D(TAG, $"DoSetSettings, config={settings}");
 
             var status = CheckRunable(GtMode.CONFIG, nameof(DoSetSettings));
-            if (status != GtStatus.SUCCESS)
+            if (status != GtStatus.ERR_NONE)
                 return status;
 
             int configRegion = mMemConfig.ConfigRegion.Location;
@@ -89,9 +89,9 @@ namespace ObreLin.Device
             var (conf, sche) = g2s.MY_CONF_T.EncodeDeviceSettings(settings, this.Device.Model, mMemConfig.FwVersionFull);
             var payloadConf = Utils.StructToBytes(conf);
             var payloadSche = Utils.StructToBytes(sche);
-            if ((status = DoFlashProgramSector(configRegion, payloadConf, 0, payloadConf.Length)) == GtStatus.SUCCESS)
+            if ((status = DoFlashProgramSector(configRegion, payloadConf, 0, payloadConf.Length)) == GtStatus.ERR_NONE)
             {
-                if ((status = DoFlashProgramSector(scheduleRegion, payloadSche, 0, payloadSche.Length)) == GtStatus.SUCCESS)
+                if ((status = DoFlashProgramSector(scheduleRegion, payloadSche, 0, payloadSche.Length)) == GtStatus.ERR_NONE)
                 {
                     this.Device.mRawConfig = payloadConf;
                     this.Device.Settings = settings.Copy();

@@ -118,9 +118,9 @@ namespace ObreLin.Device
             {
                 var res1 = mXfer.DoGetMemoryUsage(out var usage);
                 var res2 = mXfer.DoGetSettings(out var settings);
-                var ret = res1 != GtStatus.OK ? res1 : res2;
+                var ret = res1 != GtStatus.ERR_NONE ? res1 : res2;
 
-                if (res2 == GtStatus.OK && settings != null)
+                if (res2 == GtStatus.ERR_NONE && settings != null)
                 {
                     DB_Save(settings);
                 }
@@ -181,7 +181,7 @@ namespace ObreLin.Device
                 return await Task.Run(() =>
                 {
                     var ret = mXfer.DoGetSettings(out var settings);
-                    if (ret == GtStatus.OK && settings != null)
+                    if (ret == GtStatus.ERR_NONE && settings != null)
                     {
                         DB_Save(settings);
                     }
@@ -204,7 +204,7 @@ namespace ObreLin.Device
                 return await Task.Run(() =>
                 {
                     var ret = mXfer.DoSetSettings(settings);
-                    if (ret == GtStatus.OK && settings != null)
+                    if (ret == GtStatus.ERR_NONE && settings != null)
                     {
                         DB_Save(settings, true);
                     }
@@ -226,7 +226,7 @@ namespace ObreLin.Device
                 return await Task.Run(() =>
                 {
                     var ret = mXfer.DoRemoveSettings(true);
-                    if (ret == GtStatus.OK)
+                    if (ret == GtStatus.ERR_NONE)
                     {
                         DB_Save(Device.Settings, true);
                     }
@@ -256,7 +256,7 @@ namespace ObreLin.Device
                 return await Task.Run(() =>
                 {
                     var ret = mXfer.DoRemoveRecords(progress);
-                    if (ret == GtStatus.OK)
+                    if (ret == GtStatus.ERR_NONE)
                     {
                         GtDeviceManager.Instance.RemoveDeviceCache(Device.DeviceID);
                     }
@@ -279,7 +279,7 @@ namespace ObreLin.Device
                 return await Task.Run(() =>
                 {
                     var ret = mXfer.DoReset(progress);
-                    if (ret == GtStatus.OK)
+                    if (ret == GtStatus.ERR_NONE)
                     {
                         GtDeviceManager.Instance.RemoveDeviceCache(Device.DeviceID);
                         DB_Save(Device.Settings, true);
@@ -304,7 +304,7 @@ namespace ObreLin.Device
                     return mXfer.DoUnlockDevice(password);
                 }).ContinueWith(task =>
                 {
-                    if (task.Result == GtStatus.OK && !Device.mIsExtraInfoDone)
+                    if (task.Result == GtStatus.ERR_NONE && !Device.mIsExtraInfoDone)
                     {
                         GetPostProperties();
                     }
@@ -327,7 +327,7 @@ namespace ObreLin.Device
                 return await Task.Run(() =>
                 {
                     var ret = mXfer.DoUpdateFirmware(firmware, progress);
-                    if (ret == GtStatus.OK)
+                    if (ret == GtStatus.ERR_NONE)
                     {
                         GtDeviceManager.Instance.RemoveDeviceCache(Device.DeviceID);
                         DB_Save(Device.Settings, true);

@@ -9,6 +9,8 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -22,7 +24,6 @@ using ObreLin;
 using ObreLin.Data;
 using ObreLin.Device;
 using ObreLin.Utilities;
-using pelveVel.Helpers;
 using pelveVel.Model;
 using pelveVel.ViewModel;
 using Point = System.Windows.Point;
@@ -239,8 +240,8 @@ namespace pelveVel.View
                 // removed, so they can be carried over to the remaining points below.
                 bool    is_wp_start_flag          = ((wp_delete_list[0].wp.Flags & GtWaypointFlag.START) != 0);
                 bool    is_wp_stop_flag           = ((wp_delete_list[wp_delete_list.Count-1].wp.Flags & GtWaypointFlag.STOP) != 0);
-                bool    is_wp_schedule_start_flag = ((wp_delete_list[0].wp.Flags & GtWaypointFlag.SCHEDULE_START) != 0);
-                bool    is_wp_schedule_stop_flag  = ((wp_delete_list[wp_delete_list.Count-1].wp.Flags & GtWaypointFlag.SCHEDULE_STOP) != 0);
+                bool    is_wp_schedule_start_flag = ((wp_delete_list[0].wp.Flags & GtWaypointFlag.SCHD_START) != 0);
+                bool    is_wp_schedule_stop_flag  = ((wp_delete_list[wp_delete_list.Count-1].wp.Flags & GtWaypointFlag.SCHD_STOP) != 0);
 
                 //
                 //  Update WP-DB list and Remove MARKER Items
@@ -313,7 +314,7 @@ namespace pelveVel.View
                     // The route info is fetched before StartTime or EndTime change and passed back
                     // with the route after they do, so ReplaceAppRouteInfo gets the old info
                     // together with the updated route.
-                    AppRouteInfo    appRouteInfo = MainWndViewModel.GetAppRouteInfo(route_item);
+                    AppRouteInfo    appRouteInfo = MainWndViewModel.GetAppRouteInfo(route_item, null);
 
                     {
                         //  Important!!
@@ -362,7 +363,7 @@ namespace pelveVel.View
                     // first remaining point, tail flags to the last.
                     if (is_wp_schedule_start_flag)
                     {
-                        wp_list_b4[0].Flags |= GtWaypointFlag.SCHEDULE_START;
+                        wp_list_b4[0].Flags |= GtWaypointFlag.SCHD_START;
 
                         if (upd_wp_items.IndexOf(wp_list_b4[0]) < 0)
                         {
@@ -371,7 +372,7 @@ namespace pelveVel.View
                     }
                     if (is_wp_schedule_stop_flag)
                     {
-                        wp_list_b4.Last().Flags |= GtWaypointFlag.SCHEDULE_STOP;
+                        wp_list_b4.Last().Flags |= GtWaypointFlag.SCHD_STOP;
 
                         if (upd_wp_items.IndexOf(wp_list_b4.Last()) < 0)
                         {
@@ -733,6 +734,925 @@ namespace pelveVel.View
                     Log.DebugFormat("TRACE", "--> MainWndProcessEventFun() ... UNKNOW EVENT TYPE");
                     break;    
             }
+        }
+
+        /******************************************************
+         *
+         *   Window set-up, layout and start-up
+         *
+         *****************************************************/
+        private MainWndViewModel ViewModel => (MainWndViewModel)DataContext;
+
+        /// <summary>
+        /// Raises an application event on this window, the same way the view model's events arrive.
+        /// </summary>
+        private EventHandler EventHandlerObject;
+
+        private WPointListViewDataItem prevFocusItem;
+        private bool is_panel_expand;
+        private MapView internalMapView;
+        private ExternalMapWnd externalMapWnd;
+        private TreeDataNodeItem selectedTreeNode;
+        private bool isClosing;
+
+        /// <summary>
+        /// The open download windows; each one skips the devices that another one has taken.
+        /// </summary>
+        private readonly List<DownloadWnd> download_dlg_list = new List<DownloadWnd>();
+
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            DataContext = new MainWndViewModel();
+            EventHandlerObject = MainWndAppEventProc;
+            ViewModel.MainWnd_EventHandleObject += MainWndAppEventProc;
+
+            // The view model's constructor has just created its static lists.
+            RouteListView.ItemsSource = MainWndViewModel.RouteListView_GroupItemList;
+            ActiveWpListView.ItemsSource = MainWndViewModel.WPointListView_ItemList;
+
+            var profile = App.Current.AppSettingProfile;
+            if ((profile.mainWndWidth > 0) && (profile.mainWndHeight > 0))
+            {
+                Left = profile.mainWndX;
+                Top = profile.mainWndY;
+                Width = profile.mainWndWidth;
+                Height = profile.mainWndHeight;
+            }
+            is_panel_expand = profile.IsSelectPanelExpand;
+            UpdateSelectPanelLayout();
+
+            ShowInternalMapView();
+        }
+
+        private void MainWindow_OnLoaded(object sender, RoutedEventArgs e)
+        {
+            // A database of the older version is migrated before anything reads it.
+            if (GtDbManager.Instance.Compatibility == GtCompatibility.DATA_UPGRADABLE)
+            {
+                if (MessageBox.Show(App.L10String("msgAskToUpgradeDB"), App.L10String("dlgUpgradeDB"),
+                                    MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                {
+                    Close();
+                    return;
+                }
+
+                var dlg = new DBUpgradeWnd() { Owner = this };
+                dlg.ShowDialog();
+                if (dlg.exit_result != MessageBoxResult.OK)
+                {
+                    Close();
+                    return;
+                }
+            }
+
+            ViewModel.DeviceTreeView_ItemTree.CollectionChanged += DeviceTree_OnFirstNode;
+            ViewModel.PrepareViewModelData();
+            ViewModel.OpenDeviceMonitor();
+        }
+
+        // PrepareViewModelData adds the all-devices node once it has read the devices; the routes
+        // of that node are then queried, after PrepareViewModelData has finished.
+        private void DeviceTree_OnFirstNode(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            ViewModel.DeviceTreeView_ItemTree.CollectionChanged -= DeviceTree_OnFirstNode;
+
+            var node = (TreeDataNodeItem)e.NewItems[0];
+            Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(async () =>
+            {
+                if (DeviceTreeView.ItemContainerGenerator.ContainerFromItem(node) is TreeViewItem tree_item)
+                {
+                    tree_item.IsSelected = true;
+                }
+                else
+                {
+                    await QueryTreeNodeRoutes(node);
+                }
+            }));
+        }
+
+        private void MainWindow_OnClosing(object sender, CancelEventArgs e)
+        {
+            isClosing = true;
+
+            var profile = App.Current.AppSettingProfile;
+            Rect bounds = (WindowState == WindowState.Normal) ? new Rect(Left, Top, ActualWidth, ActualHeight) : RestoreBounds;
+            profile.mainWndX = bounds.Left;
+            profile.mainWndY = bounds.Top;
+            profile.mainWndWidth = bounds.Width;
+            profile.mainWndHeight = bounds.Height;
+            profile.IsSelectPanelExpand = is_panel_expand;
+            ViewModelBase.SharedVM.Get<MapViewModel>().SaveSettings();
+
+            if (externalMapWnd != null)
+            {
+                externalMapWnd.mainWnd = null;
+                externalMapWnd.Close();
+                externalMapWnd = null;
+            }
+        }
+
+        private void MainWindow_OnClosed(object sender, EventArgs e)
+        {
+            ViewModel.CloseDeviceMonitor();
+            internalMapView?.Dispose();
+        }
+
+        /// <summary>
+        /// Column widths and visibility of the lists come from the profile, for the normal or the
+        /// expanded select panel.
+        /// </summary>
+        private void UpdateSelectPanelLayout()
+        {
+            var profile = App.Current.AppSettingProfile;
+            var vm = ViewModel;
+
+            profile.IsSelectPanelExpand = is_panel_expand;
+            if (profile.SelectPanelWidth <= 0)
+            {
+                profile.SelectPanelWidth = SettingProfile.DEFAULT_SELECT_PANEL_WIDTH;
+            }
+            vm.SelectPanelWidth = is_panel_expand ? SettingProfile.EXPAND_SELECT_PANEL_WIDTH : profile.SelectPanelWidth;
+            vm.LeftPanelExpandBtnTooltip = App.L10String(is_panel_expand ? "btnShowMinColumnTip" : "btnShowFullColumnTip");
+            PanelExpandBtn.ToolTip = vm.LeftPanelExpandBtnTooltip;     // the view model does not announce it
+
+            vm.RouteDevNameWidth = profile.RouteDevNameWidth;
+            vm.RouteTimeRangeWidth = profile.RouteTimeRangeWidth;
+            vm.RouteTimeDurationWidth = profile.RouteTimeDurationWidth;
+            vm.RouteTotalDistWidth = profile.RouteTotalDistWidth;
+            vm.RouteTotalWpWidth = profile.RouteTotalWpWidth;
+            vm.RouteSpeedAvgWidth = profile.RouteSpeedAvgWidth;
+            vm.RouteSpeedMaxWidth = profile.RouteSpeedMaxWidth;
+            vm.RouteAltitudeMinWidth = profile.RouteAltitudeMinWidth;
+            vm.RouteAltitudeMaxWidth = profile.RouteAltitudeMaxWidth;
+
+            vm.WpListViewItemTimeWidth = is_panel_expand ? profile.WpExpandListViewItemTimeWidth : profile.WpListViewItemTimeWidth;
+            vm.WpTimezoneWidth = is_panel_expand ? profile.WpExpandTimezoneWidth : profile.WpTimezoneWidth;
+            vm.WpCountryWidth = is_panel_expand ? profile.WpExpandCountryWidth : profile.WpCountryWidth;
+            vm.WpLatitudeWidth = is_panel_expand ? profile.WpExpandLatitudeWidth : profile.WpLatitudeWidth;
+            vm.WpLongitudeWidth = is_panel_expand ? profile.WpExpandLongitudeWidth : profile.WpLongitudeWidth;
+            vm.WpAltitudeWidth = is_panel_expand ? profile.WpExpandAltitudeWidth : profile.WpAltitudeWidth;
+            vm.WpDistanceWidth = is_panel_expand ? profile.WpExpandDistanceWidth : profile.WpDistanceWidth;
+            vm.WpSpeedValueWidth = is_panel_expand ? profile.WpExpandSpeedValueWidth : profile.WpSpeedValueWidth;
+            vm.WpCourseWidth = is_panel_expand ? profile.WpExpandCourseWidth : profile.WpCourseWidth;
+            vm.WpBatteryWidth = is_panel_expand ? profile.WpExpandBatteryWidth : profile.WpBatteryWidth;
+            vm.WpSatellitesWidth = is_panel_expand ? profile.WpExpandSatellitesWidth : profile.WpSatellitesWidth;
+            vm.WpSatellitesQualifiedWidth = is_panel_expand ? profile.WpExpandSatellitesQualifiedWidth : profile.WpSatellitesQualifiedWidth;
+            vm.WpAccuracyWidth = is_panel_expand ? profile.WpExpandAccuracyWidth : profile.WpAccuracyWidth;
+
+            // Time zone and country are shown in the expanded panel only.
+            vm.IsTimezoneVisible = is_panel_expand && profile.IsTimezoneVisible;
+            vm.IsCountryVisible = is_panel_expand && profile.IsCountryVisible;
+            vm.IsAltitudeVisible = profile.IsAltitudeVisible;
+            vm.IsDistanceVisible = profile.IsDistanceVisible;
+            vm.IsCourseVisible = profile.IsCourseVisible;
+            vm.IsBatteryVisible = profile.IsBatteryVisible;
+            vm.IsSatellitesVisible = profile.IsSatellitesVisible;
+            vm.IsSatellitesQualifiedVisible = profile.IsSatellitesQualifiedVisible;
+            vm.IsAccuracyVisible = profile.IsAccuracyVisible;
+
+            vm.UpdateSelectPanelLayout();
+        }
+
+        private void PanelExpand_Click(object sender, RoutedEventArgs e)
+        {
+            is_panel_expand = !is_panel_expand;
+            UpdateSelectPanelLayout();
+            // The time column shows the long or the short form with the panel width.
+            ViewModel.ReConstructWpData();
+        }
+
+        /******************************************************
+         *
+         *   Device tree, route list and point list helpers
+         *
+         *****************************************************/
+        private async void DeviceTreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            if (e.NewValue is TreeDataNodeItem node)
+            {
+                selectedTreeNode = node;
+                await QueryTreeNodeRoutes(node);
+            }
+        }
+
+        /// <summary>
+        /// Shows the routes of a device node, or of all devices under a group node.
+        /// </summary>
+        private async Task QueryTreeNodeRoutes(TreeDataNodeItem node)
+        {
+            var devices = new List<GtDeviceInfo>();
+            if (node.NodeType == NODE_TYPE.DEVICE)
+            {
+                devices.Add(node.DevInfo);
+                ViewModel.PrepareStatusBarMessage(node);
+            }
+            else
+            {
+                devices.AddRange(node.NodeItems.Where(n => n.DevInfo != null).Select(n => n.DevInfo));
+            }
+
+            await ViewModel.QueryAllRouteDataAsync(devices);
+        }
+
+        /// <summary>
+        /// Queries the selected tree node again (its devices may have changed), e.g. after new data
+        /// came into the database.
+        /// </summary>
+        private async void ReQueryRoutes()
+        {
+            ViewModel.ResetQueryWptsCondition();
+            if (selectedTreeNode != null)
+            {
+                await QueryTreeNodeRoutes(selectedTreeNode);
+            }
+            else
+            {
+                ViewModel.QueryAllRouteDataAsync();
+            }
+        }
+
+        private void RouteListView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (ViewModel.IgnoreRouteSelectionChangedEvent)
+            {
+                return;
+            }
+
+            if ((RouteListView.SelectedItem is RouteListView_GroupItem group_item) && (group_item.GroupMapRouteData != null))
+            {
+                ViewModel.FocusRoute(group_item.GetRouteList[0]);
+            }
+        }
+
+        private async void RouteCheckBox_Click(object sender, RoutedEventArgs e)
+        {
+            // The binding has stored the new check state; the point list and the map follow it.
+            if (((FrameworkElement)sender).DataContext is RouteListView_GroupItem group_item)
+            {
+                await RefreshRouteGroup(group_item, false);
+            }
+        }
+
+        private async Task RefreshRouteGroup(RouteListView_GroupItem group_item, bool bForce)
+        {
+            ViewModel.UpdateAppRouteInfoForGroupItems(group_item, false);
+            await ViewModel.UpdateWpointListView(group_item, bForce);
+            ViewModel.UpdateRouteOnMap(group_item, true);
+            ViewModel.InvokeSelectCountMessage();
+        }
+
+        private void _SortingWPointListByTime(ref List<WPointListViewDataItem> wp_list)
+        {
+            wp_list.Sort((x, y) => x.wp.Timestamp.CompareTo(y.wp.Timestamp));
+        }
+
+        private void _SortingWPointListByDevIdAndTime(ref List<WPointListViewDataItem> wp_list)
+        {
+            wp_list.Sort((x, y) =>
+            {
+                int order = string.CompareOrdinal(x.route_item.DeviceID, y.route_item.DeviceID);
+                return (order != 0) ? order : x.wp.Timestamp.CompareTo(y.wp.Timestamp);
+            });
+        }
+
+        /// <summary>
+        /// Adds the time span of the route's points s_index..e_index, as UTC ticks, for the database
+        /// step of the given operation.
+        /// </summary>
+        private void _AddNewTimeRange(PROCESS_WP_TYPE process_type, RouteListViewDataItem route_item, int s_index, int e_index,
+                                      ref List<Range<long>> timeRangeList)
+        {
+            if ((s_index < 0) || (e_index < s_index) || (e_index >= route_item.WptListViewItems.Count))
+            {
+                return;
+            }
+
+            long min_ticks = route_item.WptListViewItems[s_index].wp.Time.Ticks;
+            long max_ticks = route_item.WptListViewItems[e_index].wp.Time.Ticks;
+            timeRangeList.Add(new Range<long>(min_ticks, max_ticks));
+
+            Log.DebugFormat("TRACE", "    _AddNewTimeRange({0}) ... index {1}~{2}", process_type, s_index, e_index);
+        }
+
+        /// <summary>
+        /// Hides, shows or deletes the selected points (sorted by device and time), one run of
+        /// consecutive points of one route at a time, then redraws the point list and the routes.
+        /// Returns the point to focus afterwards.
+        /// </summary>
+        private async Task<WPointListViewDataItem> _ProcessSelectWPoints(PROCESS_WP_TYPE process_type, List<WPointListViewDataItem> wp_sel_list)
+        {
+            var runs = new List<_DataSelRangeInfo>();
+            var indexOf = new Dictionary<WPointListViewDataItem, int>();
+            int prev_index = -2;
+            foreach (var wp_item in wp_sel_list)
+            {
+                _DataSelRangeInfo run = (runs.Count > 0) ? runs[runs.Count - 1] : null;
+                if ((run == null) || (run.route_item != wp_item.route_item))
+                {
+                    indexOf.Clear();
+                    for (int i = 0; i < wp_item.route_item.WptListViewItems.Count; i++)
+                    {
+                        indexOf[wp_item.route_item.WptListViewItems[i]] = i;
+                    }
+                }
+
+                int index = indexOf.TryGetValue(wp_item, out int found) ? found : -1;
+                if ((run == null) || (run.route_item != wp_item.route_item) || (index < 0) || (index != prev_index + 1))
+                {
+                    run = new _DataSelRangeInfo(wp_item.route_item, null, new List<WPointListViewDataItem>());
+                    runs.Add(run);
+                }
+                run.wp_select_list.Add(wp_item);
+                prev_index = index;
+            }
+
+            int focus_index = Math.Max(0, MainWndViewModel.WPointListView_ItemList.IndexOf(wp_sel_list[0]));
+
+            ViewModel.IgnoreWPointSelectionChangedEvent = true;
+            var _dbContext = GtDbManager.Instance.NewDbContext;
+            try
+            {
+                foreach (var run in runs)
+                {
+                    if (process_type == PROCESS_WP_TYPE.DELETE_DATA)
+                    {
+                        await _DeleteWPoints_UIAndDB(_dbContext, run.route_item, run.wp_select_list, false);
+                    }
+                    else
+                    {
+                        await _SetVisibleWPoints_UIAndDB(_dbContext, run.route_item, run.wp_select_list,
+                                                         (process_type == PROCESS_WP_TYPE.SET_VISIBLE), false);
+                    }
+                }
+
+                foreach (var group_item in runs.Select(r => r.route_item.GroupItem).Distinct().ToList())
+                {
+                    await ViewModel.UpdateWpointListView(group_item, false);
+                    ViewModel.UpdateRouteOnMap(group_item, true);
+                }
+            }
+            finally
+            {
+                _dbContext.Dispose();
+                ViewModel.IgnoreWPointSelectionChangedEvent = false;
+            }
+
+            var wp_list = MainWndViewModel.WPointListView_ItemList;
+            if (wp_list.Contains(wp_sel_list[0]))
+            {
+                return wp_sel_list[0];
+            }
+            return (wp_list.Count == 0) ? null : wp_list[Math.Min(focus_index, wp_list.Count - 1)];
+        }
+
+        private static DependencyObject GetContainerItemFmDataItem(ListView listView, object item)
+        {
+            return listView.ItemContainerGenerator.ContainerFromItem(item);
+        }
+
+        /// <summary>
+        /// True when the item's row exists (it is not virtualized away) and is shown.
+        /// </summary>
+        private static bool IsContainerItemVisible(ListView listView, object item)
+        {
+            return (GetContainerItemFmDataItem(listView, item) is ListBoxItem container) && container.IsVisible;
+        }
+
+        /******************************************************
+         *
+         *   Device, firmware and status-bar events
+         *
+         *****************************************************/
+        private void ProcessDevicePlugInEvent(GtDevice device)
+        {
+            ViewModel.IsDevicePlugIn = true;
+
+            var (_, dev_node) = ViewModel.AddDeviceToSystemNode(device.DeviceInfo, true);
+            if ((dev_node != null) && (dev_node == selectedTreeNode))
+            {
+                ViewModel.PrepareStatusBarMessage(dev_node);
+            }
+
+            if (App.Current.AppSettingProfile.LaunchPlugInDevice)
+            {
+                OpenDownloadWnd();
+            }
+        }
+
+        private void ProcessDevicePlugOutEvent(GtDevice device)
+        {
+            ViewModel.IsDevicePlugIn = GtDeviceManager.Instance.AttachedDevices.Any(d => d.DeviceID != device.DeviceID);
+
+            if (selectedTreeNode?.DevInfo?.DeviceID == device.DeviceID)
+            {
+                ViewModel.PrepareStatusBarMessage(selectedTreeNode);
+            }
+        }
+
+        private void ProcessNewFirmwareAvailEvent(GtNewFirmwareEventArgs eventArgs)
+        {
+            if (!App.Current.AppSettingProfile.EnableUpdateFWCheck)
+            {
+                return;
+            }
+
+            // The dialog is modal, so it is opened after the device event has been handled.
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                var upgrade_node = ViewModel.FindTreeDataNodeItemFmDevice(eventArgs.Device);
+                var dlg = new FWUpgradeWnd()
+                {
+                    Owner = this,
+                    device = eventArgs.Device,
+                    fwInfo = eventArgs.Info,
+                    upgrade_node = upgrade_node,
+                };
+                dlg.ShowDialog();
+
+                if ((dlg.exit_result == MessageBoxResult.OK) && (upgrade_node != null))
+                {
+                    ViewModel.UpdateDevInfoForSameDevID(upgrade_node);
+                }
+            }));
+        }
+
+        private void ProcessMainWndStatusBarEvent()
+        {
+            ViewModel.InvokeSelectCountMessage();
+
+            if (selectedTreeNode?.NodeType == NODE_TYPE.DEVICE)
+            {
+                ViewModel.PrepareStatusBarMessage(selectedTreeNode);
+            }
+        }
+
+        /******************************************************
+         *
+         *   Menus: the other windows
+         *
+         *****************************************************/
+        private void MenuDownload_Click(object sender, RoutedEventArgs e)
+        {
+            OpenDownloadWnd();
+        }
+
+        private void OpenDownloadWnd()
+        {
+            lock (download_dlg_list)
+            {
+                // A window still waiting for a device takes the next one itself.
+                if (download_dlg_list.Any(w => w.device == null))
+                {
+                    return;
+                }
+            }
+
+            var dlg = new DownloadWnd()
+            {
+                Owner = this,
+                DataContext = new DownloadViewModel(),
+                download_dlg_list = download_dlg_list,
+            };
+            lock (download_dlg_list)
+            {
+                download_dlg_list.Add(dlg);
+            }
+            dlg.Closed += DownloadWnd_Closed;
+            dlg.Show();
+        }
+
+        private void DownloadWnd_Closed(object sender, EventArgs e)
+        {
+            var dlg = (DownloadWnd)sender;
+            lock (download_dlg_list)
+            {
+                download_dlg_list.Remove(dlg);
+            }
+
+            if (!isClosing && (dlg.exit_result == MessageBoxResult.OK) && (dlg.devInfo != null))
+            {
+                ViewModel.AddDeviceToSystemNode(dlg.devInfo, true);
+                ReQueryRoutes();
+            }
+        }
+
+        private void MenuClearLog_Click(object sender, RoutedEventArgs e)
+        {
+            bool bResetSetting = "True".Equals(((FrameworkElement)sender).Tag);
+            GtDevice device = SelectedOrAttachedDevice;
+            if (device == null)
+            {
+                return;
+            }
+
+            string title = App.L10String(bResetSetting ? "dlgHWSettingReset" : "btnClearLogTip");
+            if (MessageBox.Show(App.L10String(bResetSetting ? "msgClearDevSetting" : "msgClearDevDataAsk"), title,
+                                MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            {
+                return;
+            }
+
+            if (device.IsLocked)
+            {
+                var password_dlg = new PasswordDlg()
+                {
+                    Owner = this,
+                    device = device,
+                    image_style = dialog_mode.CLEAR_LOG,
+                    Title = $"{title} - {App.L10String("dlgPassword")}",
+                };
+                password_dlg.ShowDialog();
+                if (password_dlg.exit_result != MessageBoxResult.OK)
+                {
+                    return;
+                }
+            }
+
+            var dlg = new ClearLogWnd()
+            {
+                Owner = this,
+                Title = title,
+                m_Device = device,
+                bResetSetting = bResetSetting,
+            };
+            dlg.ShowDialog();
+        }
+
+        /// <summary>
+        /// The attached device of the selected tree node, else the first attached device.
+        /// </summary>
+        private GtDevice SelectedOrAttachedDevice =>
+            ViewModel.FindDeviceFmTreeDataNodeItem(selectedTreeNode) ?? GtDeviceManager.Instance.AttachedDevices.FirstOrDefault();
+
+        private void MenuHWSetting_Click(object sender, RoutedEventArgs e)
+        {
+            GtDevice device = SelectedOrAttachedDevice;
+            if (device != null)
+            {
+                new HWSettingWnd() { Owner = this, m_Device = device }.ShowDialog();
+            }
+        }
+
+        private void MenuSWSetting_Click(object sender, RoutedEventArgs e)
+        {
+            var profile = App.Current.AppSettingProfile;
+            bool combineScheduledWps = profile.CombineScheduledWps;
+
+            var dlg = new SWSettingWnd() { Owner = this };
+            dlg.ShowDialog();
+            if (dlg.exit_result != MessageBoxResult.OK)
+            {
+                return;
+            }
+
+            ViewModel.MeasureUnitChanged();
+            ViewModel.UpdateWpListHeaderUI();
+            ViewModel.IsShowStartIconOnMapUI();
+            ViewModel.UpdateIsCombineScheduledUI();
+            if (combineScheduledWps != profile.CombineScheduledWps)
+            {
+                ReQueryRoutes();
+            }
+        }
+
+        private void MenuHelp_Click(object sender, RoutedEventArgs e)
+        {
+            new HelpAbout() { Owner = this }.ShowDialog();
+        }
+
+        private void MenuExit_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        private void MenuZoomToFit_Click(object sender, RoutedEventArgs e)
+        {
+            ViewModel.ZoomToFitAllRoutes();
+        }
+
+        private void MenuExternalMap_Click(object sender, RoutedEventArgs e)
+        {
+            if (externalMapWnd != null)
+            {
+                CloseExternalMapWnd(this);
+                return;
+            }
+
+            // The map moves into its own window.
+            internalMapView?.Dispose();
+            internalMapView = null;
+            MapHost.Child = null;
+
+            externalMapWnd = new ExternalMapWnd() { mainWnd = this };
+            externalMapWnd.Show();
+            ExternalMapMenu.IsChecked = true;
+            ViewModel.ReConstructMapViewAndWpData(externalMapWnd);
+        }
+
+        private void ShowInternalMapView()
+        {
+            internalMapView = new MapView();
+            MapHost.Child = internalMapView;
+        }
+
+        /// <summary>
+        /// Closes the external map window and shows the map in the main window again. The external
+        /// window calls this when the user closes it.
+        /// </summary>
+        public static void CloseExternalMapWnd(MainWindow mainWindow)
+        {
+            var wnd = mainWindow.externalMapWnd;
+            if (wnd == null)
+            {
+                return;
+            }
+
+            mainWindow.externalMapWnd = null;
+            // Closed by the user, the window may already be gone when this runs.
+            if (wnd.IsVisible)
+            {
+                wnd.mainWnd = null;     // lets the window's Closing handler close it
+                wnd.Close();
+            }
+
+            mainWindow.ShowInternalMapView();
+            mainWindow.ExternalMapMenu.IsChecked = false;
+            mainWindow.ViewModel.ReConstructWpData();
+        }
+
+        private RouteListView_GroupItem SelectedRouteGroup => RouteListView.SelectedItem as RouteListView_GroupItem;
+
+        private static string GetColorName(System.Windows.Media.Color color)
+        {
+            return typeof(System.Windows.Media.Colors).GetProperties()
+                .FirstOrDefault(p => (System.Windows.Media.Color)p.GetValue(null, null) == color)?.Name;
+        }
+
+        private void RouteChangeColor_Click(object sender, RoutedEventArgs e)
+        {
+            var group_item = SelectedRouteGroup;
+            if (group_item == null)
+            {
+                return;
+            }
+
+            var dlg = new ColorPicker() { Owner = this, dlg_title = App.L10String("menuChangeColor") };
+            dlg.color_name = GetColorName(group_item.RouteColor) ?? dlg.color_name;
+            dlg.ShowDialog();
+            if (dlg.exit_result == MessageBoxResult.OK)
+            {
+                ViewModel.UpdateRouteColor(group_item, dlg.color_name);
+            }
+        }
+
+        private void RouteCursorColor_Click(object sender, RoutedEventArgs e)
+        {
+            var group_item = SelectedRouteGroup;
+            if (group_item == null)
+            {
+                return;
+            }
+
+            var app_dev_info = App.Current.AppSettingProfile.GetAppDeviceInfo(group_item.DeviceID, true);
+            var dlg = new ColorPicker() { Owner = this, dlg_title = App.L10String("menuMapCursorColor") };
+            dlg.color_name = app_dev_info.MapCursorColor;
+            dlg.ShowDialog();
+            if (dlg.exit_result == MessageBoxResult.OK)
+            {
+                app_dev_info.MapCursorColor = dlg.color_name;
+                ViewModel.UpdateAllDevicRouteColorOnMap(group_item.DeviceID, dlg.color_name);
+            }
+        }
+
+        private async void RouteOptimize_Click(object sender, RoutedEventArgs e)
+        {
+            var group_item = SelectedRouteGroup;
+            if (group_item == null)
+            {
+                return;
+            }
+
+            var dlg = new RouteAttribute()
+            {
+                Owner = this,
+                DataContext = new RouteAttrViewModel(),
+                group_item = group_item,
+            };
+            dlg.ShowDialog();
+
+            // The points are read again at the group's new optimisation level.
+            await RefreshRouteGroup(group_item, (dlg.exit_result == MessageBoxResult.OK));
+        }
+
+        private static EXPORT_DATA_FMT GetExportFormat(object sender)
+        {
+            return "CSV".Equals(((FrameworkElement)sender).Tag) ? EXPORT_DATA_FMT.CSV_FMT : EXPORT_DATA_FMT.GPX_FMT;
+        }
+
+        private void RouteExport_Click(object sender, RoutedEventArgs e)
+        {
+            if (SelectedRouteGroup != null)
+            {
+                ExportTracks(SelectedRouteGroup.GetRouteList.ToList(), GetExportFormat(sender));
+            }
+        }
+
+        private void MenuExportTracks_Click(object sender, RoutedEventArgs e)
+        {
+            var routes = MainWndViewModel.RouteListView_GroupItemList.Where(g => g.IsChecked).SelectMany(g => g.GetRouteList).ToList();
+            if (routes.Count > 0)
+            {
+                ExportTracks(routes, GetExportFormat(sender));
+            }
+        }
+
+        private void ExportTracks(List<RouteListViewDataItem> routes, EXPORT_DATA_FMT data_fmt)
+        {
+            var sfd = new Microsoft.Win32.SaveFileDialog()
+            {
+                Filter = (data_fmt == EXPORT_DATA_FMT.GPX_FMT) ? "GPX (*.gpx)|*.gpx" : "CSV (*.csv)|*.csv",
+            };
+            if (sfd.ShowDialog(this) != true)
+            {
+                return;
+            }
+
+            new ExportGPSStatus()
+            {
+                Owner = this,
+                exportRoutes = routes,
+                data_fmt = data_fmt,
+                outFilePath = sfd.FileName,
+            }.ShowDialog();
+        }
+
+        private void MenuExportGw1_Click(object sender, RoutedEventArgs e)
+        {
+            var sfd = new Microsoft.Win32.SaveFileDialog() { Filter = "GW1 (*.gw1)|*.gw1" };
+            if (sfd.ShowDialog(this) != true)
+            {
+                return;
+            }
+
+            // The same time span as the route query.
+            var dlg = new ExportGW1Status()
+            {
+                Owner = this,
+                exportFileName = sfd.FileName,
+                queryBgnTime = ViewModel.IsAllTimeRange ? new DateTime(2000, 1, 1) : ViewModel.SelectBgnDateTime,
+                queryEndTime = ViewModel.IsAllTimeRange ? DateTime.Now : ViewModel.SelectEndDateTime.AddSeconds(86399),
+            };
+            dlg.group_list.AddRange(ViewModel.DeviceTreeView_ItemTree.Where(n => n.NodeType == NODE_TYPE.GROUP));
+            dlg.device_list.AddRange(ViewModel.GetAllDeviceNodeItem);
+            dlg.ShowDialog();
+        }
+
+        private void MenuImportGw1_Click(object sender, RoutedEventArgs e)
+        {
+            var ofd = new Microsoft.Win32.OpenFileDialog() { Filter = "GW1 (*.gw1)|*.gw1" };
+            if (ofd.ShowDialog(this) != true)
+            {
+                return;
+            }
+
+            var dlg = new ImportGW1Status()
+            {
+                Owner = this,
+                dic = ZipHelper.UnzipData(ofd.FileName),
+                szGW1FileName = ofd.FileName,
+                validateEndDate = ViewModel.ValidateEndDate,
+                wp_bgnTime = DateTime.MaxValue,
+                wp_endTime = DateTime.MinValue,
+            };
+            dlg.ShowDialog();
+
+            foreach (var devInfo in dlg.devInfoList)
+            {
+                ViewModel.AddDeviceToSystemNode(devInfo, false);
+            }
+            ReQueryRoutes();
+        }
+
+        private void MenuImportGpx_Click(object sender, RoutedEventArgs e)
+        {
+            var ofd = new Microsoft.Win32.OpenFileDialog() { Filter = "GPX (*.gpx)|*.gpx" };
+            if (ofd.ShowDialog(this) != true)
+            {
+                return;
+            }
+
+            List<GpxObject> gpxImportObjList;
+            GpxAttributes gpxAttrib;
+            try
+            {
+                using (var reader = new GpxReader(System.IO.File.OpenRead(ofd.FileName)))
+                {
+                    gpxAttrib = reader.Attributes;
+                    gpxImportObjList = reader.ReadBody();
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(string.Format(App.L10String("msgGPSFileProcessError"), ofd.FileName, ex.HResult) + "\n(" + ex.Message + ")",
+                                Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            // The user names the device the file belongs to.
+            var attrDlg = new ImportGPXAttr() { Owner = this, devInfo = null };
+            attrDlg.ShowDialog();
+            if (attrDlg.exit_result != MessageBoxResult.OK)
+            {
+                return;
+            }
+
+            GtDeviceInfo devInfo = GtDbUtils.GetDeviceItem(attrDlg.devInfo.DeviceID) ?? GtDbUtils.AddDeviceItem(attrDlg.devInfo, true);
+            App.Current.AppSettingProfile.GetAppDeviceInfo(devInfo.DeviceID, true).Style = device_style.IMPORT_FILE;
+            App.Current.AppSettingProfile.Save();
+
+            new ImportGPXStatus()
+            {
+                Owner = this,
+                deviceID = devInfo.DeviceID,
+                szFileName = ofd.FileName,
+                devInfo = devInfo,
+                // Files written by this program store speeds in km/h.
+                bGpxSpeed_km_per_hr = "DorveTo http://www.dorveto.com/".Equals(gpxAttrib?.Creator),
+                gpxImportObjList = gpxImportObjList,
+                validateEndDate = ViewModel.ValidateEndDate,
+                wp_bgnTime = DateTime.MaxValue,
+                wp_endTime = DateTime.MinValue,
+            }.ShowDialog();
+
+            ViewModel.AddDeviceToSystemNode(devInfo, false);
+            ReQueryRoutes();
+        }
+
+        /******************************************************
+         *
+         *   Helpers called by the import and export windows
+         *
+         *****************************************************/
+
+        /// <summary>
+        /// A Bluetooth model's ID ("MMMM-AABBCCDDEEFF") names its own model, which wins over the
+        /// given one; any other ID keeps the given model.
+        /// </summary>
+        public static (string, GtModel) GetRealDeviceID(string deviceId, GtModel model)
+        {
+            string id = deviceId?.Trim() ?? "";
+            GtModel id_model = StringUtils.ToModel(id);
+            if ((id_model != GtModel.UNKNOWN) && StringUtils.IsNotEmpty(id.ToBluetoothAddress()))
+            {
+                return (id, id_model);
+            }
+            return (id, model);
+        }
+
+        /// <summary>
+        /// The device list of a user group as a GW1 ".dev" entry, with the MD5 of its XML.
+        /// </summary>
+        public static (GW1DevListFile, string) _GetDevListFileInfo(TreeDataNodeItem groupNode)
+        {
+            var profile = App.Current.AppSettingProfile;
+            var devListFile = new GW1DevListFile()
+            {
+                DevBasInfoList = new List<DevBasInfo>(),
+                DevDatInfoList = new List<DevDatInfo>(),
+            };
+
+            foreach (var dev_node in groupNode.NodeItems.Where(n => n.DevInfo != null))
+            {
+                var app_dev_info = profile.GetAppDeviceInfo(dev_node.DevInfo.DeviceID, true);
+                devListFile.DevBasInfoList.Add(new DevBasInfo()
+                {
+                    AliasName = dev_node.NodeName,
+                    BTAddress = dev_node.DevInfo.BluetoothAddress,
+                    IsPwdValid = app_dev_info.IsEnablePwd,
+                    PrivateToken = app_dev_info.PrivateToken,
+                });
+                devListFile.DevDatInfoList.Add(new DevDatInfo()
+                {
+                    AliasName = dev_node.NodeName,
+                    BTAddress = dev_node.DevInfo.BluetoothAddress,
+                });
+            }
+
+            byte[] xml = devListFile.WriteToMem()?.ToArray() ?? new byte[0];
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+            {
+                return (devListFile, BitConverter.ToString(md5.ComputeHash(xml)).Replace("-", ""));
+            }
+        }
+
+        /// <summary>
+        /// The queried routes of one device.
+        /// </summary>
+        public static List<RouteListViewDataItem> _GetAllRoutes(TreeDataNodeItem deviceNode)
+        {
+            return MainWndViewModel.RouteListView_QueryDbItems.Where(r => r.DeviceID == deviceNode.DevInfo.DeviceID).ToList();
         }
 
     }

@@ -260,7 +260,7 @@ namespace pelveVel.ViewModel
                 IsEnableBtnControl = Settings.Feature0.IsButtonEnabled;
                 InvokePropertyChanged("IsEnableBtnControl");
                 InvokePropertyChanged("IsActiveBtnUI");
-                InvokePropertyChanged("ButtonTxtColor");
+                InvokePropertyChanged("ButtonCtrlTxtColor");
 
                 IsManualControl = !Settings.Feature0.Schedule.IsEnabled;
                 InvokePropertyChanged("IsManualControl");
@@ -491,7 +491,7 @@ namespace pelveVel.ViewModel
                 InvokePropertyChanged("PageSchedule_IsVisibleMotionSensor");
                 InvokePropertyChanged("IsActiveMotionUI");
                 InvokePropertyChanged("MotionTxtColor");
-                InvokePropertyChanged("MotionTxtTypeColor");
+                InvokePropertyChanged("MotionTypeTxtColor");
 
                 IsClearDeviceLog_1 = false;
                 InvokePropertyChanged("IsClearDeviceLog_1");
@@ -684,7 +684,7 @@ namespace pelveVel.ViewModel
                 GtStatus ret_status = await m_Device.SetSettingsAsync(_gt_setting);
                 Log.DebugFormat("TRACE", "HWSettingViewModel::UpdateDevice() <<< ... RET:{0}", ret_status);
 
-                ret = ( ret_status == 0 ) ;
+                ret = ( ret_status == GtStatus.ERR_NONE ) ;
             }
 
             return ret;
@@ -1361,7 +1361,7 @@ namespace pelveVel.ViewModel
                 InvokePropertyChanged("IsActiveMotionUI");
                 InvokePropertyChanged("MotionTxtColor");
                 InvokePropertyChanged("IsMotionSensor");
-                InvokePropertyChanged("MotionTxtTypeColor");
+                InvokePropertyChanged("MotionTypeTxtColor");
 
                 InvokePropertyChanged("ResetTxtColor");
                 InvokePropertyChanged("ClearLogTxtColor");
@@ -1412,7 +1412,7 @@ namespace pelveVel.ViewModel
                 InvokePropertyChanged("IsActiveMotionUI");
                 InvokePropertyChanged("MotionTxtColor");
                 InvokePropertyChanged("IsMotionSensor");
-                InvokePropertyChanged("MotionTxtTypeColor");
+                InvokePropertyChanged("MotionTypeTxtColor");
 
                 InvokePropertyChanged("ResetTxtColor");
                 InvokePropertyChanged("ClearLogTxtColor");
@@ -1516,7 +1516,7 @@ namespace pelveVel.ViewModel
         {
             InvokePropertyChanged("IsEnableBtnControl");
             InvokePropertyChanged("IsActiveBtnUI");
-            InvokePropertyChanged("ButtonTxtColor");
+            InvokePropertyChanged("ButtonCtrlTxtColor");
             if ((type == schedule_type.ALL) || (type == schedule_type.GPS))     // 20200623: for G2S and G6S series
             {
                 InvokePropertyChanged("IsActiveLedUI");
@@ -1530,7 +1530,7 @@ namespace pelveVel.ViewModel
                 InvokePropertyChanged("IsMotionSensor");
                 InvokePropertyChanged("IsActiveMotionUI");
                 InvokePropertyChanged("MotionTxtColor");
-                InvokePropertyChanged("MotionTxtTypeColor");
+                InvokePropertyChanged("MotionTypeTxtColor");
             }
             if ((type == schedule_type.ALL) || (type == schedule_type.BT))      // 20200625: for G2S and G6S series
             {
@@ -1627,7 +1627,7 @@ namespace pelveVel.ViewModel
 
                     InvokePropertyChanged("IsActiveMotionUI");
                     InvokePropertyChanged("MotionTxtColor");
-                    InvokePropertyChanged("MotionTxtTypeColor");
+                    InvokePropertyChanged("MotionTypeTxtColor");
                 }
                 InvokePropertyChanged("IsWakeupOnCharging");
             }

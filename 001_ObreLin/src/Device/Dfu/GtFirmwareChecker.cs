@@ -96,12 +96,11 @@ namespace ObreLin.Device.Dfu
 
         private GtFirmware.Manifest[] GetManifestsFromResource()
         {
-            var uri = new Uri($"pack://application:,,,/Resources/Firmware/{FIRMWARE_M_INF_NAME}");
             GtFirmware.Manifest[] array;
             try
             {
-                var si = Application.GetResourceStream(uri);
-                var buffer = si.Stream.ReadAllBytes();
+                var uri = new Uri($"pack://application:,,,/Resources/Firmware/{FIRMWARE_M_INF_NAME}");
+                var buffer = ReadResource(uri);
                 array = JsonConvert.DeserializeObject<GtFirmware.Manifest[]>(Encoding.UTF8.GetString(buffer), JsonSettings);
                 if (array != null)
                 {
@@ -116,6 +115,12 @@ namespace ObreLin.Device.Dfu
             }
             return array ?? Array.Empty<GtFirmware.Manifest>();
         }
+
+        /// <summary>
+        /// The program's resource; kept apart so that a host without WPF fails only here.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static byte[] ReadResource(Uri uri) => Application.GetResourceStream(uri).Stream.ReadAllBytes();
 
         private GtFirmware.Manifest[] GetManifestsFromLocalFolder()
         {
@@ -213,7 +218,7 @@ namespace ObreLin.Device.Dfu
             if (info.Checksum.Length > 0 || loadImage)
             {
                 var status = LoadFirmwareFile(info.Source, info.Checksum, out var buffer);
-                if (status != GtStatus.Success)
+                if (status != GtStatus.ERR_NONE)
                 {
                     Log.E(TAG, $"Load firmware fail! status={status}");
                     return null;
@@ -252,15 +257,14 @@ namespace ObreLin.Device.Dfu
                 }
                 else if (url.Scheme == "pack")
                 {
-                    var si = Application.GetResourceStream(url);
-                    fileData = si.Stream.ReadAllBytes();
+                    fileData = ReadResource(url);
                 }
                 else
                 {
                     var wc = new WebClient();
                     fileData = wc.DownloadData(url);
                 }
-                return !string.IsNullOrEmpty(hash) && !CryptoUtils.VerifySHA1(fileData, hash) ? GtStatus.InvalidImage : GtStatus.Success;
+                return !string.IsNullOrEmpty(hash) && !CryptoUtils.VerifySHA1(fileData, hash) ? GtStatus.ErrDataVerifyFailed : GtStatus.ERR_NONE;
             }
             catch (Exception e)
             {

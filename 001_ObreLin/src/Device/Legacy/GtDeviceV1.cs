@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 
 using ObreLin;
 using ObreLin.Device.v2;
-using ObreLin.Device.v2.Records;
 using ObreLin.PInvokeWrap.Gt100Api;
 using ObreLin.Utilities;
 
@@ -31,8 +30,8 @@ namespace ObreLin.Device.Legacy {
         // overrides
 
         protected override async ValueTask<GtStatus> GetPostPropertiesAsync() {
-            GtStatus finalStatus = CheckRunable();
-            if (GtStatus.Success == finalStatus) {
+            GtStatus finalStatus = CheckRunable(false, nameof(GetPostPropertiesAsync));
+            if (GtStatus.ERR_NONE == finalStatus) {
                 IsBusy = true;
 
                 RenewCancellableIfAny();

@@ -81,7 +81,7 @@ namespace ObreLin.Device.Legacy
             {
                 Log.E(TAG, $"StartDownloadAsync fail", ex);
                 cancelSource.Cancel();
-                if (LastStatus == GtStatus.OK)
+                if (LastStatus == GtStatus.ERR_NONE)
                 {
                     LastStatus = Utils.ToGtStatus(ex, device); // unknown error
                 }
@@ -106,7 +106,7 @@ namespace ObreLin.Device.Legacy
             Log.D(TAG, $"DownloadRecords, Dll:ReadData() status={LastStatus}({error})");
 
             // Waiting for progress update. Ends while cancel called or no progress update timeout
-            if (LastStatus == GtStatus.OK)
+            if (LastStatus == GtStatus.ERR_NONE)
             {
                 var waitRet = Utils.WaitingLoop(mEndEvent, pm.CancelToken, 20*1000, () =>
                 {
@@ -114,7 +114,7 @@ namespace ObreLin.Device.Legacy
                     return TimeSpan.FromTicks(DateTime.Now.Ticks - timestamp).TotalMilliseconds < MAX_NOPROG_TIMEOUT;
                 });
 
-                if ((LastStatus == GtStatus.OK) && (waitRet != GtStatus.OK))
+                if ((LastStatus == GtStatus.ERR_NONE) && (waitRet != GtStatus.ERR_NONE))
                 {
                     LastStatus = waitRet;
                 }

@@ -5,6 +5,7 @@ using System.Threading;
 
 using ObreLin;
 using ObreLin.PInvokeWrap.Gt100Api;
+using Gt100Api = ObreLin.PInvokeWrap.Gt100Api;
 
 namespace ObreLin.Device.Legacy {
     /*

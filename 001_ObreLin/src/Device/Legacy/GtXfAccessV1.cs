@@ -190,13 +190,13 @@ namespace ObreLin.Device.Legacy
 
                 var status = DoGetMemoryUsageEx(out var memInfo, out var recSize, out var memCapSize);
 
-                if (status == GtStatus.OK)
+                if (status == GtStatus.ERR_NONE)
                 {
                     var devInfo = new Gt100Api.GtLegacy.SGTDEVINFO();
                     var error = Gt100Api.GtLegacy.GetDevInfo(mDevHandle, ref devInfo);
                     status = Gt100Api.GtLegacy.ToStatus(error);
 
-                    if (status == GtStatus.OK)
+                    if (status == GtStatus.ERR_NONE)
                     {
                         info = Gt100Api.GtLegacy.ToDeviceInfo(devInfo, memCapSize);
                         this.Device.DeviceInfo = info;
@@ -240,7 +240,7 @@ namespace ObreLin.Device.Legacy
             var error = Gt100Api.GtLegacy.GetMemInfo(mDevHandle, ref memInfo);
             var status = Gt100Api.GtLegacy.ToStatus(error);
 
-            if (status == GtStatus.OK)
+            if (status == GtStatus.ERR_NONE)
             {
                 info = Gt100Api.GtLegacy.ToMemUsage(memInfo);
                 recSize = (int)memInfo.recordSize;
@@ -287,7 +287,7 @@ namespace ObreLin.Device.Legacy
             var error = Gt100Api.GtLegacy.GetConfig(mDevHandle, ref config, refresh);
             var status = Gt100Api.GtLegacy.ToStatus(error);
 
-            if (status == GtStatus.OK)
+            if (status == GtStatus.ERR_NONE)
             {
                 settings = Gt100Api.GtLegacy.ToSettings(config);
                 Settings = settings;
@@ -317,7 +317,7 @@ namespace ObreLin.Device.Legacy
                 error = Gt100Api.GtLegacy.SetConfig(mDevHandle, ref newConfig);
                 status = Gt100Api.GtLegacy.ToStatus(error);
 
-                if (GtStatus.OK == status)
+                if (GtStatus.ERR_NONE == status)
                 {
                     Settings = settings;
                     this.Device.mIsExtraInfoDone = false;
@@ -346,7 +346,7 @@ namespace ObreLin.Device.Legacy
                 error = Gt100Api.GtLegacy.ResetConfig(mDevHandle);
                 status = Gt100Api.GtLegacy.ToStatus(error);
 
-                if (GtStatus.OK == status)
+                if (GtStatus.ERR_NONE == status)
                 {
                     DoGetSettingsEx(false, out var settings);
                 }
@@ -423,7 +423,7 @@ namespace ObreLin.Device.Legacy
             var error = Gt100Api.GtLegacy.ClearRecords(mDevHandle);
             var status = Gt100Api.GtLegacy.ToStatus(error);
 
-            if (status == GtStatus.OK)
+            if (status == GtStatus.ERR_NONE)
             {
                 DoGetMemoryUsageEx(out var memInfo, out _, out _);
                 if (postReady)
@@ -443,11 +443,11 @@ namespace ObreLin.Device.Legacy
         {
             Log.D(TAG, $"DoReset");
             var status = DoRemoveSettings(true);
-            if (status == GtStatus.OK)
+            if (status == GtStatus.ERR_NONE)
             {
                 status = DoRemoveRecordsEx(false);
             }
-            if (status == GtStatus.OK)
+            if (status == GtStatus.ERR_NONE)
             {
                 Device.OnPostPropertyReady(MemUsage, Settings);
             }

@@ -6,7 +6,6 @@ using System.Text;
 
 using ObreLin;
 using ObreLin.Device.v2;
-using ObreLin.Device.v2.Records;
 using ObreLin.Utilities;
 using ObreLin.Utilities.Crypto;
 

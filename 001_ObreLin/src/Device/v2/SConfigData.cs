@@ -117,7 +117,7 @@ namespace ObreLin.Device.v2
                 obj.Feature4.BluetoothAdvInterval = 1;
                 obj.Feature4.BluetoothTxPowerControl = 0;
                 obj.Feature4.BluetoothSchedule.IsEnabled = false;
-                obj.Feature4.ChargingTemperatureLimit = new ObreLin.Utilities.Range<float>(MIN_BATTERY_TEMP_DEFAULT, MAX_BATTERY_TEMP_DEFAULT);
+                obj.Feature4.ChargingTemperatureLimit = new global::ObreLin.Utilities.Range<float>(MIN_BATTERY_TEMP_DEFAULT, MAX_BATTERY_TEMP_DEFAULT);
 
                 return obj;
             }

@@ -176,25 +176,25 @@ namespace ObreLin.PInvokeWrap.Gt100Api
 
         #region 錯誤代碼 - ObreLin.Device.GtStatus 對應 Helper
 
-        private static readonly (GT_ERROR, Device.GtStatus)[] mErrStatusPairs = new [] {
-            (GT_ERROR.GT_OK, Device.GtStatus.ERR_NONE),
-            (GT_ERROR.GT_CANCEL, Device.GtStatus.ERR_CANCELED),
-            (GT_ERROR.GT_ACTION_BEGAN, Device.GtStatus.ERR_NONE),
-            (GT_ERROR.GT_ACTION_ENDED, Device.GtStatus.ERR_NONE),
-            (GT_ERROR.GT_MORE_DATA, Device.GtStatus.ERR_NONE),
-            (GT_ERROR.GT_ERR_INVALID_HANDLE, Device.GtStatus.ERR_BAD_STATE),
-            (GT_ERROR.GT_ERR_NOT_SUPPORTED, Device.GtStatus.ERR_NOT_SUPPORT),
-            (GT_ERROR.GT_ERR_NOT_FOUND, Device.GtStatus.ERR_NOT_READY),
-            (GT_ERROR.GT_ERR_OPEN_COM, Device.GtStatus.ERR_BAD_STATE),
-            (GT_ERROR.GT_ERR_CLOSE_COM, Device.GtStatus.ERR_NOT_OPEN),
-            (GT_ERROR.GT_ERR_PARAMETER, Device.GtStatus.ERR_BAD_PARAM),
-            (GT_ERROR.GT_ERR_BUSY, Device.GtStatus.ERR_BUSY),
-            (GT_ERROR.GT_ERR_COMMAND, Device.GtStatus.ERR_BAD_ACK),
-            (GT_ERROR.GT_ERR_INITIAL, Device.GtStatus.ERR_NOT_INIT),
-            (GT_ERROR.GT_ERR_IO_READ, Device.GtStatus.ERR_DEVICE_IO),
-            (GT_ERROR.GT_ERR_IO_WRITE, Device.GtStatus.ERR_DEVICE_IO),
-            (GT_ERROR.GT_ERR_CACHE_FOLDER, Device.GtStatus.ERR_FILE_IO),
-            (GT_ERROR.GT_ERR_UNKNOWN, Device.GtStatus.ERR_UNKNOWN)
+        private static readonly (GT_ERROR, GtStatus)[] mErrStatusPairs = new [] {
+            (GT_ERROR.GT_OK, GtStatus.ERR_NONE),
+            (GT_ERROR.GT_CANCEL, GtStatus.ERR_CANCELED),
+            (GT_ERROR.GT_ACTION_BEGAN, GtStatus.ERR_NONE),
+            (GT_ERROR.GT_ACTION_ENDED, GtStatus.ERR_NONE),
+            (GT_ERROR.GT_MORE_DATA, GtStatus.ERR_NONE),
+            (GT_ERROR.GT_ERR_INVALID_HANDLE, GtStatus.ERR_BAD_STATE),
+            (GT_ERROR.GT_ERR_NOT_SUPPORTED, GtStatus.ERR_NOT_SUPPORT),
+            (GT_ERROR.GT_ERR_NOT_FOUND, GtStatus.ERR_NOT_READY),
+            (GT_ERROR.GT_ERR_OPEN_COM, GtStatus.ERR_BAD_STATE),
+            (GT_ERROR.GT_ERR_CLOSE_COM, GtStatus.ERR_NOT_OPEN),
+            (GT_ERROR.GT_ERR_PARAMETER, GtStatus.ERR_BAD_PARAM),
+            (GT_ERROR.GT_ERR_BUSY, GtStatus.ERR_BUSY),
+            (GT_ERROR.GT_ERR_COMMAND, GtStatus.ERR_BAD_ACK),
+            (GT_ERROR.GT_ERR_INITIAL, GtStatus.ERR_NOT_INIT),
+            (GT_ERROR.GT_ERR_IO_READ, GtStatus.ERR_DEVICE_IO),
+            (GT_ERROR.GT_ERR_IO_WRITE, GtStatus.ERR_DEVICE_IO),
+            (GT_ERROR.GT_ERR_CACHE_FOLDER, GtStatus.ERR_FILE_IO),
+            (GT_ERROR.GT_ERR_UNKNOWN, GtStatus.ERR_UNKNOWN)
         };
 
         public static GtStatus ToStatus(this GT_ERROR old)
@@ -860,24 +860,24 @@ namespace ObreLin.PInvokeWrap.Gt100Api
         /// </summary>
         /// <param name="old">原先的 PInvoke 之回傳值</param>
         /// <returns>轉換過後的結果</returns>
-        public static ObreLin.Device.GtModel ToModel(this GtLegacy.GT_MODEL old)
+        public static global::ObreLin.Device.GtModel ToModel(this GtLegacy.GT_MODEL old)
         {
             switch (old)
             {
                 case GT_MODEL.MODEL_GT100:
-                    return ObreLin.Device.GtModel.GT100;
+                    return global::ObreLin.Device.GtModel.GT100;
                 case GT_MODEL.MODEL_GT200:
-                    return ObreLin.Device.GtModel.GT200;
+                    return global::ObreLin.Device.GtModel.GT200;
                 case GT_MODEL.MODEL_GT600:
-                    return ObreLin.Device.GtModel.GT600;
+                    return global::ObreLin.Device.GtModel.GT600;
                 case GT_MODEL.MODEL_GT500:
-                    return ObreLin.Device.GtModel.GT500;
+                    return global::ObreLin.Device.GtModel.GT500;
                 case GT_MODEL.MODEL_GT120:
-                    return ObreLin.Device.GtModel.GT120;
+                    return global::ObreLin.Device.GtModel.GT120;
                 case GT_MODEL.MODEL_GT200e_GT300:
-                    return ObreLin.Device.GtModel.GT200e_GT300;
+                    return global::ObreLin.Device.GtModel.GT200e_GT300;
                 default:
-                    return ObreLin.Device.GtModel.GT100;
+                    return global::ObreLin.Device.GtModel.GT100;
             }
         }
 
@@ -887,7 +887,7 @@ namespace ObreLin.PInvokeWrap.Gt100Api
         /// <param name="old">原先的 PInvoke 之回傳值</param>
         /// <param name="capacity">記錄容量，原 GtInfo 資訊欄並未提供，需由呼叫端補齊</param>
         /// <returns>轉換過後的結果</returns>
-        public static ObreLin.Data.GtDeviceInfo ToDeviceInfo(this GtLegacy.SGTDEVINFO old, int capacity)
+        public static global::ObreLin.Data.GtDeviceInfo ToDeviceInfo(this GtLegacy.SGTDEVINFO old, int capacity)
         {
             var model = old.wModelID.ToModel();
             var deviceID = $"{(int)model:D4}-{old.lSerialID:D12}";
@@ -918,7 +918,7 @@ namespace ObreLin.PInvokeWrap.Gt100Api
         /// </summary>
         /// <param name="old">原先的 PInvoke 之回傳值</param>
         /// <returns>轉換過後的結果</returns>
-        public static ObreLin.Data.GtWaypoint ToWaypoint(this GtLegacy.SGTPOINT old, GtWaypoint prvPoint, List<GtWaypoint> beUpdateWaypoints, ref long lastSessID, ref GtWaypointFlag lastPendingFlags)
+        public static global::ObreLin.Data.GtWaypoint ToWaypoint(this GtLegacy.SGTPOINT old, GtWaypoint prvPoint, List<GtWaypoint> beUpdateWaypoints, ref long lastSessID, ref GtWaypointFlag lastPendingFlags)
         {
             GtWaypointFlag thisFlags = GtWaypointFlag.NORMAL;
             if ((old.nStatus & SGTPOINT_STATUS.SGTPOINT_STATUS_PUSH2LOG) != 0)
@@ -997,7 +997,7 @@ namespace ObreLin.PInvokeWrap.Gt100Api
         /// </summary>
         /// <param name="old">原先的 PInvoke 之回傳值</param>
         /// <returns>GtSettings 實例</returns>
-        public static ObreLin.Device.GtSettings ToSettings(this GtLegacy.SGTCONFIG old)
+        public static global::ObreLin.Device.GtSettings ToSettings(this GtLegacy.SGTCONFIG old)
         {
             GtSettings settings = new GtSettings();
 
