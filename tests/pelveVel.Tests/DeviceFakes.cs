@@ -70,6 +70,44 @@ namespace pelveVel.Tests
 
         public byte[] Read(int address, int length) => Flash.Skip(address).Take(length).ToArray();
 
+        /// <summary> Logs one record (up to 4 positions) at the write position. </summary>
+        public void AppendRecord(params SRecordData.SPosition[] entries)
+        {
+            var record = Utils.NewStruct<SRecordData>();
+            record.u16RecType = 0x000C;
+            for (var i = 0; i < record.pos.Length; i++)
+                record.pos[i] = i < entries.Length ? entries[i] : Utils.BytesToStruct<SRecordData.SPosition>(Enumerable.Repeat((byte)0xFF, 32).ToArray());
+            var address = RECORD_ADDR + RecordCount / (SECTOR / RECORD_SIZE) * SECTOR + RecordCount % (SECTOR / RECORD_SIZE) * RECORD_SIZE;
+            Utils.StructToBytes(record).CopyTo(Flash, address);
+            RecordCount++;
+        }
+
+        public static SRecordData.SPosition Fix(DateTime utc, double lat, double lon, SRecordData.TypeFlagL4 tag = SRecordData.TypeFlagL4.REC_TAG_NONE)
+        {
+            var e = Utils.NewStruct<SRecordData.SPosition>();
+            e.cMessageType = (byte)tag;
+            e.cMSVs_QCN = 8 << 4 | 6;
+            e.cYY = (byte)(utc.Year - 2000);
+            e.cMM = (byte)(utc.Month | 8 << 4);
+            e.cDDHHMM[0] = (byte)(utc.Day << 3 | utc.Hour >> 2);
+            e.cDDHHMM[1] = (byte)((utc.Hour & 3) << 6 | utc.Minute);
+            e.u16UTCSecond = (ushort)(utc.Second * 1000 + utc.Millisecond);
+            e.i32Latitude = (int)Math.Round(lat * 1e7);
+            e.i32Longitude = (int)Math.Round(lon * 1e7);
+            e.i32Altitude = 12345;
+            e.u16Speed = 250;
+            e.u16EHPE = 35;
+            return e;
+        }
+
+        /// <summary> A position logged without a fix, carrying only its tag. </summary>
+        public static SRecordData.SPosition NoFix(SRecordData.TypeFlagL4 tag)
+        {
+            var e = Utils.NewStruct<SRecordData.SPosition>();
+            e.cMessageType = (byte)(0x40 | (byte)tag);
+            return e;
+        }
+
         public override void Write(byte[] buffer, int offset, int count)
         {
             lock (mOut)
@@ -80,12 +118,12 @@ namespace pelveVel.Tests
                     var length = mIn[1] | mIn[2] << 8;
                     var payload = mIn.Skip(3).Take(length).ToArray();
                     mIn.RemoveRange(0, length + 4);
-                    Handle((Cmd)payload[0], payload.Skip(1).ToArray());
+                    Answer((Cmd)payload[0], payload.Skip(1).ToArray());
                 }
             }
         }
 
-        private void Handle(Cmd cmd, byte[] args)
+        private void Answer(Cmd cmd, byte[] args)
         {
             Commands.Add(cmd);
             int Arg(int at) => BitConverter.ToInt32(args, at);

@@ -4,11 +4,13 @@ using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using ObreLin;
 using ObreLin.Data;
 using ObreLin.Device;
+using ObreLin.Device.Dfu;
 using ObreLin.Device.g2s;
 using ObreLin.Device.v1;
 using ObreLin.Device.v2;
@@ -16,6 +18,7 @@ using ObreLin.Utilities;
 using ObreLin.Utilities.Crypto;
 using Xunit;
 using Cmd = ObreLin.Device.GtXfAccessV1Raw.Cmd;
+using Tag = ObreLin.Device.v2.SRecordData.TypeFlagL4;
 
 namespace pelveVel.Tests
 {
@@ -59,6 +62,52 @@ namespace pelveVel.Tests
             Assert.Equal(GtStatus.ERR_NONE, status);
             GtDbUtils.AddDeviceItem(info, true);
             return device;
+        }
+
+        /// <summary> Attaches the logger's port through the device manager, as the OS monitor would. </summary>
+        private static async Task<GtDevice> Attach(FakeLogger logger, TestUsbComMonitor monitor)
+        {
+            var manager = GtDeviceManager.Instance;
+            monitor.Install(manager);
+            monitor.Ports = new[] { logger.CreatePort() };
+            var attached = new TaskCompletionSource<GtDevice>(TaskCreationOptions.RunContinuationsAsynchronously);
+            EventHandler<GtDeviceEventArgs> onAttached = (s, e) => attached.TrySetResult(e.Device);
+            manager.OnDeviceAttached += onAttached;
+            try
+            {
+                Assert.True(manager.Open());
+                return await Within(attached.Task);
+            }
+            finally
+            {
+                manager.OnDeviceAttached -= onAttached;
+            }
+        }
+
+        private static async Task<List<GtWaypoint>> StoredPoints(GtDevice device)
+        {
+            using (var db = GtDbManager.Instance.NewDbContext)
+                return (await GtDbUtils.GetWaypointItemsAsync(db, device.DeviceID, default)).waypoints;
+        }
+
+        private static long Ms(DateTime utc) => new DateTimeOffset(utc).ToUnixTimeMilliseconds();
+
+        private void WriteManifest(params (GtModel model, string hardware, string version, byte[] image, string checksum)[] entries)
+        {
+            var dir = Path.Combine(mFolder, "firmware");
+            Directory.CreateDirectory(dir);
+            var json = entries.Select((e, i) =>
+            {
+                File.WriteAllBytes(Path.Combine(dir, $"fw{i}.bin"), e.image);
+                return $"{{\"version\":\"{e.version}\",\"model\":\"{e.model}\",\"hardware\":\"{e.hardware}\",\"file\":\"fw{i}.bin\",\"checksum\":\"{e.checksum}\"}}";
+            });
+            File.WriteAllText(Path.Combine(dir, "firmwares.json"), "[" + string.Join(",", json) + "]");
+        }
+
+        private static string Sha1(byte[] data)
+        {
+            using (var sha1 = SHA1.Create())
+                return string.Concat(sha1.ComputeHash(data).Select(b => b.ToString("x2")));
         }
 
         [Fact]
@@ -238,6 +287,135 @@ namespace pelveVel.Tests
             var (status, _) = await device.GetDeviceInfoAsync(true);
             Assert.Equal(GtStatus.ERR_BAD_ACK, status);
             Assert.Equal(3, logger.Commands.Count); // first try and two retries
+        }
+    
+        [Fact]
+        public async Task Download_SavesParsedRecords_AndTheNextDownloadFetchesOnlyAppendedOnes()
+        {
+            var logger = new FakeLogger(GtModel.G2S, checksum: true);
+            var t0 = new DateTime(2026, 3, 1, 8, 0, 0, DateTimeKind.Utc);
+            DateTime T(int i) => t0.AddSeconds(10 * i);
+            SRecordData.SPosition P(int i, Tag tag = Tag.REC_TAG_NONE) => FakeLogger.Fix(T(i), 51.5 + i * 0.001, -0.1, tag);
+            logger.AppendRecord(P(0, Tag.REC_TAG_START), P(1), P(2, Tag.REC_TAG_PUSH2LOG), P(3, Tag.REC_TAG_STOP));
+            logger.AppendRecord(P(4, Tag.REC_TAG_SCHD_START), P(5), P(6, Tag.REC_TAG_SCHD_STOP), FakeLogger.NoFix(Tag.REC_TAG_START));
+            var device = await RecognisedDevice(logger, d => new GtXfAccessG2S(d));
+            var progress = new ListProgress<ProgItem<GtWaypoint>>();
+
+            var (status, points) = await device.DownloadAsync(progress);
+
+            Assert.Equal(GtStatus.ERR_NONE, status);
+            Assert.Equal(Enumerable.Range(0, 7).Select(i => Ms(T(i))), points.Select(p => p.Timestamp));
+            Assert.Equal(new[] { GtWaypointFlag.START, GtWaypointFlag.NORMAL, GtWaypointFlag.LANDMARK, GtWaypointFlag.STOP,
+                GtWaypointFlag.SCHD_START, GtWaypointFlag.NORMAL, GtWaypointFlag.SCHD_STOP }, points.Select(p => p.Flags).ToArray());
+            Assert.Equal(new long[] { 1, 1, 1, 1, 2, 2, 2 }, points.Select(p => p.SessionID));
+            Assert.Equal(51.502, points[2].Latitude, 6);
+            Assert.Equal(7, progress.Items.Sum(p => p.Items?.Count ?? 0));
+            Assert.Equal(points.Select(p => p.Timestamp), (await StoredPoints(device)).Select(p => p.Timestamp));
+
+            logger.AppendRecord(P(7), P(8));
+            (status, points) = await device.DownloadAsync(null, removeAfter: true);
+
+            Assert.Equal(GtStatus.ERR_NONE, status);
+            Assert.Equal(new[] { Ms(T(7)), Ms(T(8)) }, points.Select(p => p.Timestamp));
+            Assert.Equal((GtWaypointFlag.START, 3L), (points[0].Flags, points[0].SessionID)); // the start logged without a fix
+            Assert.Equal(9, (await StoredPoints(device)).Count);
+            Assert.Contains(Cmd.CLEAR_RECORDS, logger.Commands);
+            Assert.True(logger.Read(FakeLogger.RECORD_ADDR, 3 * FakeLogger.RECORD_SIZE).All(b => b == 0xFF));
+        }
+
+        [Fact]
+        public async Task V2Download_PutsTagsLoggedWithoutFixOnTheirNeighbours()
+        {
+            var logger = new FakeLogger(GtModel.GT120B, checksum: true);
+            var t0 = new DateTime(2026, 3, 2, 23, 59, 50, DateTimeKind.Utc);
+            SRecordData.SPosition P(int i, Tag tag = Tag.REC_TAG_NONE) => FakeLogger.Fix(t0.AddSeconds(10 * i), 48.1, 11.5 + i * 0.001, tag);
+            logger.AppendRecord(P(0, Tag.REC_TAG_START), P(1), FakeLogger.NoFix(Tag.REC_TAG_STOP));
+            logger.AppendRecord(FakeLogger.NoFix(Tag.REC_TAG_PUSH2LOG), P(2));
+            var device = await RecognisedDevice(logger, d => new GtXfAccessV2(d));
+
+            var (status, points) = await device.DownloadAsync(null);
+
+            Assert.Equal(GtStatus.ERR_NONE, status);
+            Assert.Equal(new[] { GtWaypointFlag.START, GtWaypointFlag.STOP, GtWaypointFlag.LANDMARK }, points.Select(p => p.Flags).ToArray());
+            Assert.Equal(new[] { t0, t0.AddSeconds(10), t0.AddSeconds(20) }.Select(Ms), points.Select(p => p.Timestamp));
+            Assert.Equal(0, points[0].Distance);
+            Assert.InRange(points[1].Distance.Value, 70, 80); // 0.001 degree of longitude at 48.1 N
+        }
+
+        [Fact]
+        public async Task Download_FromAnEmptyDevice_GivesNoPoints()
+        {
+            var logger = new FakeLogger(GtModel.G2S, checksum: true);
+            var device = await RecognisedDevice(logger, d => new GtXfAccessG2S(d));
+
+            var (status, points) = await device.DownloadAsync(null);
+
+            Assert.Equal(GtStatus.ERR_NONE, status);
+            Assert.Empty(points);
+            Assert.Empty(await StoredPoints(device));
+        }
+
+        [Fact]
+        public async Task NewerFirmwareInTheDataFolder_IsOffered_AndWrittenPatchedForTheDevice()
+        {
+            var image = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
+            StringUtils.BluetoothAddressBytes("00:18:8C:56:34:12").CopyTo(image, 10); // the image's own address
+            WriteManifest((GtModel.G2S, "A1", "1.3.0", image, Sha1(image)));
+            var logger = new FakeLogger(GtModel.G2S, checksum: true, fwVersion: "1.2.230101");
+            var device = await Attach(logger, new TestUsbComMonitor());
+            for (var i = 0; i < 100 && device.IsBusy; i++)
+                await Task.Delay(20);
+            var manager = GtDeviceManager.Instance;
+            var offered = new TaskCompletionSource<GtNewFirmwareEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+            EventHandler<GtNewFirmwareEventArgs> onNew = (s, e) => offered.TrySetResult(e);
+            manager.OnNewFirmwareAvailable += onNew;
+            try
+            {
+                manager.CheckFirmwareUpdate(true);
+                var offer = await Within(offered.Task);
+                Assert.Same(device, offer.Device);
+                Assert.Equal("1.3.0", offer.Info.Version);
+
+                Assert.Equal(GtStatus.ERR_NONE, (await device.GetSettingsAsync()).status); // as after attach in the program
+                var progress = new ListProgress<ProgItem>();
+                Assert.Equal(GtStatus.ERR_NONE, await device.UpdateFirmwareAsync(new GtFirmware(offer.Info), progress));
+
+                var written = logger.Read(FakeLogger.DFU_ADDR, 16 + 112);
+                Assert.Equal(0x20170827u, BitConverter.ToUInt32(written, 0));
+                Assert.Equal(112u, BitConverter.ToUInt32(written, 8));
+                var patched = (byte[])image.Clone();
+                StringUtils.BluetoothAddressBytes(device.DeviceInfo.BluetoothAddress).CopyTo(patched, 10);
+                Assert.Equal(patched, written.Skip(16).Take(100));
+                Assert.Equal(128, progress.Items.Last().Position);
+                Assert.Contains(Cmd.RESTART, logger.Commands);
+            }
+            finally
+            {
+                manager.OnNewFirmwareAvailable -= onNew;
+            }
+        }
+
+        [Fact]
+        public async Task FirmwareCheck_OffersOnlyAVerifiedNewerImage()
+        {
+            var image = new byte[] { 1, 2, 3, 4 };
+            WriteManifest((GtModel.G2S, "A1", "1.3.0", image, Sha1(new byte[] { 9 })), // checksum does not match
+                          (GtModel.G6S, "A1", "1.3.0", image, Sha1(image)),             // not newer
+                          (GtModel.G2S, "B2", "1.1.0", image, Sha1(image)));
+            GtDevice Device(GtModel model, string hardware, string version)
+            {
+                var device = new TestDevice(new FakeLogger(model, true).CreatePort(), d => new GtXfAccessG2S(d));
+                device.DeviceInfo = new GtDeviceInfo(model) { HardwareVersion = hardware, FirmwareVersion = version };
+                return device;
+            }
+            var updatable = Device(GtModel.G2S, "B2", "1.0.5");
+
+            var offers = await new GtFirmwareChecker().CheckUpdateLocalAsync(new[]
+            {
+                Device(GtModel.G2S, "A1", "1.2.0"), Device(GtModel.G6S, "A1", "1.3.0"), updatable,
+            });
+
+            Assert.Same(updatable, Assert.Single(offers).Device);
         }
     }
 }

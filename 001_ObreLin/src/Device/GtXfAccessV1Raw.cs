@@ -113,13 +113,13 @@ namespace ObreLin.Device
 
         public GtRequest CreateRequest(bool cmd, byte[] data, int expectAckLen, int maxRetry)
         {
-            var frame = new byte[data.Length + 4];
-            frame[0] = cmd ? SYNC_CMD : SYNC_DATA;
-            frame[1] = (byte)data.Length;
-            frame[2] = (byte)(data.Length >> 8);
-            data.CopyTo(frame, 3);
-            frame[frame.Length - 1] = Checksum(data, 0, data.Length);
-            return new GtRequest(frame, cmd ? mLimit.MaxCmdPacketLength : mLimit.MaxDataPacketLength,
+            var frame = new ByteArrayBuffer(data.Length + 4);
+            frame.Append(cmd ? SYNC_CMD : SYNC_DATA);
+            frame.Append(data.Length);
+            frame.Append(data.Length >> 8);
+            frame.Append(data, 0, data.Length);
+            frame.Append(Checksum(data, 0, data.Length));
+            return new GtRequest(frame.Buffer, 0, frame.Length, cmd ? mLimit.MaxCmdPacketLength : mLimit.MaxDataPacketLength,
                 expectAckLen, maxRetry, mCancellationSource);
         }
 

@@ -14,7 +14,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using ObreLin;
-using ObreLin.Data;
 using ObreLin.Device;
 using pelveVel.Model;
 using pelveVel.ViewModel;

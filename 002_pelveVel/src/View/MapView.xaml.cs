@@ -56,7 +56,7 @@ namespace pelveVel.View
             {
                 AddLandmarks(route);
             }
-            UpdateMapItems(false);
+            UpdateMapItems(true);
             SetCursor(mMapVM.PlayCursor);
         }
 
@@ -107,8 +107,10 @@ namespace pelveVel.View
             }
         }
 
+        // autoZoom: the map fits the routes when they appear on an empty map (e.g. after a query).
         private void UpdateMapItems(bool autoZoom)
         {
+            bool hadRoutes = mShownGadgets.Any(g => g is GtMapRoute);
             var routes = new HashSet<GtMapRoute>(mMapVM.MapRoutesView.Cast<GtMapRoute>());
             var gadgets = new HashSet<GtMapGadget>(routes);
             foreach (GtMapMarker marker in mMapVM.MapMarkersView)
@@ -134,7 +136,7 @@ namespace pelveVel.View
                 mShownGadgets.Add(gadget);
             }
 
-            if (autoZoom && (mMapVM.AutoZoomFitTypes != MapZoomFit.NONE))
+            if (autoZoom && !hadRoutes && (routes.Count > 0) && (mMapVM.AutoZoomFitTypes != MapZoomFit.NONE))
             {
                 MapControl.ZoomAndCenterOverlays(GetZIndexes(mMapVM.AutoZoomFitTypes), AUTO_ZOOM_DELAY_MS);
             }
