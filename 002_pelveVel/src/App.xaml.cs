@@ -12,6 +12,10 @@ namespace pelveVel
 {
     public partial class App : Application
     {
+        /// <summary>Log tags of the windows (LTAG) and of the dialog view models (LOG_CLASS).</summary>
+        public const string LTAG = "APP";
+        public const string LOG_CLASS = "APPVM";
+
         private CultureInfo mCulture;
         private Mutex mSingletonMutex;
         private RegisteredWaitHandle mBringToTopWait;

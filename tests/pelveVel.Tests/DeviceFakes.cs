@@ -12,6 +12,8 @@ using Ack = ObreLin.Device.GtXfAccessV1Raw.Ack;
 
 namespace pelveVel.Tests
 {
+    using Utils = ObreLin.Utilities.Utils;
+
     /// <summary>
     /// The logger at the far end of the COM port: the byte stream that UsbComPort reads and writes.
     /// It takes request frames, answers them from its flash image and keeps the commands it got.

@@ -22,6 +22,8 @@ using Tag = ObreLin.Device.v2.SRecordData.TypeFlagL4;
 
 namespace pelveVel.Tests
 {
+    using Utils = ObreLin.Utilities.Utils;
+
     /// <summary>
     /// The device layer over a logger emulated at the COM port's byte stream (<see cref="FakeLogger"/>).
     /// </summary>

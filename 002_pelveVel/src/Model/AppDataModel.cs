@@ -319,7 +319,7 @@ namespace pelveVel.Model
             Log.D("DEV", String.Format("-"));//test
             foreach (OptWaypoint oPt in oWptList)
             {
-                if ((oPt.raw_pt.Flags != GtWaypointFlag.None) &&
+                if ((oPt.raw_pt.Flags != GtWaypointFlag.NORMAL) &&
                     (oPt.raw_pt.Flags != GtWaypointFlag.AutoOrientation) &&
                     (oPt.raw_pt.Trim <= WAYPOINTPOINT_MAX_LEVEL))
                 {
@@ -734,13 +734,13 @@ namespace pelveVel.Model
                                     ((flags & GtWaypointFlag.Event) != 0) || ((flags & GtWaypointFlag.User) != 0));
                 }
             }
-            return new ValueTuple<GtWaypointFlag, bool>(GtWaypointFlag.None, false);
+            return new ValueTuple<GtWaypointFlag, bool>(GtWaypointFlag.NORMAL, false);
         }
         static public bool DumpGtWaypointFlag(DateTime time, GtWaypointFlag flags, int trim = -10000)
         {
             bool bImportantWptType = false;
 
-            if (flags == GtWaypointFlag.None)
+            if (flags == GtWaypointFlag.NORMAL)
             {
                 return bImportantWptType;
             }
@@ -786,7 +786,7 @@ namespace pelveVel.Model
                 Log.DebugFormat("DEV", $"DOWNLOAD DATA's time_range:  {wp_bgnTime.ToLocalTime()}~{wp_endTime.ToLocalTime()}");//test
 
                 var query_routes = await GtDbUtils.GetRoutesAsync(dbContext,
-                                                     GtDbUtils.DateGroup.None,
+                                                     GtDbUtils.DateGroup.NONE,
                                                      devInfo.RowID,
                                                      new Range<DateTime>(wp_bgnTime, wp_endTime),
                                                      new Range<int>(WAYPOINTPOINT_QUERY_MIN_LEVEL, WAYPOINTPOINT_QUERY_MAX_LEVEL),
@@ -823,7 +823,7 @@ namespace pelveVel.Model
                         {
                             if (wp.HasSpeed)
                             {
-                                Log.DebugFormat("DEV", $"    time: {wp.LocalTime.ToString()} ... speed: {wp.Speed} (m/s)");
+                                Log.DebugFormat("DEV", $"    time: {wp.FixedLocalTime.ToString()} ... speed: {wp.Speed} (m/s)");
                             }
                             else
                             {
@@ -879,7 +879,7 @@ namespace pelveVel.Model
             var first_waypoint = all_waypoints[0];
             Log.DebugFormat("DEV", "    ### ... FIRST wp"); //test ...
             DumpGtWaypointFlag(first_waypoint.Time, first_waypoint.Flags, -10000);
-            if (first_waypoint.Flags == GtWaypointFlag.None)
+            if (first_waypoint.Flags == GtWaypointFlag.NORMAL)
             {
                 if (update_waypoints == null)
                 {
@@ -894,7 +894,7 @@ namespace pelveVel.Model
             var last_waypoint = all_waypoints[nTotalCount - 1];
             Log.DebugFormat("DEV", "    ### ... LAST wp"); //test ...
             DumpGtWaypointFlag(last_waypoint.Time, last_waypoint.Flags, -10000);
-            if (last_waypoint.Flags == GtWaypointFlag.None)
+            if (last_waypoint.Flags == GtWaypointFlag.NORMAL)
             {
                 if (update_waypoints == null)
                 {
@@ -909,7 +909,7 @@ namespace pelveVel.Model
             if (update_waypoints != null)
             {
                 int _ret = await GtDbUtils.UpdateWaypointItemsAsync(dbContext, update_waypoints);
-                Log.DebugFormat("DEV", $"    WRITE DB --> wp_list: {update_waypoints[0].LocalTime}~{update_waypoints[update_waypoints.Count - 1].LocalTime} ... count:{nTotalCount}, ret:{_ret}");
+                Log.DebugFormat("DEV", $"    WRITE DB --> wp_list: {update_waypoints[0].FixedLocalTime}~{update_waypoints[update_waypoints.Count - 1].FixedLocalTime} ... count:{nTotalCount}, ret:{_ret}");
 
                 return true;
             }

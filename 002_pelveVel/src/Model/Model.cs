@@ -674,7 +674,7 @@ namespace pelveVel.Model
             List<pelveVel.Model.AppRouteInfo> colorList = app_dev_info.RouteColorInfoDayList;
             // Each grouping is queried separately, with the device's RowID, the given time range
             // and the minimum and maximum query levels from AppDataModel.
-            List<ObreLin.Data.GtRoute> routes = await ObreLin.Data.GtDbUtils.GetRoutesAsync(dbContext, GtDbUtils.DateGroup.Day, devInfo.RowID, new Range<DateTime>(bgnTime, endTime), new Range<int>(AppDataModel.WAYPOINTPOINT_QUERY_MIN_LEVEL, AppDataModel.WAYPOINTPOINT_QUERY_MAX_LEVEL));
+            List<ObreLin.Data.GtRoute> routes = await ObreLin.Data.GtDbUtils.GetRoutesAsync(dbContext, GtDbUtils.DateGroup.DAY, devInfo.RowID, new Range<DateTime>(bgnTime, endTime), new Range<int>(AppDataModel.WAYPOINTPOINT_QUERY_MIN_LEVEL, AppDataModel.WAYPOINTPOINT_QUERY_MAX_LEVEL));
 
             foreach (GtRoute p in routes)
             {
@@ -693,7 +693,7 @@ namespace pelveVel.Model
 
             // The same matching repeats for the week list against week-grouped routes.
             colorList = app_dev_info.RouteColorInfoWeekList;
-            routes = await ObreLin.Data.GtDbUtils.GetRoutesAsync(dbContext, GtDbUtils.DateGroup.Week, devInfo.RowID, new Range<DateTime>(bgnTime, endTime), new Range<int>(AppDataModel.WAYPOINTPOINT_QUERY_MIN_LEVEL, AppDataModel.WAYPOINTPOINT_QUERY_MAX_LEVEL));
+            routes = await ObreLin.Data.GtDbUtils.GetRoutesAsync(dbContext, GtDbUtils.DateGroup.WEEK, devInfo.RowID, new Range<DateTime>(bgnTime, endTime), new Range<int>(AppDataModel.WAYPOINTPOINT_QUERY_MIN_LEVEL, AppDataModel.WAYPOINTPOINT_QUERY_MAX_LEVEL));
             foreach (GtRoute p in routes)
             {
                 String IdName = RouteIdentifyName(p.StartTime);
@@ -709,7 +709,7 @@ namespace pelveVel.Model
 
             // Month grouping comes last; its list is compared only with month-grouped routes.
             colorList = app_dev_info.RouteColorInfoMonthList;
-            routes = await ObreLin.Data.GtDbUtils.GetRoutesAsync(dbContext, GtDbUtils.DateGroup.Month, devInfo.RowID, new Range<DateTime>(bgnTime, endTime), new Range<int>(AppDataModel.WAYPOINTPOINT_QUERY_MIN_LEVEL, AppDataModel.WAYPOINTPOINT_QUERY_MAX_LEVEL));
+            routes = await ObreLin.Data.GtDbUtils.GetRoutesAsync(dbContext, GtDbUtils.DateGroup.MONTH, devInfo.RowID, new Range<DateTime>(bgnTime, endTime), new Range<int>(AppDataModel.WAYPOINTPOINT_QUERY_MIN_LEVEL, AppDataModel.WAYPOINTPOINT_QUERY_MAX_LEVEL));
             foreach (GtRoute p in routes)
             {
                 String IdName = RouteIdentifyName(p.StartTime);
@@ -766,6 +766,8 @@ namespace pelveVel.Model
                 {
                     try
                     {
+                        // On a new machine the profile's folder does not exist yet.
+                        Directory.CreateDirectory(Path.GetDirectoryName(_DefaultSettingPath));
                         // StreamWriter on a path replaces the whole file, so the output reflects
                         // only this object's current values.
                         using (StreamWriter writer = new StreamWriter(_DefaultSettingPath))

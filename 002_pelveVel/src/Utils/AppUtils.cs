@@ -26,7 +26,7 @@ namespace pelveVel.Utils {
 		}
 		#endregion
 
-		public static string ToCoordinateString(double coordinate, UnitSuffix suffix = UnitSuffix.ABBR,
+		public static string ToCoordinateString(this double coordinate, UnitSuffix suffix = UnitSuffix.ABBR,
 			GtCoordFormat format = GtCoordFormat.DMS) {
 			string coordText = GtLocationUtils.ToCoordString(coordinate, format);
 
@@ -42,7 +42,7 @@ namespace pelveVel.Utils {
 			return coordText;
 		}
 		
-		public static string ToCourseString(double curse, UnitSuffix suffix = UnitSuffix.ABBR,
+		public static string ToCourseString(this double curse, UnitSuffix suffix = UnitSuffix.ABBR,
 			string format = "#0.#") {
 			string text = curse.ToString(format, CultureInfo.InvariantCulture);
 			if (suffix != UnitSuffix.NONE) {
@@ -73,7 +73,7 @@ namespace pelveVel.Utils {
 		/// 1 [m] = 3.280839895	[Feet]<br/>
 		/// 1 [Mile] = 5280 [Feet]
 		/// </remarks>
-		public static string ToDistanceString(double distanceM, UnitSuffix suffix = UnitSuffix.ABBR,
+		public static string ToDistanceString(this double distanceM, UnitSuffix suffix = UnitSuffix.ABBR,
 			string format = "#0.# ", bool remainBasicUnit = false,
 			string formatL = "#0.## ", bool usingCurrent = true) {
 			double value;
@@ -135,7 +135,7 @@ namespace pelveVel.Utils {
 		/// <param name="usingCurrent">CurrentUICulture 사용</param>
 		/// <returns>"100.00 KM/H"</returns>
 		/// <remarks>1 MPH is about 0.44704 mps</remarks>
-		public static string ToSpeedString(double speedMps, UnitSuffix suffix = UnitSuffix.ABBR,
+		public static string ToSpeedString(this double speedMps, UnitSuffix suffix = UnitSuffix.ABBR,
 			string format = "#0.## ", bool usingCurrent = true) {
 			double value;
 			string unit;
@@ -165,7 +165,7 @@ namespace pelveVel.Utils {
 		/// <param name="milliseconds">UTC기준 Unix Epoch 시각(밀리초)</param>
 		/// <param name="local">보여지는 값이 Local Time인지</param>
 		/// <param name="hour24">24시간제?</param>
-		public static string ToTimeString(long milliseconds, bool local = true, bool hour24 = true) {
+		public static string ToTimeString(this long milliseconds, bool local = true, bool hour24 = true) {
 			return ToTimeString(DateTimeOffset.FromUnixTimeMilliseconds(milliseconds).UtcDateTime, local, hour24);
 		}
 
@@ -174,7 +174,7 @@ namespace pelveVel.Utils {
 		/// <param name="local">datetime이 Local값인지</param>
 		/// <param name="hour24">24시간제?</param>
 		/// <returns>Local "yyyy/MM/dd HH:mm:ss" 형식의 문자열</returns>
-		public static string ToTimeString(DateTime datetime, bool local = true, bool hour24 = true) {
+		public static string ToTimeString(this DateTime datetime, bool local = true, bool hour24 = true) {
 			datetime = local ? datetime.ToLocalTime() : datetime.ToUniversalTime();
 			if (!hour24) {
 				return datetime.ToString("yyyy/MM/dd hh:mm:ss tt", CultureInfo.CurrentUICulture);
@@ -182,7 +182,7 @@ namespace pelveVel.Utils {
 			return datetime.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
 		}
 
-		public static string ToTimeString(DateTimeOffset datetime, TimeFormat format = TimeFormat.DEFAULT,
+		public static string ToTimeString(this DateTimeOffset datetime, TimeFormat format = TimeFormat.DEFAULT,
 			int fractional = 0) {
 			string fracFormat = (fractional <= 0) ? "" : ("." + new string('F', fractional.CoerceIn(1, 7)));
 			switch (format) {
@@ -200,7 +200,7 @@ namespace pelveVel.Utils {
 			}
 		}
 
-		public static string ToCountryString(string countryId2) {
+		public static string ToCountryString(this string countryId2) {
 			if (countryId2?.Length != 2) {
 				return string.Empty;
 			}

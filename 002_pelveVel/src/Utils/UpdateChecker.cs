@@ -94,7 +94,7 @@ namespace pelveVel.Utils {
 			Log.D(TAG, $"CheckForUpdatesAsync, state={LastState}");
 			GtStatus status;
 			if (LastState.IsBusy()) {
-				status = GtStatus.ErrBusy;
+				status = GtStatus.ERR_BUSY;
 			}
 			else {
 				try {
@@ -104,7 +104,7 @@ namespace pelveVel.Utils {
 					string curVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
 					LastInfo = new UpdateInfo(verInfoJson, curVersion);
 					Log.D(TAG, $"HasNewVersion={LastInfo.HasNewVersion} ({curVersion}->{LastInfo.VerInfo.Version}), verInfo={verInfoJson}");
-					status = LastInfo.VerInfo.IsEmpty ? GtStatus.ErrOntaRelUpdateFileEach : GtStatus.Success;
+					status = LastInfo.VerInfo.IsEmpty ? GtStatus.ErrOntaRelUpdateFileEach : GtStatus.ERR_NONE;
 					RemoveOlderFolders(curVersion);
 				}
 				catch (Exception e) {
@@ -126,7 +126,7 @@ namespace pelveVel.Utils {
 			Log.D(TAG, $"DownloadAsync, state={LastState}");
 			GtStatus status;
 			if (LastState.IsBusy()) {
-				status = GtStatus.ErrBusy;
+				status = GtStatus.ERR_BUSY;
 			}
 			else if (LastInfo?.IsEmpty ?? true) {
 				status = GtStatus.ErrContentsEmpty;
@@ -165,7 +165,7 @@ namespace pelveVel.Utils {
 							LastInfo.LocalExeInfo = dlLocalFileInfo;
 						}
 
-						status = LastInfo.LocalExeInfo?.Exists ?? false ? GtStatus.Success : GtStatus.ErrFileOpenParsing;
+						status = LastInfo.LocalExeInfo?.Exists ?? false ? GtStatus.ERR_NONE : GtStatus.ErrFileOpenParsing;
 					}
 					else {
 						File.Delete(dlLocalFilePath);
@@ -239,7 +239,7 @@ namespace pelveVel.Utils {
 
 		internal static GtStatus ToGtStatus(this Exception e) {
 			if (null == e) {
-				return GtStatus.Success;
+				return GtStatus.ERR_NONE;
 			}
 			else if (e is InvalidOperationException) {
 				return GtStatus.ErrGtClosedLibManually;

@@ -74,7 +74,7 @@ namespace pelveVel.View
 
             state = ProcessState.DOWNLOAD_SW;
 
-            if (resultStatus == GtStatus.SUCCESS)
+            if (resultStatus == GtStatus.ERR_NONE)
             {
                 if (info.HasNewVersion)
                 {
@@ -130,7 +130,7 @@ namespace pelveVel.View
                 // btnUpdateNow
                 OkBtn.Content = App.L10String("btnUpdateNow");
                 state = ProcessState.UPDATE_SW;
-                if (resultStatus == GtStatus.SUCCESS)
+                if (resultStatus == GtStatus.ERR_NONE)
                 {
                     OkBtn.IsEnabled = true;
                     CancelBtn.IsEnabled = true;
@@ -154,12 +154,12 @@ namespace pelveVel.View
                     ProcessMsg.Foreground = Brushes.DarkRed;
 
                     string downloadError;
-                    if (resultStatus == GtStatus.NETWORK_ERROR_SW || resultStatus == GtStatus.NETWORK_ERROR_SW_TIMEOUT)
+                    if (resultStatus == GtStatus.ERR_NOT_CONNECTED || resultStatus == GtStatus.ErrTimedout)
                     {
                         downloadError = App.L10String("msgNetworkDownloadErrorSW");
                         DownloadResultMsg.Text = downloadError;
                     }
-                    else if (resultStatus == GtStatus.SW_DOWNLOAD_CHECKSUM_ERROR)
+                    else if (resultStatus == GtStatus.ErrDataVerifyFailed)
                     {
                         downloadError = App.L10String("msgDownloadChecksumErrorSW");
                         DownloadResultMsg.Text = downloadError;

@@ -145,7 +145,7 @@ namespace pelveVel.View
                         Status = await m_Device.ClearRecordsAsync(progress);
                     // NotSupported takes the success path, so a device that cannot perform the
                     // command is still reported as cleared and recorded below.
-                    if ((Status == GtStatus.Success) || (Status == GtStatus.NotSupported))
+                    if ((Status == GtStatus.ERR_NONE) || (Status == GtStatus.ERR_NOT_SUPPORT))
                     {
                         Log.DebugFormat("KENT", "   ClearRecordsAsync() --> clear device's all data");
 
@@ -155,12 +155,12 @@ namespace pelveVel.View
                             // Saved because _WaitDevUnPlugAndPlugInAgain recolors the message
                             // orange and blue; it is restored before the result text is shown.
                             var oldBrush = UpdateFinishMsg.Foreground;
-                            if (Status == GtStatus.Success)
+                            if (Status == GtStatus.ERR_NONE)
                             {
                                 // Only these two models must be unplugged and replugged after a
                                 // settings reset; the await returns only after the device is seen
                                 // again.
-                                if ((m_Device.Model == ModelId.GT600_Plus) || (m_Device.Model == ModelId.GT120))
+                                if ((m_Device.Model == GtModel.GT600) || (m_Device.Model == GtModel.GT120))
                                 {
                                     await _WaitDevUnPlugAndPlugInAgain();
                                     UpdateFinishMsg.Foreground = oldBrush;

@@ -80,7 +80,7 @@ namespace pelveVel.View
 
             // The bar was already forced to 100 before this check, so it shows full even on
             // failure; only the colors and texts differ.
-            if (status == GtStatus.Success)
+            if (status == GtStatus.ERR_NONE)
             {
                 Log.DebugFormat("KENT", $"UpgradeAsync - SUCCESS ... upgrade");
 

@@ -408,7 +408,7 @@ namespace pelveVel.View
                 ret = await GtDbUtils.UpdateWaypointItemsAsync(dbContext, wp_list);
 
                 Log.DebugFormat("SOLRENIA", "    WRITE DB --> wp_list: {0}~{1} ... count:{2}, ret:{3}",
-                    wp_list[0].LocalTime, wp_list[nCount - 1].LocalTime, nCount, ret);
+                    wp_list[0].FixedLocalTime, wp_list[nCount - 1].FixedLocalTime, nCount, ret);
             }
             return ret;
         }
@@ -459,7 +459,7 @@ namespace pelveVel.View
                     if (wp_db_list != null)
                         download_wpoints_count = wp_db_list.Count;
 
-                    if (status == GtStatus.Success)
+                    if (status == GtStatus.ERR_NONE)
                     {
                         if (ReadDataProgress.Value == 0 || wp_db_list.Count == 0) {
                             Log.DebugFormat("SOLRENIA", "--> no data need download");
@@ -542,7 +542,7 @@ namespace pelveVel.View
                         Log.DebugFormat("SOLRENIA", "    --> total raw count: {0}", wp_db_list.Count);
 
                         // Opimize data...
-                        if (status == GtStatus.Success) {
+                        if (status == GtStatus.ERR_NONE) {
                             var msg_info = App.L10String("msgOptimization");
                             DownloadResultMsg.Text = msg_info;
                             DownloadResultMsg.Foreground = Brushes.DarkGreen;
@@ -568,7 +568,7 @@ namespace pelveVel.View
 
                         // 所有 routes...
                         var routes =
-                            await GtDbUtils.GetRoutesAsync(dbContext, GtDbUtils.DateGroup.BY_YMD,
+                            await GtDbUtils.GetRoutesAsync(dbContext, GtDbUtils.DateGroup.DAY,
                                                                     devInfo.RowID,
                                                                     new Range<DateTime>(bgn_time, end_time),
                                                                     new Range<int>(AppDataModel.WAYPOINTPOINT_QUERY_MIN_LEVEL,
@@ -604,7 +604,7 @@ namespace pelveVel.View
                             if (wp_list.Count > 0) {
                                 Log.DebugFormat("SOLRENIA", "===");
                                 Log.DebugFormat("SOLRENIA", "##> Time Range: {0}~{1}",
-                                    wp_list[0].LocalTime, wp_list[wp_list.Count - 1].LocalTime);
+                                    wp_list[0].FixedLocalTime, wp_list[wp_list.Count - 1].FixedLocalTime);
 
                                 AppDataModel.GetGtWaypointFlagType(wp_list[0]);
                                 AppDataModel.GetGtWaypointFlagType(wp_list[wp_list.Count - 1]);
@@ -623,7 +623,7 @@ namespace pelveVel.View
                         }
 
                         // Update data...
-                        if (status == GtStatus.Success) {
+                        if (status == GtStatus.ERR_NONE) {
                             await AppSettingProfile.SetDataIsRecentlyImported(
                                                 dbContext, devInfo, bgn_time, end_time);
 
@@ -636,7 +636,7 @@ namespace pelveVel.View
                         dbContext.Dispose();
 
                         // Clear device data...
-                        if (status == GtStatus.Success &&
+                        if (status == GtStatus.ERR_NONE &&
                                           ViewModel.ClearDataAfterDownload) {
                             await Task.Factory.StartNew(() => {
                                 System.Threading.Thread.Sleep(1 * 1000);
@@ -647,9 +647,8 @@ namespace pelveVel.View
                     }
                     else {
                         if (IsDownloadOk) {
-                            if (devInfo.Model == GtDeviceModel.GT_730 ||
-                                devInfo.Model == GtDeviceModel.GT_1000) {
-                                if (status == GtStatus.Success && ViewModel.ClearDataAfterDownload) {
+                            if (devInfo.Model.IsOldModel()) {
+                                if (status == GtStatus.ERR_NONE && ViewModel.ClearDataAfterDownload) {
                                     if (App.old_dev_NeedClearLogList.IndexOf(devInfo.DeviceID) != -1) {
                                         await Task.Factory.StartNew(() => {
                                             System.Threading.Thread.Sleep(1 * 1000);
@@ -714,7 +713,7 @@ namespace pelveVel.View
                                 download_res_msg, wait_msg);
 
                     GtStatus status = await device.ClearRecordsAsync(progress);
-                    if (status == GtStatus.Success || status == GtStatus.Device_Error)
+                    if (status == GtStatus.ERR_NONE || status == GtStatus.ERR_DEVICE_IO)
                     {
                         Log.DebugFormat("SOLRENIA", "   ClearRecordsAsync() --> clear device's all data");
                         ClearLogProgress.Value = 100;

@@ -137,8 +137,8 @@ namespace pelveVel.View
                             GtWaypoint prior_wpt = waypoints.Count > 0 ? waypoints.First() : null;
                             foreach (GtWaypoint wpt in waypoints)
                             {
-                                if ((wpt.Flags != GtWaypointFlag.None) &&
-                                    AppDataModel.GetGtWaypointFlagType(wpt).isPointInRoute)
+                                if ((wpt.Flags != GtWaypointFlag.NORMAL) &&
+                                    AppDataModel.GetGtWaypointFlagType(wpt).Item2)
                                 {
                                     nRouteCount++;
                                 }

@@ -44,5 +44,8 @@ namespace pelveVel.View
         ROUTE_START2,
         ROUTE_LANDMARK,
         DEBUG,
+        NOMARK,
+        USER_FLAG,
+        USER_BED,
     }
 }

@@ -10,6 +10,7 @@ using System.Windows.Media;
 using GMap.NET;
 using GMap.NET.WindowsPresentation;
 using ObreLin.Data;
+using pelveVel.Utils;
 
 using Bitmap = System.Drawing.Bitmap;
 using Color = System.Windows.Media.Color;

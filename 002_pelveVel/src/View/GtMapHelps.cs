@@ -3,7 +3,6 @@ using GMap.NET.WindowsPresentation;
 using System.Windows;
 using ObreLin.PInvokeWrap.Win32Api;
 using static ObreLin.PInvokeWrap.Win32Api.Win32;
-using ObreLin.ProtocolData.g903;
 
 namespace pelveVel.View;
 

@@ -98,7 +98,8 @@ public class GtMapMarker : GtMapGadget
 		bool showTipNow = false, Func<GMapMarker, GStyleMarkType, UIElement> shapeCreator = null) :
 		base(waypoint.toPointLatLng())
 	{
-		Debug.Assert(ReferenceEquals(waypoint.Parent, mapRoute?.MapTrack?.Track));
+		// The waypoint belongs to the device of the track it is marked on (GtWaypoint has no Parent route).
+		Debug.Assert(mapRoute == null || waypoint.DevRowID == mapRoute.MapTrack.Track.DeviceInfo.RowID);
 
 		mMapPoint = new GtMapWaypoint(waypoint, mapRoute, 0L);
 		Position = mMapPoint.Waypoint.toPointLatLng();
@@ -196,14 +197,14 @@ public class GtMapMarker : GtMapGadget
 
 					if (waypoint.HasSpeed) {
 						sb.AppendFormat(App.L10String("SpeedFmt"), 
-							                waypoint.Speed.Value.ToSpeedString(
+							                ((double)waypoint.Speed.Value).ToSpeedString(
 								                AppUtils.UnitSuffix.ABBR, "#0.## ", true));
 						sb.AppendLine();
 					}
 
 					if (waypoint.HasCourse) {
 						sb.AppendFormat(App.L10String("CourseFmt"), 
-							                waypoint.Course.Value.ToCourseString(
+							                ((double)waypoint.Course.Value).ToCourseString(
 								                AppUtils.UnitSuffix.ABBR, "#0"));
 						sb.AppendLine();
 					}

@@ -89,7 +89,7 @@ namespace pelveVel.View
             : this(new GtMapWaypoint(
                 onWaypoint ?? onRoute.Waypoints.First(),
                 onRoute,
-                timestamp: 0L), source: null)
+                roughTs: 0L), source: null)
         {
         }
 

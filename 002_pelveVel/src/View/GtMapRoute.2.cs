@@ -6,7 +6,7 @@ using pelveVel.Model;
 using pelveVel.Utils;
 using pelveVel.View;
 using pelveVel.View.View;
-using pelveVel.ViewModel.MapSettings;
+using static pelveVel.ViewModel.MapSettings;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -69,6 +69,11 @@ namespace pelveVel.View
         public RectLatLng OuterRect { get; private set; }
 
         public GtRoute Route { get; }
+
+        /// <summary>The track this gadget draws; GtMapMarker checks that a waypoint's Parent is its Track.</summary>
+        public GtMapRoute MapTrack => this;
+
+        public GtRoute Track => Route;
 
         public GtRoute[] SubRoutes { get; }
 

@@ -3,7 +3,7 @@ using GMap.NET.WindowsPresentation;
 using ObreLin;
 using ObreLin.Data;
 using ObreLin.Utilities;
-using pelveVel.ViewModel;
+using pelveVel.Utils;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;

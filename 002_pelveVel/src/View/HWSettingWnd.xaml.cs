@@ -89,7 +89,8 @@ namespace pelveVel.View
             // The zone saved by the last UpdateDevice, else the local one.
             var timezones = TimeZoneInfo.GetSystemTimeZones();
             AppDeviceInfo appinfo = App.Current.AppSettingProfile.GetAppDeviceInfo(vm.DeviceID, true);
-            vm.TimeZoneItem = timezones.FirstOrDefault(tz => tz.DisplayName == appinfo.TimeZoneDisplayName) ?? TimeZoneInfo.Local;
+            vm.TimeZoneItem = timezones.FirstOrDefault(tz => tz.DisplayName == appinfo.TimeZoneDisplayName)
+                              ?? timezones.FirstOrDefault(tz => tz.Id == TimeZoneInfo.Local.Id) ?? TimeZoneInfo.Local;
 
             GtSettings settings = m_Device.Settings;
             if (m_Device.IsOpen)

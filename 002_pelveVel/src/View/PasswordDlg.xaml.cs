@@ -128,7 +128,7 @@ namespace pelveVel.View
                     OkBtn.IsEnabled = true;
                     CancelBtn.IsEnabled = true;
 
-                    if (status == ObreLin.GtStatus.Success)
+                    if (status == ObreLin.GtStatus.ERR_NONE)
                     {
                         exit_result = MessageBoxResult.OK;
 

@@ -13,7 +13,6 @@ using GMap.NET;
 using GMap.NET.WindowsPresentation;
 using ObreLin;
 using ObreLin.Data;
-using pelveVel.DataModel;
 using pelveVel.Model;
 using pelveVel.ViewModel;
 

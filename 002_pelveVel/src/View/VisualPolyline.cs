@@ -115,7 +115,7 @@ namespace pelveVel.View
             }
             finally {
                 // Close the DrawingContext to persist changes to the DrawingVisual.
-                ctxt?.Dispose();
+                ctxt?.Close();
             }
         }
 

@@ -285,7 +285,7 @@ namespace pelveVel.View
 
 					var hr = await this.device.UpdateFirmwareAsync(fw, progress);
 					Log.DebugFormat("DEVLOG", "FWUpgradeWnd::StartUpgradeFWAsync() ... RESULT: {0} <<<", hr);
-					if (hr == GtStatus.Success) {
+					if (hr == GtStatus.ERR_NONE) {
 						if (this.UpgradeProgress.Value == 0) {
 							Log.DebugFormat("DEVLOG", "--> no need to upgrade FW");
 							this.UpgradeProgress.Value = 100;

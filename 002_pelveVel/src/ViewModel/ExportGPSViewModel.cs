@@ -199,7 +199,7 @@ namespace pelveVel.ViewModel
                         // Asks for that device's stored routes within the selected route's start
                         // and end times, limited to the app's waypoint level range.
                         List<GtRoute> route_rows = await GtDbUtils.GetRoutesAsync(_dbContext,
-                            GtDbUtils.DateGroup.FromLocalDateTime, dev_info.RowID,
+                            GtDbUtils.DateGroup.DAY, dev_info.RowID,
                             new Range<DateTime>(route_item_tmp.StartTime, route_item_tmp.EndTime),
                             new Range<int>(AppDataModel.WAYPOINTPOINT_QUERY_MIN_LEVEL, AppDataModel.WAYPOINTPOINT_QUERY_MAX_LEVEL));
                         foreach (GtRoute row in route_rows)
@@ -230,8 +230,8 @@ namespace pelveVel.ViewModel
                                 // Tag shows year, month/day and time of the first point, and only
                                 // the time of the last point.
                                 szTimeTag = string.Format("{0}~{1}",
-                                    wpoint_list[0].LocalTime.ToString("yyyy MM/dd HH:mm"),
-                                    wpoint_list[wpoint_list.Count - 1].LocalTime.ToString("HH:mm"));
+                                    wpoint_list[0].FixedLocalTime.ToString("yyyy MM/dd HH:mm"),
+                                    wpoint_list[wpoint_list.Count - 1].FixedLocalTime.ToString("HH:mm"));
                                 // idx advances once per stored route that had points.
                                 ExportTrackMsgContent = string.Format("{0} ({1}/{2})", szTimeTag, idx++, exportRoutes.Count);
                                 InvokePropertyChanged("ExportTrackMsgContent");
@@ -304,7 +304,7 @@ namespace pelveVel.ViewModel
                 {
                     Log.DebugFormat("DEV", "    >>> CALL GetRoutesAsync() {0} (RAW_ID:{1}) >>>", route_item_tmp.DeviceName, dev_info.RowID);
                     List<GtRoute> route_rows = await GtDbUtils.GetRoutesAsync(_dbContext,
-                        GtDbUtils.DateGroup.FromLocalDateTime, dev_info.RowID,
+                        GtDbUtils.DateGroup.DAY, dev_info.RowID,
                         new Range<DateTime>(route_item_tmp.StartTime, route_item_tmp.EndTime),
                         new Range<int>(AppDataModel.WAYPOINTPOINT_QUERY_MIN_LEVEL, AppDataModel.WAYPOINTPOINT_QUERY_MAX_LEVEL));
                     foreach (GtRoute row in route_rows)
@@ -327,8 +327,8 @@ namespace pelveVel.ViewModel
                         if (wpoint_list.Count > 0)
                         {
                             szTimeTag = string.Format("{0}~{1}",
-                                wpoint_list[0].LocalTime.ToString("yyyy MM/dd HH:mm"),
-                                wpoint_list[wpoint_list.Count - 1].LocalTime.ToString("HH:mm"));
+                                wpoint_list[0].FixedLocalTime.ToString("yyyy MM/dd HH:mm"),
+                                wpoint_list[wpoint_list.Count - 1].FixedLocalTime.ToString("HH:mm"));
 
                             ExportTrackMsgContent = string.Format("{0} ({1}/{2})", szTimeTag, idx++, exportRoutes.Count);
                             InvokePropertyChanged("ExportTrackMsgContent");
@@ -371,7 +371,7 @@ namespace pelveVel.ViewModel
 
                     // Only flagged points get a Type, and the lookup's second value decides
                     // whether the point counts toward nRouteCount.
-                    if (wp_tmp.Flags != GtWaypointFlag.None)
+                    if (wp_tmp.Flags != GtWaypointFlag.NORMAL)
                     {
                         (string, bool) flagType = AppDataModel.GetGtWaypointFlagType(wp_tmp);
                         gpxTrackPt.Type = flagType.Item1;

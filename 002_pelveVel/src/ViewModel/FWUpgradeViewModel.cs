@@ -9,9 +9,7 @@ using System.Windows;
 
 using ObreLin;
 using ObreLin.Device;
-using ObreLin.Device.USBHIDDevice;
 using ObreLin.Utilities;
-using ObreLin.Util;
 
 namespace pelveVel.ViewModel
 {

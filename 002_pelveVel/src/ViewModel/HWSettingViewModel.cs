@@ -866,7 +866,7 @@ namespace pelveVel.ViewModel
         {
             get 
             {
-                return (DeviceModel == GtModel.SPORTIUM_G2S);
+                return (DeviceModel == GtModel.G2S);
             }
         }
 
@@ -874,7 +874,7 @@ namespace pelveVel.ViewModel
         {
             get 
             {
-                return (DeviceModel == GtModel.SPORTIUM_G6S);
+                return (DeviceModel == GtModel.G6S);
             }
         }
 
@@ -909,8 +909,8 @@ namespace pelveVel.ViewModel
             {
                 return ((int)DeviceModel == 403) || 
                        (DeviceModel == GtModel.SPORTIUM_G3S) ||
-                       (DeviceModel == GtModel.SPORTIUM_G2S) ||
-                       (DeviceModel == GtModel.SPORTIUM_G6S);
+                       (DeviceModel == GtModel.G2S) ||
+                       (DeviceModel == GtModel.G6S);
             }
         }
 
@@ -920,8 +920,8 @@ namespace pelveVel.ViewModel
             {
                 return (DeviceModel == GtModel.SPORTIUM_G3) || 
                        (DeviceModel == GtModel.SPORTIUM_G3S) ||
-                       (DeviceModel == GtModel.SPORTIUM_G2S) ||
-                       (DeviceModel == GtModel.SPORTIUM_G6S);
+                       (DeviceModel == GtModel.G2S) ||
+                       (DeviceModel == GtModel.G6S);
             }
         }
 
@@ -2215,7 +2215,7 @@ namespace pelveVel.ViewModel
 
             foreach (GtSettings.TimePeriod item in _dev_setting_schedule)
             {
-                if (item.Based == GtSettings.TimeOrigin.SameMoment)
+                if (item.Based == GtSettings.TimeOrigin.DAY)
                 {
                     var _rect_bgn_id = item.Start / 30;
                     var _rect_cnt = item.Duration / 30;
@@ -2896,7 +2896,7 @@ namespace pelveVel.ViewModel
             {
                 int _index = 0;
                 int begin_range = -1;
-                GtSettings.TimePeriod dayTL = new GtSettings.TimePeriod(GtSettings.TimeOrigin.SameMoment, 0, 0, new GtSettings.SchVariation());
+                GtSettings.TimePeriod dayTL = new GtSettings.TimePeriod(GtSettings.TimeOrigin.DAY, 0, 0, new GtSettings.SchVariation());
                 if ((type == schedule_type.GPS) && (DEV_IS_G2S_G6S))
                 {
                     int nBrushIdx = -1;
@@ -2918,7 +2918,7 @@ namespace pelveVel.ViewModel
 
                                 begin_range = end_range;
                                 nBrushIdx = _grid_RectList[end_range].brush_index;
-                                dayTL = new GtSettings.TimePeriod(GtSettings.TimeOrigin.SameMoment, 0, 0, 
+                                dayTL = new GtSettings.TimePeriod(GtSettings.TimeOrigin.DAY, 0, 0, 
                                                                  new GtSettings.SchVariation() { Interval = (_grid_RectList[end_range].interval_min * 60) });
                                 dayTL.Start = begin_range * 30;
                                 dayTL.Duration = 30;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using ObreLin;
 using ObreLin.Data;
 using pelveVel;
-using static ObreLin.Device;
+using ObreLin.Device;
 
 namespace pelveVel.ViewModel
 {

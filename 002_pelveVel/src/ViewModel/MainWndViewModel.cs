@@ -623,7 +623,7 @@ namespace pelveVel.ViewModel
         {
             var mapVM = SharedVM.Get<MapViewModel>();
             bool IsShowStartIconOnMap = ((App) Application.Current).AppSettingProfile.ShowStartIconOnMap;
-            mapVM.Settings.DisabledMarks = IsShowStartIconOnMap ? MarkKind.None : MarkKind.START;
+            mapVM.Settings.DisabledMarks = IsShowStartIconOnMap ? MarkKind.NONE : MarkKind.ENDPOINTS;
         }
 
         public void UpdateIsCombineScheduledUI ()
@@ -2016,17 +2016,17 @@ namespace pelveVel.ViewModel
                     pelveVel.Model.AppDataModel.DumpGtWaypointFlag(first_wp_item.Time, first_wp_item.Flags, -10000);
                     pelveVel.Model.AppDataModel.DumpGtWaypointFlag(last_wp_item.Time, last_wp_item.Flags, -10000);
 
-                    if ((first_wp_item.Flags & GtWaypointFlag.IS_EXT_ROUTE_START) != 0)
+                    if ((first_wp_item.Flags & GtWaypointFlag.SCHD_START) != 0)
                     {
                         route_item_tmp.IsScheduledRoute = true;
                         routeInfo.IsScheduledRoute = true;
                     }
-                    else if ((last_wp_item.Flags & GtWaypointFlag.IS_EXT_ROUTE_COMP) != 0)
+                    else if ((last_wp_item.Flags & GtWaypointFlag.SCHD_STOP) != 0)
                     {
                         route_item_tmp.IsScheduledRoute = true;
                         routeInfo.IsScheduledRoute = true;
                     }
-                    else if ((first_wp_item.Flags & GtWaypointFlag.IS_START_MARK) == 0)
+                    else if ((first_wp_item.Flags & GtWaypointFlag.START) == 0)
                     {
                         route_item_tmp.Equals(curr_group_item.GetRouteList[0]);
                     }
@@ -2267,8 +2267,8 @@ namespace pelveVel.ViewModel
                     routes_tmp.Add(route);
                     await GtDbUtils.GetRouteEndpointFlagsAsync(dbContext, routes_tmp);
 
-                    var bIsScheduled = ((route.FirstWaypointFlags & GtWaypointFlag.IS_EXT_ROUTE_START) != GtWaypointFlag.NONE) ||
-                                       ((route.LastWaypointFlags & GtWaypointFlag.IS_EXT_ROUTE_COMP) != GtWaypointFlag.NONE);
+                    var bIsScheduled = ((route.FirstWaypointFlags & GtWaypointFlag.SCHD_START) != GtWaypointFlag.NORMAL) ||
+                                       ((route.LastWaypointFlags & GtWaypointFlag.SCHD_STOP) != GtWaypointFlag.NORMAL);
                     routeInfo.IsScheduledRoute = bIsScheduled;
                 }
 
@@ -3067,7 +3067,7 @@ namespace pelveVel.ViewModel
             {
                 foreach (var map_marker in newMarkers)
                 {
-                    Log.DebugFormat(TAG, "    --> NEW MARKER: ({0}) {1}", map_marker.GetHashCode(), map_marker.Waypoint.LocalTime);
+                    Log.DebugFormat(TAG, "    --> NEW MARKER: ({0}) {1}", map_marker.GetHashCode(), map_marker.Waypoint.FixedLocalTime);
                     var wp_item = _GetMarkerDataItem(map_marker, true);
                     if (wp_item != null)
                     {
@@ -3096,7 +3096,7 @@ namespace pelveVel.ViewModel
             {
                 foreach (var map_marker in oldMarkers)
                 {
-                    Log.DebugFormat(TAG, "    --> OLD MARKER: ({0}) {1}", map_marker.GetHashCode(), map_marker.Waypoint.LocalTime);
+                    Log.DebugFormat(TAG, "    --> OLD MARKER: ({0}) {1}", map_marker.GetHashCode(), map_marker.Waypoint.FixedLocalTime);
                     var wp_item = _GetMarkerDataItem(map_marker, false);
                     if (wp_item != null)
                     {

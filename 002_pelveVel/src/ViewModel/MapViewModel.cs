@@ -57,9 +57,9 @@ namespace pelveVel.ViewModel
         /// </summary>
         public GMapProvider MapProvider =>
             MapSource == MapSource.BING ? 
-                MapType == MapType.ROADMAP || MapType == MapType.TERRAIN ? 
+                MapType == MapType.NORMAL || MapType == MapType.TERRAIN ? 
                     (GMapProvider)BingMap.Instance : BingHybridMap.Instance as GMapProvider : 
-                MapType == MapType.ROADMAP ?
+                MapType == MapType.NORMAL ?
                     GoogleMap.Instance : 
                     MapType == MapType.TERRAIN ? 
                         (GMapProvider)GoogleTerrainMap.Instance : 

@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using ObreLin;
 using ObreLin.Data;
 using pelveVel.Model;
-using pelveVel.Converter;
 
 namespace pelveVel.ViewModel
 {

@@ -3,18 +3,11 @@ using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Linq;
 using ObreLin;
-using static ObreLin.RouteSharing;
-using TracingManager5;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Windows;
-using ObreLin.Utility;
-using StaticClassLibrary;
 using System.Runtime.ExceptionServices;
-using ObreLin.Sport;
 using static GMap.NET.Entity.OpenStreetMapGraphHopperEntity;
-using ObreLin.Base;
-using static ObreLin.db;
 using System.Windows.Controls;
 
 

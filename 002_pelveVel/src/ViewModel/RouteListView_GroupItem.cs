@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Windows.Media;
-using pelveVel.Upgraded;
-using pelveVel.Resources;
 using ObreLin.Device;
 using ObreLin.Data;
 using System.Windows;
@@ -10,10 +8,7 @@ using pelveVel.Utils;
 using pelveVel.View;
 using System;
 using System.Linq;
-using pelveVel.BLogic;
-using pelveVel.BLogic.GpxFile;
 using pelveVel.Model;
-using pelveVel.Bing;
 
 namespace pelveVel.ViewModel
 {
@@ -150,7 +145,7 @@ namespace pelveVel.ViewModel
                 TimeSpan timeDuration = new TimeSpan();
                 foreach (RouteListViewDataItem routeItem in route_item_list)
                 {
-                    timeDuration += (routeItem.EndWaypoint_DepIncHide.LocalTime - routeItem.StartWaypoint_DepIncHide.LocalTime);
+                    timeDuration += (routeItem.EndWaypoint_DepIncHide.FixedLocalTime - routeItem.StartWaypoint_DepIncHide.FixedLocalTime);
                 }
                 
                 return AppUtils.ToDurationString (timeDuration);
@@ -163,7 +158,7 @@ namespace pelveVel.ViewModel
                 long totalDurationS = 0;
                 foreach (RouteListViewDataItem routeItem in route_item_list)
                 {
-                    totalDurationS += ((routeItem.EndWaypoint_DepIncHide.LocalTime.Ticks - routeItem.StartWaypoint_DepIncHide.LocalTime.Ticks) / TimeSpan.TicksPerSecond);
+                    totalDurationS += ((routeItem.EndWaypoint_DepIncHide.FixedLocalTime.Ticks - routeItem.StartWaypoint_DepIncHide.FixedLocalTime.Ticks) / TimeSpan.TicksPerSecond);
                 }
 
                 if (totalDurationS <= 0) return "-"; // cannot be zero

@@ -10,11 +10,9 @@ using pelveVel.View;
 using System.Windows.Controls;
 using MessageBox = System.Windows.MessageBox;
 using System.Xml.Serialization;
-using pelveVel.Resources;
 using pelveVel.Utils;
 using System.Collections.ObjectModel;
 using System.Linq;
-using pelveVel.PlugInView;
 
 namespace pelveVel.ViewModel
 {
@@ -116,9 +114,9 @@ namespace pelveVel.ViewModel
                     GtModel model = this.DevInfo.Model;
                     if (IsFileDataOnly)
                     {
-                        if (model == GtModel.GH120B)
+                        if (model == GtModel.GT120B)
                             return new BitmapImage(new System.Uri("pack://application:,,,/Resources/GT-120B_extl.png"));
-                        else if (model == GtModel.GH600B)
+                        else if (model == GtModel.GT600B)
                             return new BitmapImage(new System.Uri("pack://application:,,,/Resources/GT-600B_extl.png"));
                         else if (model == GtModel.OTHER || model == GtModel.DEV_1 || model == GtModel.DEV_2 || model == GtModel.DEV_A || model == GtModel.DEV_B)
                             return new BitmapImage(new System.Uri("pack://application:,,,/Resources/GT-DEV_extl.png"));
@@ -127,11 +125,11 @@ namespace pelveVel.ViewModel
                         else   
                             return new BitmapImage(new System.Uri ("pack://application:,,,/Resources/GT-FileData.png"));
                     } else {
-                        if (model == GtModel.GH120B) {
+                        if (model == GtModel.GT120B) {
                             if (IsPlugIn)   return new BitmapImage(new System.Uri ("pack://application:,,,/Resources/GT-120B_plugin.png"));
                             else            return new BitmapImage(new System.Uri ("pack://application:,,,/Resources/GT-120B.png"));
                         } 
-                        else if (model == GtModel.GH600B) {
+                        else if (model == GtModel.GT600B) {
                             if (IsPlugIn)   return new BitmapImage(new System.Uri ("pack://application:,,,/Resources/GT-600B_plugin.png"));
                             else            return new BitmapImage(new System.Uri ("pack://application:,,,/Resources/GT-600B.png"));
                         }
@@ -145,7 +143,7 @@ namespace pelveVel.ViewModel
                         }
                     }
 
-                } else if (NodeType == NODE_TYPE.SYSGROUP) {
+                } else if (NodeType == NODE_TYPE.SYSTEM_GROUP) {
                     return new BitmapImage(new System.Uri("pack://application:,,,/Resources/SystemGroup.png"));
                 } else {
                     return new BitmapImage(new System.Uri("pack://application:,,,/Resources/Group.png"));
@@ -157,7 +155,7 @@ namespace pelveVel.ViewModel
             get { 
                 if (NodeType == NODE_TYPE.DEVICE)
                     return Brushes.Black;
-                else if (NodeType == NODE_TYPE.SYSGROUP)
+                else if (NodeType == NODE_TYPE.SYSTEM_GROUP)
                     return Brushes.DarkRed;
                 else
                     return Brushes.DarkBlue;
@@ -177,7 +175,7 @@ namespace pelveVel.ViewModel
             get { 
                 if (NodeType == NODE_TYPE.DEVICE)
                     return Brushes.LimeGreen;
-                else if (NodeType == NODE_TYPE.SYSGROUP)
+                else if (NodeType == NODE_TYPE.SYSTEM_GROUP)
                     return Brushes.Red;
                 else
                     return Brushes.Blue;

@@ -12,12 +12,14 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.ComponentModel;
 using System.Windows.Input;
-using pelveVel.GMapControl;
 
 namespace pelveVel.ViewModel
 {
     public class ViewModelBase : INotifyPropertyChanged
     {
+        /// <summary>Log tag of the view models.</summary>
+        protected const string TAG = "VIEWMODEL";
+
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
@@ -125,6 +127,43 @@ namespace pelveVel.ViewModel
         public DelegateCommand(Action execute, Func<bool> canExecute)
             : base((o) => execute(), (o) => canExecute())
         {
+        }
+    }
+
+    /// <summary>
+    /// Command whose delegates take the command parameter as T; a parameter of another type
+    /// reaches them as default(T). With no predicate the command is always executable.
+    /// </summary>
+    public class DelegateCommand<T> : ICommand
+    {
+        private readonly Action<T> mExecute;
+        private readonly Func<T, bool> mCanExecute;
+
+        public DelegateCommand(Action<T> execute)
+            : this(execute, null)
+        {
+        }
+
+        public DelegateCommand(Action<T> execute, Func<T, bool> canExecute)
+        {
+            mExecute = execute;
+            mCanExecute = canExecute;
+        }
+
+        public event EventHandler CanExecuteChanged
+        {
+            add { CommandManager.RequerySuggested += value; }
+            remove { CommandManager.RequerySuggested -= value; }
+        }
+
+        public bool CanExecute(object parameter)
+        {
+            return mCanExecute == null || mCanExecute(parameter is T p ? p : default);
+        }
+
+        public void Execute(object parameter)
+        {
+            mExecute(parameter is T p ? p : default);
         }
     }
 

@@ -5,6 +5,7 @@ using pelveVel.View;
 using System.Windows;
 using System.Windows.Media;
 using System;
+using System.Linq;
 
 namespace pelveVel.ViewModel
 {
@@ -31,7 +32,7 @@ namespace pelveVel.ViewModel
             {
                 var app = (App)Application.Current;
                 if (!app.AppSettingProfile.IsWpDispTimeUsingLocalTime)
-                    return wp.LocalTime.ToString("yyyy/MM/dd  HH:mm:ss");
+                    return wp.FixedLocalTime.ToString("yyyy/MM/dd  HH:mm:ss");
                 return string.Format("'{0}", wp.FixedLocalTime.ToTimeString(AppUtils.TimeFormat.DEFAULT, 0).Substring(2));
             }
         }
@@ -42,7 +43,7 @@ namespace pelveVel.ViewModel
             {
                 var app = (App)Application.Current;
                 if (!app.AppSettingProfile.IsWpDispTimeUsingLocalTime)
-                    return string.Format("'{0}", wp.LocalTime.ToString("yy/MM/dd  HH:mm:ss"));
+                    return string.Format("'{0}", wp.FixedLocalTime.ToString("yy/MM/dd  HH:mm:ss"));
                 return string.Format("'{0}", wp.FixedLocalTime.ToString("yy/MM/dd  HH:mm:ss"));
             }
         }
@@ -113,7 +114,7 @@ namespace pelveVel.ViewModel
             get
             {
                 if (wp.HasSpeed)
-                    return wp.Speed.Value.ToSpeedString(AppUtils.UnitSuffix.NONE, "#0.## ", true);
+                    return ((double)wp.Speed.Value).ToSpeedString(AppUtils.UnitSuffix.NONE, "#0.## ", true);
                 return "-";
             }
         }
@@ -123,7 +124,7 @@ namespace pelveVel.ViewModel
             get
             {
                 if (wp.HasSpeed)
-                    return wp.Speed.Value.ToSpeedString(AppUtils.UnitSuffix.ABBR, "#0.## ", true);
+                    return ((double)wp.Speed.Value).ToSpeedString(AppUtils.UnitSuffix.ABBR, "#0.## ", true);
                 return "-";
             }
         }
@@ -133,7 +134,7 @@ namespace pelveVel.ViewModel
             get
             {
                 if (wp.HasCourse)
-                    return wp.Course.Value.ToCourseString(AppUtils.UnitSuffix.ABBR, "0");
+                    return ((double)wp.Course.Value).ToCourseString(AppUtils.UnitSuffix.ABBR, "0");
                 return "-";
             }
         }
@@ -287,13 +288,13 @@ namespace pelveVel.ViewModel
 
         public bool MarkLocation
         {
-            get { return (wp.Flags & GtWaypointFlag.Flag_FOR_USER_NO_LOCATE_MASK) != 0; }
+            get { return (wp.Flags & GtWaypointFlag.LANDMARK) != 0; }
             set
             {
                 if (value)
-                    wp.Flags |= GtWaypointFlag.Flag_FOR_USER_NO_LOCATE_MASK;
+                    wp.Flags |= GtWaypointFlag.LANDMARK;
                 else
-                    wp.Flags &= ~GtWaypointFlag.Flag_FOR_USER_NO_LOCATE_MASK;
+                    wp.Flags &= ~GtWaypointFlag.LANDMARK;
                 InvokePropertyChanged("MarkLocation");
             }
         }
@@ -320,12 +321,12 @@ namespace pelveVel.ViewModel
         
         public bool Hidden
         {
-            get { return (wp.Flags & GtWaypointFlag.Flag_USER_IS_HIDDEN) != 0; }
+            get { return (wp.Flags & GtWaypointFlag.MASK_HIDDEN) != 0; }
             set {
                 if (value)
-                    wp.Flags |= GtWaypointFlag.Flag_USER_IS_HIDDEN;
+                    wp.Flags |= GtWaypointFlag.MASK_HIDDEN;
                 else
-                    wp.Flags &= ~GtWaypointFlag.Flag_USER_IS_HIDDEN;
+                    wp.Flags &= ~GtWaypointFlag.MASK_HIDDEN;
             }
         }
 
@@ -347,9 +348,9 @@ namespace pelveVel.ViewModel
             set
             {
                 if (value)
-                    wp.Flags |= GtWaypointFlag.Flag_FOR_USER_NO_LOCATE_MASK;
+                    wp.Flags |= GtWaypointFlag.LANDMARK;
                 else
-                    wp.Flags &= ~GtWaypointFlag.Flag_FOR_USER_NO_LOCATE_MASK;
+                    wp.Flags &= ~GtWaypointFlag.LANDMARK;
             }
         }
 

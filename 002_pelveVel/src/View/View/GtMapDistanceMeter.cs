@@ -624,7 +624,7 @@ namespace pelveVel.View.View
 
         public void Route_SetFloatingEndPosition(PointLatLng toPostion, bool isDone)
         {
-            var positions = Route.GetRangePositions(Position, toPostion);
+            var positions = Route.GetRangePositions(Position, toPostion, false);
             mVertexPoints.Clear();
             mVertexPoints.AddRange(positions.Select(p => new Vertex(p, default, true)));
             if (isDone)
@@ -648,7 +648,7 @@ namespace pelveVel.View.View
                 vertex.Position = toPosition;
                 var start = mVertexPoints.First().Position;
                 var end = mVertexPoints.Last().Position;
-                var positions = Route.GetRangePositions(start, end);
+                var positions = Route.GetRangePositions(start, end, false);
 
                 mVertexPoints.Clear();
                 if (index == 0)
