@@ -1,7 +1,3 @@
-using System.Windows;
-
-// Default control styles (BallonToolTip) live in Themes/Generic.xaml of this assembly.
-[assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
-
-// The tests reach the program's internal models (ExportGPSViewModel, AppDataModel, AppUtils).
+// The tests reach the program's internal classes.
+// (No WPF attribute may stand at assembly level: under Mono it breaks the friend-assembly check.)
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("pelveVel.Tests")]

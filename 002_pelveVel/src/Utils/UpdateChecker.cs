@@ -81,8 +81,8 @@ namespace pelveVel.Utils {
 			}
 		}
 
-		public UpdateChecker() {
-			var urlCheckUpdateAlt = App.Current.AppSettingProfile.CheckUpdateAltUrl;
+		// urlCheckUpdateAlt: the profile's CheckUpdateAltUrl, which replaces VER_INFO_URL when set
+		public UpdateChecker(string urlCheckUpdateAlt) {
 			if (!string.IsNullOrEmpty(urlCheckUpdateAlt)) {
 				if (urlCheckUpdateAlt.StartsWith("http://") || urlCheckUpdateAlt.StartsWith("https://")) {
 					mVerInfoUrl = urlCheckUpdateAlt;

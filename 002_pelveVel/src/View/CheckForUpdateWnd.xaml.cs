@@ -54,7 +54,7 @@ namespace pelveVel.View
 
         private async void UpdateChecker()
         {
-            checker = new UpdateChecker();
+            checker = new UpdateChecker(App.Current.AppSettingProfile.CheckUpdateAltUrl);
             if (bWait_For_A_Moment)
             {
                 // "msgCheckingSWUpdate"

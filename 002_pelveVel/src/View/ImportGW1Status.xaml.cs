@@ -34,6 +34,7 @@ namespace pelveVel.View
 		public DateTime validateEndDate;
 
 		public List<GtDeviceInfo> devInfoList = new List<GtDeviceInfo>();
+		public List<(string group_name, List<GtDeviceInfo> dev_list)> groupDevInfoList = new List<(string, List<GtDeviceInfo>)>();
 		public ImportGW1Status()
 		{
 			InitializeComponent();
@@ -62,6 +63,7 @@ namespace pelveVel.View
 			this.ImportGW1FileName.Text = szGW1FileName;
 
 			List<String> gpxFileNameList = new List<string>();
+			List<(string, GW1DevListFile)> devListFileList = new List<(string, GW1DevListFile)>();
 
 			int i = 0;
 			foreach (string item in dic.Keys)
@@ -83,6 +85,11 @@ namespace pelveVel.View
 					string szFitname = new string(arFitname);
 
 					Log.DebugFormat("FRED", "IS_DEV --> FileName  = " + item + " (GW1_GROUP_NAME)" + "\n");
+					GW1DevListFile devListFile = GW1DevListFile.ReadFmMem(dic[item]);
+					if (devListFile?.DevBasInfoList != null)
+					{
+						devListFileList.Add((Path.GetFileNameWithoutExtension(item), devListFile));
+					}
 				}
 				else if (szFilext.Equals("gpx"))
 				{
@@ -360,6 +367,13 @@ namespace pelveVel.View
 				++i;
 			}
 			Log.DebugFormat("FRED", "##### <<<");
+
+			// The devices of each group list, by Bluetooth address or else by the name the export gave them.
+			foreach (var (group_name, devListFile) in devListFileList)
+			{
+				groupDevInfoList.Add((group_name, devInfoList.FindAll(d => devListFile.DevBasInfoList.Exists(b => (b.BTAddress.Length > 0) ?
+					b.BTAddress.Equals(d.BluetoothAddress) : b.AliasName.Equals(String.IsNullOrEmpty(d.Alias) ? d.Name : d.Alias)))));
+			}
 
 			this.OkBtn.IsEnabled = true;
 

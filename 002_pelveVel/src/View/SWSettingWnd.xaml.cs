@@ -2,7 +2,8 @@
  * Edits the program's preferences through a view model and writes them to the application's
  * setting profile only on OK. The constructor installs a fresh SWSettingViewModel as DataContext,
  * fills the unit box with localised metric and imperial names, and sizes the window from the view
- * model. OK copies the unit choice and each option into the profile and saves it. Cancel closes
+ * model. OK copies the unit choice into the profile and has the view model's OK command copy each
+ * option, save the profile and close. Cancel closes
  * without touching the profile, which leaves exit_result at Cancel.
  */
 using System.Collections.Generic;
@@ -53,29 +54,19 @@ namespace pelveVel.View
         }
 
         /// <summary>
-        /// Index 0 of the unit box maps to IsMetric true; the other flags are copied one to one
-        /// before a single Save persists them all.
+        /// Index 0 of the unit box maps to IsMetric true; the view model copies the other flags one
+        /// to one before a single Save persists them all.
         /// </summary>
         private void OkBtn_Click(object sender, RoutedEventArgs e)
         {
             Log.D("APPLOG", $"[ACTION] --> SWSettingWnd::OkBtn_Click()");
 
             ((App)App.Current).AppSettingProfile.IsMetric = (MeasureUnitComboBox.SelectedIndex == 0) ? true : false;
-            ((App)App.Current).AppSettingProfile.EnableUpdateFWCheck = ViewModel.EnableUpdateFWCheck;
-            ((App)App.Current).AppSettingProfile.EnableWPointsOptimize = ViewModel.EnableWPointsOptimize;
-            ((App)App.Current).AppSettingProfile.LaunchPlugInDevice = ViewModel.LaunchPlugInDevice;
-            ((App)App.Current).AppSettingProfile.ClearDataAfterDownload = ViewModel.ClearDataAfterDownload;
-            ((App)App.Current).AppSettingProfile.ShowStartIconOnMap = ViewModel.ShowStartIconOnMap;
-            ((App)App.Current).AppSettingProfile.CombineScheduledWps = ViewModel.CombineScheduledWps;
-            ((App)App.Current).AppSettingProfile.IsWpDispTimeUsingLocalTime = ViewModel.IsWpDispTimeUsingLocalTime;
-            ((App)App.Current).AppSettingProfile.EnableUpdateSWCheck = ViewModel.EnableUpdateSWCheck;
-            ((App)App.Current).AppSettingProfile.MapAlwaysOverMainWnd = ViewModel.MapAlwaysOverMainWnd;
-            ((App)App.Current).AppSettingProfile.Save();
+            // The view model copies the other flags, saves the profile and closes this window.
+            ViewModel.OnOkClick.Execute(this);
 
             // Set only after the save, so OK is reported just when the profile was written.
             exit_result = MessageBoxResult.OK;
-
-            this.Close();
         }
         private void CancelBtn_Click(object sender, RoutedEventArgs e)
         {

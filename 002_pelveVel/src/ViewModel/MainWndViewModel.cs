@@ -1084,6 +1084,18 @@ namespace pelveVel.ViewModel
             AppSettingProfile.Save();
 
             DeviceTreeView_ItemTree.Add(mSystemGroupNode);
+
+            /*
+             *** User groups and their devices, as the profile keeps them.
+             */
+            foreach (var user_group in AppSettingProfile.UserGroups)
+            {
+                var group_node = AddUserDefineGroup(user_group.Name, user_group.Token, user_group.IsPublic);
+                foreach (var pair in AppSettingProfile.UserGroupPairList.Where(x => x.GroupUniqueID.Equals(user_group.Token)))
+                {
+                    AddDeviceIdToGroup(group_node.UniqueID, pair.DeviceID);
+                }
+            }
             memUsageInfo = new MemoryUsageInfo();
         }
 
@@ -1245,6 +1257,8 @@ namespace pelveVel.ViewModel
             }
 
             DeviceTreeView_ItemTree.Remove(sel_group_node);
+            AppSettingProfile.UserGroups.RemoveAll(x => x.Item2.Equals(sel_group_node.UniqueID));
+            AppSettingProfile.UserGroupPairList.RemoveAll(x => x.GroupUniqueID.Equals(sel_group_node.UniqueID));
         }
 
         public void RenameAllDeviceItem (TreeDataNodeItem cur_node_item)
@@ -1273,6 +1287,8 @@ namespace pelveVel.ViewModel
                     }
                 }
             }
+
+            GtDbUtils.AddDeviceItem(cur_node_item.DevInfo, false);
         }
 
         public void InvokeAllDeviceNodeByDeviceID(string dev_id)
@@ -1295,7 +1311,7 @@ namespace pelveVel.ViewModel
         }
         public void RenameRouteDeviceItem (TreeDataNodeItem cur_node_item)
         {
-            foreach (var group_item in RouteListView_GroupItemList)
+            foreach (var group_item in RouteListView_GroupItemList.Where(x => x.DeviceID.Equals(cur_node_item.DevInfo.DeviceID)))
             {
                 group_item.DeviceName = cur_node_item.NodeName;
                 group_item.InvokeUpdateRouteUI();
@@ -1467,9 +1483,12 @@ namespace pelveVel.ViewModel
                 }
             }
 
+            AppSettingProfile.UserGroupPairList.RemoveAll(x => x.DeviceID.Equals(dev_id) && ((tree_node.NodeType == NODE_TYPE.SYSTEM_GROUP) || x.GroupUniqueID.Equals(tree_node.UniqueID)));
+
             if (tree_node.NodeType == NODE_TYPE.SYSTEM_GROUP)
             {
                 GtDbUtils.RemoveDeviceItem(dev_id, false);
+                RemoveDeviceCacheDataAndInfo(dev_id);
             }
         }
 

@@ -708,9 +708,71 @@ namespace pelveVel.View.View
             return canvas;
         }
 
+        protected override void OnAddedToMap()
+        {
+            base.OnAddedToMap();
+
+            Map.PreviewMouseLeftButtonDown += Map_OnPreviewMouseLeftButtonDown;
+            Map.PreviewMouseRightButtonUp += Map_OnPreviewMouseRightButtonUp;
+            Map.MouseMove += Map_OnMouseMove;
+        }
+
+        //
+        // While measuring, the map's own clicks and moves draw the meter: a free meter adds a
+        // point per click, its floating end follows the mouse and a right click ends it; a route
+        // meter follows the track up to the mouse and a click fixes its end.
+        //
+        private bool IsMeasuring { get { return IsRouteMode ? !IsRoureMeasured : IsFloatingEndEnabled; } }
+
+        private void Map_OnMouseMove(object sender, MouseEventArgs e)
+        {
+            if (IsMeasuring)
+            {
+                var position = GetPositionAndLocalPoint(e, out _);
+                if (IsRouteMode)
+                {
+                    Route_SetFloatingEndPosition(position, false);
+                }
+                else
+                {
+                    FloatingEndPosition = position;
+                }
+            }
+        }
+
+        private void Map_OnPreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (IsMeasuring)
+            {
+                var position = GetPositionAndLocalPoint(e, out _);
+                if (IsRouteMode)
+                {
+                    Route_SetFloatingEndPosition(position, true);
+                }
+                else
+                {
+                    AddVertex(position);
+                }
+                e.Handled = true;   // the click neither drags the map nor reaches the vertices
+            }
+        }
+
+        private void Map_OnPreviewMouseRightButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            if (IsFloatingEndEnabled)
+            {
+                IsFloatingEndEnabled = false;
+                e.Handled = true;   // no context menu
+            }
+        }
+
         protected override void OnRemovedFromMap()
         {
             base.OnRemovedFromMap();
+
+            Map.PreviewMouseLeftButtonDown -= Map_OnPreviewMouseLeftButtonDown;
+            Map.PreviewMouseRightButtonUp -= Map_OnPreviewMouseRightButtonUp;
+            Map.MouseMove -= Map_OnMouseMove;
 
             if (Route != null)
             {
