@@ -810,6 +810,14 @@ namespace pelveVel.View
             ViewModel.DeviceTreeView_ItemTree.CollectionChanged += DeviceTree_OnFirstNode;
             ViewModel.PrepareViewModelData();
             ViewModel.OpenDeviceMonitor();
+
+            // The software settings' start-up update check
+            if (App.Current.AppSettingProfile.EnableUpdateSWCheck &&
+                MessageBox.Show(App.L10String("msgAskToCheckUpdateSW"), App.L10String("btnCheckUpdates"),
+                                MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+            {
+                new CheckForUpdateWnd() { Owner = this }.ShowDialog();
+            }
         }
 
         // PrepareViewModelData adds the all-devices node once it has read the devices; the routes
@@ -954,6 +962,112 @@ namespace pelveVel.View
             }
 
             await ViewModel.QueryAllRouteDataAsync(devices);
+        }
+
+        /// <summary>
+        /// A right click selects the node under the mouse, which the context menu then acts on.
+        /// </summary>
+        private void DeviceTreeView_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            for (var obj = e.OriginalSource as DependencyObject; obj is System.Windows.Media.Visual; obj = System.Windows.Media.VisualTreeHelper.GetParent(obj))
+            {
+                if (obj is TreeViewItem tree_item)
+                {
+                    tree_item.IsSelected = true;
+                    break;
+                }
+            }
+        }
+
+        private void SelectTreeNode(TreeDataNodeItem node)
+        {
+            if (DeviceTreeView.ItemContainerGenerator.ContainerFromItem(node) is TreeViewItem tree_item)
+            {
+                tree_item.IsSelected = true;
+            }
+        }
+
+        private void DeviceTreeMenu_Opened(object sender, RoutedEventArgs e)
+        {
+            var node = selectedTreeNode;
+            bool is_group = (node?.NodeType == NODE_TYPE.GROUP);
+            bool is_device = (node?.NodeType == NODE_TYPE.DEVICE);
+
+            TreeAddDeviceMenu.Items.Clear();
+            if (is_group)
+            {
+                foreach (var dev_node in ViewModel.GetNoExistDevicesInGroup(node))
+                {
+                    var item = new MenuItem() { Header = dev_node.NodeName };
+                    item.Click += (s, arg) => { ViewModel.AddNewDeviceToGroup(node, dev_node.DevInfo.DeviceID); ReQueryRoutes(); };
+                    TreeAddDeviceMenu.Items.Add(item);
+                }
+            }
+            TreeAddDeviceMenu.IsEnabled = TreeAddDeviceMenu.HasItems;
+            TreeRenameMenu.Header = App.L10String(is_device ? "menuRenameDevice" : "menuRenameGroup");
+            TreeRenameMenu.IsEnabled = is_group || is_device;
+            TreeRemoveGroupMenu.IsEnabled = is_group;
+            TreeRemoveDeviceMenu.IsEnabled = is_device;
+        }
+
+        private void TreeAddGroup_Click(object sender, RoutedEventArgs e)
+        {
+            ViewModel.AddUserDefineGroup(null, null, true);
+        }
+
+        private void TreeRename_Click(object sender, RoutedEventArgs e)
+        {
+            var node = selectedTreeNode;
+            var box = new TextBox() { Text = node.NodeName, MinWidth = 240, Margin = new Thickness(8) };
+            var dlg = new Window()
+            {
+                Owner = this, Title = (string)TreeRenameMenu.Header, Content = box, ShowInTaskbar = false,
+                SizeToContent = SizeToContent.WidthAndHeight, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            };
+            box.Loaded += (s, arg) => { box.SelectAll(); box.Focus(); };
+            box.KeyDown += (s, arg) => { if (arg.Key == Key.Enter) dlg.DialogResult = true; else if (arg.Key == Key.Escape) dlg.Close(); };
+            if ((dlg.ShowDialog() != true) || (box.Text.Trim().Length == 0))
+            {
+                return;
+            }
+
+            node.NodeName = box.Text.Trim();
+            if (node.NodeType == NODE_TYPE.DEVICE)
+            {
+                ViewModel.RenameAllDeviceItem(node);
+                ViewModel.RenameRouteDeviceItem(node);
+                ViewModel.PrepareStatusBarMessage(node);
+            }
+            else
+            {
+                var groups = App.Current.AppSettingProfile.UserGroups;
+                int index = groups.FindIndex(x => x.Item2.Equals(node.UniqueID));
+                groups[index] = (node.NodeName, node.UniqueID, groups[index].Item3);
+                node.InvokeUpdateUI();
+            }
+        }
+
+        private void TreeRemoveGroup_Click(object sender, RoutedEventArgs e)
+        {
+            if (MessageBox.Show(App.L10String("msgRemoveGroupAsk"), Title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+            {
+                ViewModel.RemoveGroup(selectedTreeNode);
+                SelectTreeNode(ViewModel.DeviceTreeView_ItemTree[0]);
+            }
+        }
+
+        /// <summary>
+        /// Removed from the all-devices node, the device and its data leave the database.
+        /// </summary>
+        private void TreeRemoveDevice_Click(object sender, RoutedEventArgs e)
+        {
+            var node = selectedTreeNode;
+            string ask = (node.Parent.NodeType == NODE_TYPE.SYSTEM_GROUP) ? "msgRemoveSysDeviceAsk" : "msgRemoveDeviceAsk";
+            if (MessageBox.Show(App.L10String(ask), Title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+            {
+                ViewModel.RemoveDeviceFmGroup(node.Parent, node);
+                SelectTreeNode(node.Parent);
+            }
         }
 
         /// <summary>
@@ -1317,11 +1431,6 @@ namespace pelveVel.View
             }
         }
 
-        private void MenuHelp_Click(object sender, RoutedEventArgs e)
-        {
-            new HelpAbout() { Owner = this }.ShowDialog();
-        }
-
         private void MenuExit_Click(object sender, RoutedEventArgs e)
         {
             Close();
@@ -1531,6 +1640,11 @@ namespace pelveVel.View
             foreach (var devInfo in dlg.devInfoList)
             {
                 ViewModel.AddDeviceToSystemNode(devInfo, false);
+            }
+            foreach (var (group_name, dev_list) in dlg.groupDevInfoList)
+            {
+                var group_node = ViewModel.FindUserDefineGroupByName(group_name) ?? ViewModel.AddUserDefineGroup(group_name, null, true);
+                dev_list.ForEach(devInfo => ViewModel.AddNewDeviceToGroup(group_node, devInfo.DeviceID));
             }
             ReQueryRoutes();
         }

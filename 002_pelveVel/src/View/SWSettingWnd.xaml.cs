@@ -3,8 +3,8 @@
  * setting profile only on OK. The constructor installs a fresh SWSettingViewModel as DataContext,
  * fills the unit box with localised metric and imperial names, and sizes the window from the view
  * model. OK copies the unit choice into the profile and has the view model's OK command copy each
- * option, save the profile and close. Cancel closes
- * without touching the profile, which leaves exit_result at Cancel.
+ * option, save the profile and close. Cancel closes without touching the profile, which leaves
+ * exit_result at Cancel.
  */
 using System.Collections.Generic;
 using System.Windows;

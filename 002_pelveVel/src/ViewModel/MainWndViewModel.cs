@@ -802,6 +802,7 @@ namespace pelveVel.ViewModel
             if (window != null)
             {
                 Log.D(TAG, "MainWndViewModel::DoHelpAction() - WND: " + window.ToString());
+                new HelpAbout() { Owner = window }.ShowDialog();
             }
         }
 
