@@ -647,7 +647,8 @@ namespace pelveVel.View
                     }
                     else {
                         if (IsDownloadOk) {
-                            if (devInfo.Model.IsOldModel()) {
+                            if (devInfo.Model == GtModel.GT600 ||
+                                devInfo.Model == GtModel.GT120) {
                                 if (status == GtStatus.ERR_NONE && ViewModel.ClearDataAfterDownload) {
                                     if (App.old_dev_NeedClearLogList.IndexOf(devInfo.DeviceID) != -1) {
                                         await Task.Factory.StartNew(() => {

@@ -1438,7 +1438,14 @@ namespace pelveVel.View
 
         private void MenuZoomToFit_Click(object sender, RoutedEventArgs e)
         {
-            ViewModel.ZoomToFitAllRoutes();
+            if ("MARKERS".Equals(((FrameworkElement)sender).Tag))
+            {
+                ViewModel.ZoomToFitAllMarkers();
+            }
+            else
+            {
+                ViewModel.ZoomToFitAllRoutes();
+            }
         }
 
         private void MenuExternalMap_Click(object sender, RoutedEventArgs e)

@@ -17,6 +17,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using GMap.NET;
 using pelveVel.Utils;
+using pelveVel.View.View;
 using pelveVel.ViewModel;
 
 namespace pelveVel.View
@@ -30,6 +31,7 @@ namespace pelveVel.View
         private readonly HashSet<GtMapGadget> mShownGadgets = new HashSet<GtMapGadget>();
         private readonly DispatcherTimer mPlayTimer = new DispatcherTimer();
         private GtMapPlayCursor mCursor;
+        private GtMapDistanceMeter mMeter;
         private bool mIsSliderUpdating;
         private bool mIsDisposed;
 
@@ -291,6 +293,33 @@ namespace pelveVel.View
 
             mCursor.MoveTo((int)Math.Round(e.NewValue));
             MapSlider.UpdateToolTip(true);
+        }
+
+        // Map menu: one distance meter at a time, from the clicked point, or along the focused
+        // route from its point nearest the click.
+        private void MeasureDistance_Click(object sender, RoutedEventArgs e)
+        {
+            PointLatLng position = MapControl.CursorPosition;
+            GtMapRoute route = null;
+            if ("ROUTE".Equals(((FrameworkElement)sender).Tag))
+            {
+                route = mMapVM.FocusRoute;
+                if ((route == null) || !route.IsAddedOn(MapControl))
+                {
+                    return;
+                }
+                position = route.Waypoints[route.NearestWaypointIndex(position)].toPointLatLng();
+            }
+
+            mMeter?.RemoveFromMap();
+            mMeter = new GtMapDistanceMeter(position, route);
+            mMeter.AddToMap(MapControl);
+        }
+
+        private void RemoveMeasured_Click(object sender, RoutedEventArgs e)
+        {
+            mMeter?.RemoveFromMap();
+            mMeter = null;
         }
 
         // Slider tooltip: the colour of the cursor's route and the local time at that tick.
