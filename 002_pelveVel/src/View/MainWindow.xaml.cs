@@ -1562,6 +1562,18 @@ namespace pelveVel.View
             await RefreshRouteGroup(group_item, (dlg.exit_result == MessageBoxResult.OK));
         }
 
+        private void RouteSetVisible_Click(object sender, RoutedEventArgs e)
+        {
+            bool bVisible = "Visible".Equals(((FrameworkElement)sender).Tag);
+            foreach (var group_item in MainWndViewModel.RouteListView_GroupItemList.Where(g => g.IsChecked).ToList())
+            {
+                ViewModel.SetVisibleWPointInRoute(group_item, bVisible);
+            }
+
+            // The query writes the changed points to the database before it reads the routes again.
+            ReQueryRoutes();
+        }
+
         private static EXPORT_DATA_FMT GetExportFormat(object sender)
         {
             return "CSV".Equals(((FrameworkElement)sender).Tag) ? EXPORT_DATA_FMT.CSV_FMT : EXPORT_DATA_FMT.GPX_FMT;
