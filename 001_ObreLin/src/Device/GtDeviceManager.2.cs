@@ -516,7 +516,7 @@ namespace ObreLin.Device
             Log.D(TAG, $"OnPortChanged, args={args}");
             if (GtDbManager.Instance.Compatibility != GtCompatibility.NORMAL)
             {
-                Log.W(TAG, $"Ignore any port events due to DB may incompatible {GtDbManager.Instance.Compatibility}!");
+                Log.W(TAG, "Ignore any port events due to DB may incompatible {compatibility}!");
                 return;
             }
 

@@ -138,7 +138,7 @@ namespace pelveVel.View
                         "DownloadAsync - SUCCESS ... (download/checksum/unzip)");
                     var zipFileInfo = info.LocalZipInfo;
                     var msiFileInfo = info.LocalExeInfo;
-                    Log.DebugFormat("TRACE", "   zipFileInfo: \"{0}\"", zipFileInfo.FullName);
+                    Log.DebugFormat("TRACE", "   zipFileInfo: \"{0}\"", zipFileInfo?.FullName);
                     Log.DebugFormat("TRACE", "   msiFileInfo: \"{0}\"", msiFileInfo.FullName);
                     ProcessMsg.Content = App.L10String("msgDownloadCompleteSW");
                     ProcessMsg.Foreground = Brushes.DarkGreen;
