@@ -105,6 +105,11 @@ namespace pelveVel.Tests
                 Assert.Equal(1.5f, all[0].Speed);
                 Assert.Equal(dev.DeviceID, all[0].Owner.DeviceID);
                 Assert.Equal("Etc/GMT", all[0].TimezoneID);
+
+                // The map's cursor finds each point of a route by a binary search of its time-ordered points
+                await GtDbUtils.GetRouteWaypointsAsync(db, weeks[0]);
+                var weekPoints = weeks[0].NormalStaticWaypoints;
+                Assert.Equal(new[] { 0, 1, 2, 3 }, all.Select(p => Array.BinarySearch(weekPoints, p)));
             }
         }
 

@@ -11,7 +11,7 @@ using System.Data.SQLite;
 
 namespace ObreLin.Data
 {
-    public class GtWaypoint : IEquatable<GtWaypoint>
+    public class GtWaypoint : IEquatable<GtWaypoint>, IComparable<GtWaypoint>
     {
         internal const string TABLE_NAME = "Waypoints";
 
@@ -76,6 +76,9 @@ namespace ObreLin.Data
         public bool Equals(GtWaypoint other) => other != null && DevRowID == other.DevRowID && Timestamp == other.Timestamp;
         public override bool Equals(object obj) => Equals(obj as GtWaypoint);
         public override int GetHashCode() => (DevRowID, Timestamp).GetHashCode();
+        /// <summary> By time, as a route's points are ordered (then by device, as Equals) </summary>
+        public int CompareTo(GtWaypoint other) =>
+            other == null ? 1 : Timestamp != other.Timestamp ? Timestamp.CompareTo(other.Timestamp) : DevRowID.CompareTo(other.DevRowID);
 
         public override string ToString() =>
             $"{{Time={Time:o}, Flags={Flags}, Lat={Latitude}, Lon={Longitude}, Alt={Altitude}, Sess={SessionID}, DevRowID={DevRowID}}}";
