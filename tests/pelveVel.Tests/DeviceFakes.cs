@@ -31,6 +31,8 @@ namespace pelveVel.Tests
         public bool Busy;
         public bool CorruptChecksum;
         public uint PasswordCrc;
+        /// <summary> Called when the logger restarts, e.g. to take its port away and bring it back. </summary>
+        public Action Restarted;
         private readonly bool mChecksum;
         private readonly List<byte> mIn = new List<byte>();
         private readonly Queue<byte> mOut = new Queue<byte>();
@@ -153,7 +155,7 @@ namespace pelveVel.Tests
                     IsLocked &= !ok;
                     Reply(ok ? Ack.OK : Ack.AUTH_FAIL);
                     break;
-                case Cmd.RESTART: break; // no answer, it restarts
+                case Cmd.RESTART: Info.cMode = (byte)GtMode.NORMAL; Restarted?.Invoke(); break; // no answer, it restarts
                 default: Reply(Ack.UNSUPPORTED); break;
             }
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -40,6 +41,8 @@ namespace pelveVel.Tests
         public void Dispose()
         {
             GtDeviceManager.Instance.Close();
+            // the manager keeps its firmware checker, and with it the data folder of the first test that opened it
+            typeof(GtDeviceManager).GetField("mFwAvilChecker", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(GtDeviceManager.Instance, null);
             SQLiteConnection.ClearAllPools();
             try { Directory.Delete(mFolder, true); } catch (IOException) { }
         }
@@ -249,7 +252,8 @@ namespace pelveVel.Tests
             var logger = new FakeLogger(GtModel.GT120B, checksum: true) { RecordCount = 40, PasswordCrc = CryptoUtils.CRC32(Encoding.UTF8.GetBytes("1234")) };
             logger.IsLocked = true;
             Array.Clear(logger.Flash, FakeLogger.RECORD_ADDR, 40 * FakeLogger.RECORD_SIZE);
-            var device = await RecognisedDevice(logger, d => new GtXfAccessV2(d));
+            var monitor = new TestUsbComMonitor();
+            var device = await Attach(logger, monitor);
             Assert.True(device.IsLocked);
 
             Assert.Equal(GtStatus.ERR_DENIED, await device.ClearRecordsAsync(null));
@@ -270,6 +274,23 @@ namespace pelveVel.Tests
             Assert.Equal(new[] { Cmd.SET_MODE, Cmd.RESTORE_FACTORY, Cmd.CLEAR_RECORDS, Cmd.RESTART },
                 logger.Commands.Where(c => c != Cmd.FLASH_READ && c != Cmd.RECORD_COUNT).ToArray());
             Assert.Equal(SConfigData.DefaultSettings.Feature0.LogInterval, device.Settings.Feature0.LogInterval);
+
+            // Watched by the manager, a restart (here after a password is set) takes lock and mode from the info read back
+            device.Port.IsPresent = true;
+            logger.Restarted = () => Task.Run(() =>
+            {
+                logger.IsLocked = true;
+                monitor.Ports = new UsbComPort[0];
+                monitor.CheckUpdate();
+                monitor.Ports = new[] { logger.CreatePort() };
+                monitor.CheckUpdate();
+            });
+            var settings = device.Settings.Copy();
+            settings.Feature0.Security.IsEnabled = true;
+            settings.Feature0.Security.Password = "1234";
+            Assert.Equal(GtStatus.ERR_NONE, await Within(device.SetSettingsAsync(settings).AsTask()));
+            Assert.True(device.IsLocked);
+            Assert.Equal(GtMode.NORMAL, device.WorkingMode);
         }
 
         [Fact]

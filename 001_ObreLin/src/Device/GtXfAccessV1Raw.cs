@@ -691,6 +691,8 @@ namespace ObreLin.Device
                     back = p as GtDevice;
                     if (back?.mXferAgent != null)
                         device.mXferAgent.SwapPort(back.mXferAgent);
+                    if (!string.IsNullOrEmpty(back?.DeviceID)) // its info was read back
+                        (device.IsLocked, device.WorkingMode) = (back.IsLocked, back.WorkingMode);
                     mInfo = null;
                     mMemConfig = default;
                     onReattached?.Invoke(back);
