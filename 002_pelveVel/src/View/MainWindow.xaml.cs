@@ -269,10 +269,6 @@ namespace pelveVel.View
                 {
                     MainWndViewModel.WPointListView_ItemList.Add(b4_item);
                 }
-                // The route's waypoints become the pruned copy, whose first and last entries are
-                // the route ends used below.
-                route_item.routeDB.Waypoints = wp_list_b4;
-
                 // Database removal uses the ranges computed before the in-memory lists shrank.
                 foreach (var timeRange in timeRangeList)
                 {
@@ -302,6 +298,10 @@ namespace pelveVel.View
                 // runs.
                 if (wp_list_b4.Count > 0)
                 {
+                    // The route's waypoints become the pruned copy, whose first and last entries are
+                    // the route ends used below.
+                    route_item.routeDB.Waypoints = wp_list_b4;
+
                     //  Important!!
                     //
                     //  Remove CacheDataItem FOR: REMOVE/UPDATE WP-ITEM
@@ -406,6 +406,11 @@ namespace pelveVel.View
                     {
                         await GtDbUtils.UpdateWaypointItemsAsync(_dbContext, upd_wp_items);
                     }
+                }
+                else
+                {
+                    // No point is left: the route leaves the lists, and its group with it when it held no other route.
+                    MainWndViewModel.DeleteRouteList_GroupItem(route_item.GroupItem, new List<RouteListViewDataItem> { route_item }, true);
                 }
             }
 
@@ -1204,7 +1209,8 @@ namespace pelveVel.View
                 foreach (var group_item in runs.Select(r => r.route_item.GroupItem).Distinct().ToList())
                 {
                     await ViewModel.UpdateWpointListView(group_item, false);
-                    ViewModel.UpdateRouteOnMap(group_item, true);
+                    // A group that lost its last route is gone from the list: all groups are drawn anew, without it.
+                    ViewModel.UpdateRouteOnMap(MainWndViewModel.RouteListView_GroupItemList.Contains(group_item) ? group_item : null, true);
                 }
             }
             finally
@@ -1395,10 +1401,12 @@ namespace pelveVel.View
         }
 
         /// <summary>
-        /// The attached device of the selected tree node, else the first attached device.
+        /// The attached device of the selected device node (none when it is not plugged in); when no
+        /// device node is selected, the first attached device.
         /// </summary>
         private GtDevice SelectedOrAttachedDevice =>
-            ViewModel.FindDeviceFmTreeDataNodeItem(selectedTreeNode) ?? GtDeviceManager.Instance.AttachedDevices.FirstOrDefault();
+            (selectedTreeNode?.NodeType == NODE_TYPE.DEVICE) ? ViewModel.FindDeviceFmTreeDataNodeItem(selectedTreeNode)
+                                                              : GtDeviceManager.Instance.AttachedDevices.FirstOrDefault();
 
         private void MenuHWSetting_Click(object sender, RoutedEventArgs e)
         {
