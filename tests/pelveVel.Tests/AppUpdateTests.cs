@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -90,6 +91,8 @@ namespace pelveVel.Tests
             using (var hash = SHA1.Create())
                 sha1 = BitConverter.ToString(hash.ComputeHash(mFiles["pelveVel_setup.zip"])).Replace("-", "");
             string curVersion = typeof(UpdateChecker).Assembly.GetName().Version.ToString();
+            // The update window shows the program's copyright (and company and product, which the build always gives)
+            Assert.NotNull(typeof(UpdateChecker).Assembly.GetCustomAttribute<AssemblyCopyrightAttribute>());
             PutVersionFile("newer.json", NEW_VERSION, sha1);
             PutVersionFile("same.json", curVersion, sha1);
             PutVersionFile("corrupt.json", NEW_VERSION, new string('0', 40));
