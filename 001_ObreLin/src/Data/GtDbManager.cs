@@ -229,6 +229,7 @@ namespace ObreLin.Data
             catch (Exception ex)
             {
                 Log.E(TAG, $"SetDbVersion({newVersion}) failed", ex);
+                throw;
             }
         }
     }
