@@ -393,7 +393,7 @@ namespace ObreLin.Data
         
         public static long GetMaxSessionID(GtDbContext dbContext, string deviceId)
         {
-            return GetMaxSessionID(dbContext, sDeviceIdMap[deviceId]?.RowID ?? 0);
+            return GetMaxSessionID(dbContext, sDeviceIdMap.TryGetValue(deviceId, out var devInfo) ? devInfo?.RowID ?? 0 : 0);
         }
         
         public static long GetMaxSessionID(this GtDbContext dbContext, long deviceRowId)
