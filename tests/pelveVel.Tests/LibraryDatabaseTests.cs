@@ -127,8 +127,11 @@ namespace pelveVel.Tests
                 async Task<List<GtWaypoint>> read(bool incHidden = false) =>
                     (await GtDbUtils.GetWaypointItemsAsync(db, dev.DeviceID, default, default, true, incHidden)).waypoints;
 
+                var days = await GtDbUtils.GetRoutesAsync(db, GtDbUtils.DateGroup.DAY, dev.RowID, default, default);
                 Assert.True(await GtDbUtils.SetHiddenWaypointItemsAsync(db, dev.DeviceID, monday, true));
                 Assert.Equal(2, (await read()).Count);
+                // a route whose points are all hidden reads back empty
+                Assert.Empty((await GtDbUtils.GetRouteWaypointsAsync(db, days[0])).waypoints);
                 Assert.Equal(new[] { true, true, false, false }, (await read(true)).Select(p => p.IsHidden));
 
                 Assert.True(await GtDbUtils.SetHiddenWaypointItemsAsync(db, dev.DeviceID, monday, false));

@@ -135,7 +135,7 @@ namespace ObreLin.Data
 
         public GtWaypoint[] NormalStaticWaypoints
         {
-            get => mNormalStWaypoints ?? (mNormalStWaypoints = NormalWaypoints.ToArray());
+            get => mNormalStWaypoints ?? (mNormalStWaypoints = NormalWaypoints?.ToArray() ?? Array.Empty<GtWaypoint>());
             set => mNormalStWaypoints = value;
         }
 
@@ -149,7 +149,7 @@ namespace ObreLin.Data
                 mDistance = double.NaN;
                 mWaypointCount = -1;
                 mNormalStWaypoints = null;
-                SessionID = value.First().SessionID;
+                SessionID = value.FirstOrDefault()?.SessionID ?? SessionID;
 
                 if (!mIsKeepTimeRange)
                     mStartTimestamp = mEndTimestamp = 0;
