@@ -195,7 +195,9 @@ namespace ObreLin.Data
         {
             if (wp.TimezoneID.IsNotEmpty())
             {
-                if (wp.UtcOffset != 0 || ZeroOffsetTimezoneIds.Contains(wp.TimezoneID))
+                if (wp.UtcOffset != 0 || (ZeroOffsetTimezoneIds.Contains(wp.TimezoneID) &&
+                                          (TryGetTimezone(wp.TimezoneID, out var zeroZone, true) &&
+                                           (zeroZone.GetUtcOffset(wp.Time) ?? TimeSpan.Zero) == TimeSpan.Zero)))
                 {
                     var lt = (wp.Timestamp + wp.UtcOffset * 1000L) * TimeSpan.TicksPerMillisecond +
                              new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks;
@@ -355,7 +357,7 @@ namespace ObreLin.Data
                 return obj is GeoTimezone ts && Equals(ts);
             }
 
-            public override int GetHashCode() => IanaTimezoneId.GetHashCode();
+            public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(IanaTimezoneId);
 
             public override string ToString() => IanaTimezoneId ?? "";
         }
