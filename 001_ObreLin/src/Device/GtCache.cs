@@ -89,10 +89,8 @@ namespace ObreLin.Device
             }
             set
             {
-                if (mConfig != null)
-                {
-                    mConfig.LastAnchor = value;
-                }
+                mConfig ??= Config.Load(Name);
+                mConfig.LastAnchor = value;
             }
         }
         #endregion
