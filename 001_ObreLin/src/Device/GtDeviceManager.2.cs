@@ -301,6 +301,7 @@ namespace ObreLin.Device
                 mUsbComMon = new UsbComMonitor(mHandler, false);
             }
             OpenTimestamp = DateTime.UtcNow.Ticks;
+            mUsbComMon.OnPortChanged -= OnPortChanged;
             mUsbComMon.OnPortChanged += OnPortChanged;
             mIsOpen = mUsbComMon.Open(USB_VIDPID);
             mTolerantDetach ??= new();
@@ -358,8 +359,8 @@ namespace ObreLin.Device
             if ((flags & UsbComPort.Flag.REMOVAL) != 0)
             {
                 // Try to remove mem cache
-                RemoveDevLiveInfo(device);
                 mLiveDevices.Remove(device);
+                RemoveDevLiveInfo(device);
             }
         }
 
