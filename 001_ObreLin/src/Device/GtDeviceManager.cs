@@ -601,7 +601,8 @@ namespace ObreLin.Device
 
         internal static void EnsureDbConsistency(this GtDevice device, GtDbContext dbContext, out long devRowID)
         {
-            dbContext ??= GtDbManager.Instance.NewDbContext;
+            using var ownedContext = dbContext == null ? GtDbManager.Instance.NewDbContext : null;
+            dbContext ??= ownedContext;
 
             var oldDevInfo = device.DeviceInfo;
             var oldDevID = oldDevInfo.RowID;
