@@ -33,6 +33,7 @@ namespace ObreLin.Device
         int mProgPosition = 0;
         int mProgPrevIndex = -1;
         volatile bool mIsCancelSilence = false;
+        volatile bool mOldAnchorReady = false;
         Action mDlPostAction;
 
         public List<GtWaypoint> Waypoints { get; } = new List<GtWaypoint>();
@@ -54,6 +55,7 @@ namespace ObreLin.Device
         void Reset()
         {
             mOldLastDlAnchor = -1;
+            mOldAnchorReady = false;
             mNewLastDlAnchor = -1;
             mTotalDlRecords = 0;
             mProgPosition = 0;
@@ -183,6 +185,7 @@ namespace ObreLin.Device
                     }
                 }
                 mOldLastDlAnchor = anchorRecordIndex;
+                mOldAnchorReady = true;
                 Log.D(TAG, $"{nameof(DownloadRecord)}, last anchor={anchorRecordIndex}");
 
                 // get table data.
@@ -540,14 +543,14 @@ namespace ObreLin.Device
                         if (!filled)
                             continue;
                         endIndex = mXfer.RecordIndexFromAddress(nextAddr);
-                        break;
+                        return endIndex;
                     }
                     else
                     {
                         Log.W(TAG, $"{nameof(LookupEndOfRecordIndex)} fail! status={status}");
                         LastStatus = status;
                         endIndex = -1;
-                        break;
+                        return endIndex;
                     }
                 }
             }
@@ -622,6 +625,9 @@ namespace ObreLin.Device
             GtWaypointFlag pendingFlags = GtWaypointFlag.NORMAL;
             int saveAnchorWatermark = 0, saveAnchorMeter = 0;
             const int SAVE_ANCHOR_THRESHOLD = 64;
+
+            while (!mOldAnchorReady && !cancelToken.IsCancellationRequested)
+                Thread.Sleep(0);
 
             if (mOldLastDlAnchor != -1)
             {
@@ -767,7 +773,7 @@ namespace ObreLin.Device
             }
         }
 
-        internal static async void DB_UpdateWaypoints(GtDbContext dbContext, IEnumerable<GtWaypoint> waypoints)
+        internal static void DB_UpdateWaypoints(GtDbContext dbContext, IEnumerable<GtWaypoint> waypoints)
         {
             // DON'T Save to DB !!
             if (ObreLin.IsProductionMode)
@@ -776,7 +782,7 @@ namespace ObreLin.Device
             var flags = GtWaypointFlag.STOP | GtWaypointFlag.SCHD_STOP;
             var data = waypoints.Where(w => (w.Flags & flags) != 0).ToList();
             if (data.Count != 0)
-                await dbContext.UpdateWaypointItemsAsync(data);
+                dbContext.UpdateWaypointItemsAsync(data).GetAwaiter().GetResult();
         }
         #endregion Parser.
 
