@@ -53,7 +53,12 @@ namespace ObreLin.Device.Legacy {
                 callback = new Gt100Api.GtLegacy.SGTCALLBACK()
             };
             mMainCallback = new Gt100Api.GtLegacy.SGTCALLBACK.CALL_AP(delegate (IntPtr pThis, IntPtr hFrom, Gt100Api.GtLegacy.GT_ERROR error, Gt100Api.GtLegacy.GT_CALLBACK_TYPE dwType, IntPtr pData) {
-                return mClients.TryGetValue(hFrom, out DevCallback devCallback)
+                DevCallback devCallback;
+                bool found;
+                lock (mClients) {
+                    found = mClients.TryGetValue(hFrom, out devCallback);
+                }
+                return found
                         && devCallback(error, dwType, pData) ? 1 : 0;
             });
             try {
@@ -85,7 +90,9 @@ namespace ObreLin.Device.Legacy {
                 Log.D(TAG, string.Format("Open< {0}, handle=0x{1:X}", comPort, handle.ToInt32()));
 
                 if (handle != Gt100Api.GtLegacy.INVALID_HANDLE_VALUE) {
-                    mClients[handle] = devCallback;
+                    lock (mClients) {
+                        mClients[handle] = devCallback;
+                    }
                     isOpened = true;
                 }
             }
@@ -98,7 +105,9 @@ namespace ObreLin.Device.Legacy {
                     Gt100Api.GtLegacy.GT_ERROR err = Gt100Api.GtLegacy.Close(handle);
                     Log.D(TAG, string.Format("Close, handle=0x{0:X}, error={1}", handle.ToInt32(), err));
 
-                    mClients.Remove(handle);
+                    lock (mClients) {
+                        mClients.Remove(handle);
+                    }
                 }
             }
         }
