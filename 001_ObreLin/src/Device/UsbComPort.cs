@@ -159,7 +159,7 @@ namespace ObreLin.Device
                 {
                     ReopenAfterRelay?.Invoke();
                     redo?.Invoke();
-                    return res;
+                    return true;
                 }
             }
             return false;
@@ -282,7 +282,7 @@ namespace ObreLin.Device
 
         public override int GetHashCode()
         {
-            return PortName.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(PortName);
         }
 
         public override string ToString()
