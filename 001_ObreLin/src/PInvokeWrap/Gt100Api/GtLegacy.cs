@@ -590,7 +590,6 @@ namespace ObreLin.PInvokeWrap.Gt100Api
         /// !!非同步函式!!
         /// </summary>
         [DllImport("GtLegacy.dll", EntryPoint = "GT_ReadData", CallingConvention = CallingConvention.Cdecl)]
-        [return: MarshalAs(UnmanagedType.I1)]
         public static extern GT_ERROR ReadData(IntPtr hDevice, 
             [MarshalAs(UnmanagedType.I1)]bool incremental);
         #endregion
@@ -774,10 +773,17 @@ namespace ObreLin.PInvokeWrap.Gt100Api
         /// 
         /// !!非同步函式!!
         /// </summary>
-        [DllImport("GtLegacy.dll", EntryPoint = "GT_GetConfig", CallingConvention = CallingConvention.Cdecl)]
-        public static extern GT_ERROR GetConfig(IntPtr hDevice, 
+        public static GT_ERROR GetConfig(IntPtr hDevice, 
             ref SGTCONFIG config,
-            [MarshalAs(UnmanagedType.I1)]bool refresh);
+            bool refresh)
+        {
+            return GetConfigNative(hDevice, refresh, ref config);
+        }
+
+        [DllImport("GtLegacy.dll", EntryPoint = "GT_GetConfig", CallingConvention = CallingConvention.Cdecl)]
+        private static extern GT_ERROR GetConfigNative(IntPtr hDevice, 
+            [MarshalAs(UnmanagedType.I1)]bool refresh,
+            ref SGTCONFIG config);
         #endregion
 
         #region 操作設備 - 未定義
