@@ -69,7 +69,12 @@ namespace ObreLin.PInvokeWrap.SetupApi
         public static string GetDevRegPropertyStr(DeviceInfoSet devInfoSet, SP_DEVINFO_DATA devInfoData, DiRegProp property)
         {
             byte[] buf = new byte[2048];
-            SetupDiGetDeviceRegistryProperty(devInfoSet, devInfoData, property, out UInt32 stringType, buf, 2048u, out UInt32 requiredSize);
+            bool ok = SetupDiGetDeviceRegistryProperty(devInfoSet, devInfoData, property, out UInt32 stringType, buf, 2048u, out UInt32 requiredSize);
+            if (!ok && requiredSize > buf.Length)
+            {
+                buf = new byte[requiredSize];
+                SetupDiGetDeviceRegistryProperty(devInfoSet, devInfoData, property, out stringType, buf, (UInt32)buf.Length, out requiredSize);
+            }
             // Trim the terminating zero (or double zero)
             if (requiredSize >= 2 && buf[requiredSize - 1] == 0) requiredSize -= 2;
             // For example, "COM3" is reported as 10 bytes, four characters plus a two-byte
