@@ -416,8 +416,8 @@ namespace pelveVel.Model
                     {
                         nCount++;
                         cmp.bValidate = false;
-                        cmpIndex += 2;
                         srcIndex = cmpIndex + 1;
+                        cmpIndex += 2;
                     }
                 }
                 else
@@ -489,7 +489,7 @@ namespace pelveVel.Model
                         var nArraySize_4Lookpast = COUNT_CHECK_POINT;
                         if ((cmpIndex + COUNT_CHECK_POINT) > (nArraySize - 1))
                         {
-                            nArraySize_4Lookpast = (cmpIndex + COUNT_CHECK_POINT) - (nArraySize - 1);
+                            nArraySize_4Lookpast = (nArraySize - 1) - cmpIndex;
                             if (nArraySize_4Lookpast <= 0)
                             {
                                 return nRedundanceCount;
