@@ -93,7 +93,7 @@ namespace pelveVel.Model
                 {
                     // Uses the same type mapping as the readers, so a file written here can be
                     // loaded by ReadFmFile.
-                    XmlSerializer deviceSerializer = new XmlSerializer(typeof(GW1DevListFile), overrides);
+                    XmlSerializer deviceSerializer = new XmlSerializer(typeof(GW1DevListFile));
                     deviceSerializer.Serialize(writer, this);
                 }
 
@@ -114,12 +114,13 @@ namespace pelveVel.Model
             try
             {
                 XmlAttributeOverrides overrides = new XmlAttributeOverrides();
-                using (MemoryStream myStream = new MemoryStream())
+                MemoryStream myStream = new MemoryStream();
                 {
-                    XmlSerializer deviceSerializer = new XmlSerializer(typeof(GW1DevListFile), overrides);
+                    XmlSerializer deviceSerializer = new XmlSerializer(typeof(GW1DevListFile));
                     // Writes the whole object as XML into the memory stream, including both device
                     // lists and the version number.
                     deviceSerializer.Serialize(myStream, this);
+                    myStream.Position = 0;
                     return myStream;
                 }
 
@@ -141,10 +142,10 @@ namespace pelveVel.Model
         /// <returns>File obj or Null</returns>
         public static GW1DevListFile ReadFmFile(string ReadAttributePathName)
         {
-            // Opens the path for reading; the XML must have this class as its root element.
-            using (StreamReader streamReader = new StreamReader(ReadAttributePathName))
+            try
             {
-                try
+                // Opens the path for reading; the XML must have this class as its root element.
+                using (StreamReader streamReader = new StreamReader(ReadAttributePathName))
                 {
                     XmlSerializer deviceSerializer = new XmlSerializer(typeof(GW1DevListFile));
                     GW1DevListFile gwAttr = deviceSerializer.Deserialize(streamReader) as GW1DevListFile;
@@ -158,11 +159,11 @@ namespace pelveVel.Model
                     // then throws into the catch, so null is returned.
                     return gwAttr;
                 }
-                catch (Exception ex)
-                {
-                    //Catch anything
-                    Log.DebugFormat("ZED", "GW1DevListFile::Read() ... @@@ EXCEPTION: {0} @@@", ex.Message);
-                }
+            }
+            catch (Exception ex)
+            {
+                //Catch anything
+                Log.DebugFormat("ZED", "GW1DevListFile::Read() ... @@@ EXCEPTION: {0} @@@", ex.Message);
             }
             // Reached only after a caught exception, so null always means the file could not be
             // turned into a list object.
