@@ -115,9 +115,9 @@ namespace pelveVel.Model
                 // fails, the exception is only logged and the method returns normally.
                 using (StreamWriter writer = new StreamWriter(WriteAttributePathName))
                 {
-                    // The overrides object is empty, so the XML layout matches the plain type
-                    // mapping that Read uses.
-                    XmlSerializer deviceSerializer = new XmlSerializer(typeof(HWAttributeFile), overrides);
+                    // The plain type mapping is used, so the XML layout matches the one that
+                    // Read uses.
+                    XmlSerializer deviceSerializer = new XmlSerializer(typeof(HWAttributeFile));
                     deviceSerializer.Serialize(writer, this);
                 }
 
@@ -140,9 +140,9 @@ namespace pelveVel.Model
         /// <returns>File obj or Null</returns>
         public static HWAttributeFile Read(string ReadAttributePathName)
         {
-            using (StreamReader streamReader = new StreamReader(ReadAttributePathName))
+            try
             {
-                try
+                using (StreamReader streamReader = new StreamReader(ReadAttributePathName))
                 {
                     XmlSerializer deviceSerializer = new XmlSerializer(typeof(HWAttributeFile));
                     HWAttributeFile gwAttr = deviceSerializer.Deserialize(streamReader) as HWAttributeFile;
@@ -156,11 +156,11 @@ namespace pelveVel.Model
                     // version check throws, which the catch below turns into a null return.
                     return gwAttr;
                 }
-                catch (Exception ex)
-                {
-                    //Catch anything
-                    Log.DebugFormat("ZED", "HWAttributeFile::Read() ... @@@ EXCEPTION: {0} @@@", ex.Message);
-                }
+            }
+            catch (Exception ex)
+            {
+                //Catch anything
+                Log.DebugFormat("ZED", "HWAttributeFile::Read() ... @@@ EXCEPTION: {0} @@@", ex.Message);
             }
             return null;
         }
