@@ -519,6 +519,8 @@ namespace pelveVel.Model
         /// </summary>
         private string _DefaultSettingPath;
 
+        private static readonly Dictionary<int, XmlSerializer> _SerializerCache = new Dictionary<int, XmlSerializer>();
+
         /// <summary>
         /// When the file already exists, the constructor loads nothing: the lists stay null and the
         /// other options keep their type defaults, so callers take the populated profile from the
@@ -729,25 +731,30 @@ namespace pelveVel.Model
             XmlAttributeOverrides overrides = new XmlAttributeOverrides();
             XmlAttributes attrs = new XmlAttributes();
             attrs.XmlIgnore = true;
+            int overridesKey = 0;
             if (!IsDebugEnabled.HasValue)
             {
                 attrs.XmlElements.Add(new XmlElementAttribute("IsDebugEnabled"));
                 overrides.Add(typeof(SettingProfile), "IsDebugEnabled", attrs);
+                overridesKey |= 1;
             }
             if (!IsDeviceDebugEnabled.HasValue)
             {
                 attrs.XmlElements.Add(new XmlElementAttribute("IsDeviceDebugEnabled"));
                 overrides.Add(typeof(SettingProfile), "IsDeviceDebugEnabled", attrs);
+                overridesKey |= 2;
             }
             if (!IsDebugMenuEnabled.HasValue)
             {
                 attrs.XmlElements.Add(new XmlElementAttribute("IsDebugMenuEnabled"));
                 overrides.Add(typeof(SettingProfile), "IsDebugMenuEnabled", attrs);
+                overridesKey |= 4;
             }
             if (String.IsNullOrEmpty(CheckUpdateAltUrl))
             {
                 attrs.XmlElements.Add(new XmlElementAttribute("CheckUpdateAltUrl"));
                 overrides.Add(typeof(SettingProfile), "CheckUpdateAltUrl", attrs);
+                overridesKey |= 8;
             }
 
             // A profile that was never initialised or loaded has a null list. Init then resets
@@ -774,7 +781,15 @@ namespace pelveVel.Model
                         {
                             // The serializer is built with the overrides from above, so which
                             // elements are written depends on the values at the moment of saving.
-                            XmlSerializer serializer = new XmlSerializer(typeof(SettingProfile), overrides);
+                            XmlSerializer serializer;
+                            lock (_SerializerCache)
+                            {
+                                if (!_SerializerCache.TryGetValue(overridesKey, out serializer))
+                                {
+                                    serializer = new XmlSerializer(typeof(SettingProfile), overrides);
+                                    _SerializerCache[overridesKey] = serializer;
+                                }
+                            }
                             serializer.Serialize(writer, this);
                         }
                         break;
@@ -796,9 +811,9 @@ namespace pelveVel.Model
             // second attempt also fails, the result is null.
             for (int i = 0; (i < 2); i++)
             {
-                using (StreamReader reader = new StreamReader(_DefaultSettingPath))
+                try
                 {
-                    try
+                    using (StreamReader reader = new StreamReader(_DefaultSettingPath))
                     {
                         XmlSerializer serializer = new XmlSerializer(typeof(SettingProfile));
 
@@ -826,13 +841,13 @@ namespace pelveVel.Model
 
                         return setting_profile;
                     }
-                    catch (Exception e)
-                    {
-                        // A parse failure is logged, and the using block closes the reader before
-                        // Save rewrites the file.
-                        Log.DebugFormat("DEVLOG", "SettingProfile::Read()[{0}] ... @@@ EXCEPTION: {1} @@@", i, e.Message);
-                    }
                     // End of using
+                }
+                catch (Exception e)
+                {
+                    // A parse failure is logged, and the using block closes the reader before
+                    // Save rewrites the file.
+                    Log.DebugFormat("DEVLOG", "SettingProfile::Read()[{0}] ... @@@ EXCEPTION: {1} @@@", i, e.Message);
                 }
                 // End of try_catch
                 // Fail to read the file, we should save a new setting file for app
@@ -863,7 +878,7 @@ namespace pelveVel.Model
         Black = 0xFF000000,
         DarkRed = 0xFF8B0000,
         DarkGreen = 0xFF006400,
-        DarkYellow = 0x8B8B0000,
+        DarkYellow = 0xFF8B8B00,
         DarkBlue = 0xFF00008B,
         DarkMagenta = 0xFF8B008B,
         DarkCyan = 0xFF008B8B,
