@@ -175,6 +175,8 @@ namespace pelveVel.Tests
             {
                 { "Group 1.dev", devList.WriteToMem().GetBuffer() },
                 { $"{meta.DeviceID}_Bike.gpx", WriteGpx(ExportObjects(meta, new[] { Point(0, 1), Point(1, 2) }, new[] { Point(5, 3) })) },
+                // a file of the same name in a folder of the archive
+                { $"old/{meta.DeviceID}_Bike.gpx", WriteGpx(ExportObjects(meta, new[] { Point(9, 4) })) },
             };
             string file = Path.Combine(mFolder, "all.gw1");
             ZipHelper.ZipData(file, dic);

@@ -55,7 +55,7 @@ namespace pelveVel.Model
                             using (var ms = new MemoryStream())
                             {
                                 stream.CopyTo(ms);
-                                dict.Add(entry.Name, ms.ToArray());
+                                dict.Add(entry.FullName, ms.ToArray());
                             }
                         });
                     }
@@ -87,7 +87,7 @@ namespace pelveVel.Model
                             using (var entryMs = new MemoryStream())
                             {
                                 stream.CopyTo(entryMs);
-                                dict.Add(entry.Name, entryMs.ToArray());
+                                dict.Add(entry.FullName, entryMs.ToArray());
                             }
                         });
                     }
