@@ -190,9 +190,9 @@ namespace pelveVel.Utils {
 					if (datetime.Offset != TimeSpan.Zero) {
 						goto case TimeFormat.ISO8601_OFFSET;
 					}
-					return datetime.ToString("yyyy-MM-ddTHH:mm:ss" + fracFormat + "Z", CultureInfo.CurrentUICulture);
+					return datetime.ToString("yyyy-MM-ddTHH:mm:ss" + fracFormat + "Z", CultureInfo.InvariantCulture);
 				case TimeFormat.ISO8601_OFFSET:
-					return datetime.ToString("yyyy-MM-ddTHH:mm:ss" + fracFormat + "zzz", CultureInfo.CurrentUICulture);
+					return datetime.ToString("yyyy-MM-ddTHH:mm:ss" + fracFormat + "zzz", CultureInfo.InvariantCulture);
 				case TimeFormat.DEFAULT_SHORT:
 					return datetime.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.CurrentUICulture);
 				default:
