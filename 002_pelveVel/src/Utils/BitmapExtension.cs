@@ -93,21 +93,21 @@ public static class BitmapExtension {
 				WinDraw.Color c1 = bmpFilled1.GetPixel(x0_0, y0);
 				WinDraw.Color c2 = bmpFilled2.GetPixel(x0_0, y0);
 				bool bEquals = (c1 == c2);
+				if (!bStart) {
+					if (!bEquals) {
+						x0 = x0_0;
+						bStart = true;
+					}
+				}
 				if (bStart) {
 					if (bEquals || (x0_0 == (bmp.Width - 1))) {
-						var rc = new Rectangle(x0, y0, x0_0 - x0, 1);
+						var rc = new Rectangle(x0, y0, (bEquals ? x0_0 : x0_0 + 1) - x0, 1);
 						if (region == null) {
 							region = new Region(rc);
 						} else {
 							region.Union(rc);
 						}
 						bStart = false;
-					}
-				}
-				else {
-					if (!bEquals) {
-						x0 = x0_0;
-						bStart = true;
 					}
 				}
 			}
