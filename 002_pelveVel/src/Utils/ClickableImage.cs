@@ -11,6 +11,8 @@ namespace pelveVel.Utils {
 	public class ClickableImage : Image {
 		protected override HitTestResult HitTestCore(PointHitTestParameters hitTestParameters) {
 			var bmpSource = (BitmapSource)Source;
+			if (bmpSource.Format != PixelFormats.Bgra32)
+				bmpSource = new FormatConvertedBitmap(bmpSource, PixelFormats.Bgra32, null, 0);
 			int x = (int) Math.Min((hitTestParameters.HitPoint.X / ActualWidth) * bmpSource.PixelWidth, bmpSource.PixelWidth - 1);
 			int y =(int) Math.Min((hitTestParameters.HitPoint.Y / ActualHeight) * bmpSource.PixelHeight, bmpSource.PixelHeight - 1);
 			var pixel = new byte[4];
