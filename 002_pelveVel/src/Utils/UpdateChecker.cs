@@ -157,7 +157,21 @@ namespace pelveVel.Utils {
 							var dlDirInfo = new DirectoryInfo(dlDirPath);
 							LastState = State.UNPACKING;
 							RemoveFiles(dlDirInfo, "*.exe", "*.msi");
-							ZipFile.ExtractToDirectory(dlLocalFilePath, dlDirPath);
+							using (var archive = ZipFile.OpenRead(dlLocalFilePath)) {
+								string rootPath = Path.GetFullPath(dlDirPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+								foreach (var entry in archive.Entries) {
+									string destPath = Path.GetFullPath(Path.Combine(rootPath, entry.FullName));
+									if (!destPath.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase)) {
+										throw new IOException("Extracting entry would result in a file outside the specified destination directory.");
+									}
+									if (string.IsNullOrEmpty(entry.Name)) {
+										Directory.CreateDirectory(destPath);
+										continue;
+									}
+									Directory.CreateDirectory(Path.GetDirectoryName(destPath) ?? rootPath);
+									entry.ExtractToFile(destPath, true);
+								}
+							}
 							LastInfo.LocalExeInfo = FindFileAny(dlDirInfo, "*.exe", "*.msi");
 						}
 						else {
