@@ -187,7 +187,17 @@ namespace pelveVel.View
                 p.StartInfo.FileName = exeFileInfo.FullName;
                 p.StartInfo.WorkingDirectory = exeFileInfo.DirectoryName;
 
-                var bStatus = p.Start();
+                bool bStatus;
+                string startError = "";
+                try
+                {
+                    bStatus = p.Start();
+                }
+                catch (Exception ex)
+                {
+                    startError = ex.Message;
+                    bStatus = false;
+                }
 
                 IsDisableClose = false;
 
@@ -204,7 +214,7 @@ namespace pelveVel.View
                     OkBtn.IsEnabled = true;
                     CancelBtn.IsEnabled = true;
                     Log.DebugFormat("TRACE",
-                        "@@@ execute UpdateSoftware FAIL ({0}: {1})... @@@");
+                        "@@@ execute UpdateSoftware FAIL ({0}: {1})... @@@", exeFileInfo.FullName, startError);
                     CancelBtn.IsEnabled = true;
                     this.Close();
                 }
