@@ -213,10 +213,12 @@ namespace pelveVel.View
                 }
                 catch (Exception exception)
                 {
-                    // Also stops the animation; no result message is written here, so the waiting
-                    // text stays.
+                    // Also stops the animation and shows the failure message in bold dark red.
                     IsDeviceUpdating = false;
                     Log.DebugFormat("KENT", "@@@ ClearRecordsAsync FAIL ({0})... @@@", exception.Message);
+                    UpdateFinishMsg.FontWeight = FontWeights.Bold;
+                    UpdateFinishMsg.Foreground = Brushes.DarkRed;
+                    UpdateFinishMsg.Content = (bResetSetting == true) ? App.L10String("msgWrDevSettingError") : App.L10String("msgClearDevDataError");
                 }
                 // Runs after both success and failure, which lets the dialog close again.
                 OkBtn.IsEnabled = true;
