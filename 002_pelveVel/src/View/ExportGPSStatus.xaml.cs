@@ -78,6 +78,7 @@ namespace pelveVel.View
                         catch (Exception evt)
                         {
                             Log.DebugFormat("MILO", "--> @@@ prepare GPX FileStream Error ... \"{0}\" @@@", evt.Message);
+                            throw;
                         }
                     }
                 }
