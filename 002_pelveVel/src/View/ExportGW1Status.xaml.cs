@@ -74,7 +74,7 @@ namespace pelveVel.View
                         (var dtFile, string devFileMD5) = MainWindow._GetDevListFileInfo(dev_list);
 
                         var fs = dtFile.WriteToMem();
-                        dic.Add(group_name, fs.GetBuffer());
+                        dic.Add(group_name, fs.ToArray());
 
                     #endregion <<< get device list (file stream) <<<
 
@@ -83,6 +83,7 @@ namespace pelveVel.View
 
 
             var _dbContext = GtDbManager.Instance.NewDbContext;
+            try {
 
             // GPS device list
             string szMsgDev = "";
@@ -166,14 +167,21 @@ namespace pelveVel.View
 
             ViewModel.TaskFinish(true);
 
-            _dbContext.Dispose();
-
             ZipHelper.ZipData(exportFileName, dic);
 
             Log.DebugFormat("MILO", "##### <<<");
+            }
+            catch (Exception evt) {
+                MessageBox.Show(
+                    string.Format(App.L10String("msgGPSFileProcessError"), exportFileName, evt.HResult),
+                    App.L10String("menuExportGW1"), MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally {
+                _dbContext.Dispose();
 
-            OkBtn.IsEnabled = true;
-            this.Cursor = orgCursor;
+                OkBtn.IsEnabled = true;
+                this.Cursor = orgCursor;
+            }
         }
 
         /// <summary>
