@@ -196,6 +196,7 @@ namespace pelveVel.View
             Mouse.Capture(null);
 
             this.MapCanDrag = null;
+            bool  wasDragging = this.IsDragging;
             this.IsDragging = false;
 
             long  tapSpanMs = (DateTime.UtcNow.Ticks - mTapDownTsTicks) / TimeSpan.TicksPerMillisecond;
@@ -208,7 +209,7 @@ namespace pelveVel.View
                mSavedState = null;
             }
 
-            if (tapSpanMs <= 1000)
+            if (!wasDragging && tapSpanMs <= 1000)
             {
                ToggleState();
             }
