@@ -394,7 +394,7 @@ namespace pelveVel.View
                 {
                     // Dispose managed state (managed objects).
                     RemoveFromMap();
-                    SubCursors.Clear();
+                    SubCursors.ToList().ForEach(s => SubCursors.Remove(s));
 
                     SubCursors.CollectionChanged -= SubCursors_CollectionChanged;
                 }
@@ -432,7 +432,7 @@ namespace pelveVel.View
                 }
             }
 
-            if (e.NewItems != null)
+            if (e.NewItems != null && IsAdded)
             {
                 foreach (GtMapSubCursor c in e.NewItems)
                 {
