@@ -206,7 +206,7 @@ namespace pelveVel.View
                     mLandmarks = Waypoints.Where(p => (p.Flags & typeMask) != 0 || p == firstPt)
                         .Select(p =>
                         {
-                            var gsType = GetGsMarkType(p.Flags, p == firstPt);
+                            var gsType = GetGsMarkType(p, p == firstPt);
                             return new GtMapMarker(p, this, gsType, false);
                         }).ToArray();
                 }
