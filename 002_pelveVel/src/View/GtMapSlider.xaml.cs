@@ -93,8 +93,13 @@ namespace pelveVel.View
 
             set
             {
-                // Reading Thumb makes the template lookup run before the value is stored.
-                var unused = Thumb;
+                // Reading Thumb makes the template lookup run, and the tooltip is attached to the
+                // thumb found there, before the value is stored.
+                var thumb = Thumb;
+                if (thumb != null)
+                {
+                    thumb.ToolTip = value;
+                }
                 mThumbToolTip = value;
             }
         }
