@@ -346,7 +346,7 @@ namespace pelveVel.View
 										System.Threading.Thread.Sleep(1000);
 									});
 
-									if (gpxFileNameList.Count <= i)
+									if (gpxFileNameList.Count <= i + 1)
 									{
 										NoAnyTrackDataMsg.Content = "";
 										Info_ProcessMsgNoContent.Visibility = Visibility.Hidden;
