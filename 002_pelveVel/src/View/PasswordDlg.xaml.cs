@@ -74,6 +74,8 @@ namespace pelveVel.View
             dLeftPos = this.Left;
             dTopPos = this.Top;
 
+            bKeepWatch = false;
+
             IsWinClose = true;
         }
 
@@ -185,12 +187,19 @@ namespace pelveVel.View
 
                             PasswordTxt.Password = "";
                             PasswordTxt.Focus();
+
+                            bKeepWatch = true;
+                            ProcWatchDevExistBgWorker();
                         }
                     }
                 }
                 catch (Exception ex)
                 {
                     ObreLin.Log.DebugFormat(App.LTAG, "@@@ UnlockAsync FAIL ({0})... @@@", ex.Message);
+
+                    this.IsCheckingPassword = false;
+                    OkBtn.IsEnabled = true;
+                    CancelBtn.IsEnabled = true;
                 }
             }
 
