@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using pelveVel.Utils;
 
 namespace pelveVel.View
 {
@@ -35,11 +36,11 @@ namespace pelveVel.View
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            ImageSource err_img = Imaging.CreateBitmapSourceFromHBitmap(
-                SystemIcons.Error.ToBitmap().GetHbitmap(), 
-                System.IntPtr.Zero, 
-                Int32Rect.Empty, 
-                BitmapSizeOptions.FromEmptyOptions());
+            ImageSource err_img;
+            using (Bitmap bmp = SystemIcons.Error.ToBitmap())
+            {
+                err_img = bmp.ToBitmapSource();
+            }
 
             IconImage.Source = err_img;
             OkBtn.IsEnabled = false;
