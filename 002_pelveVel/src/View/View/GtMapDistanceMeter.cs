@@ -303,7 +303,7 @@ namespace pelveVel.View.View
 
         private void RefreshUIElements(GMapControl map)
         {
-            var _ = UpdateUIElements(map);
+            var _ = UpdateUIElements(map, false);
         }
 
         private UIElement UpdateUIElements(GMapControl map = null, bool allNormal = true)
@@ -786,7 +786,12 @@ namespace pelveVel.View.View
             IsFloatingEndEnabled = false;
             FloatingEndPosition = PointLatLng.Empty;
 
+            var tempVertex = mTempVertexShape?.Tag as Vertex;
             RefreshUIElements(Map);
+            if (tempVertex != null)
+            {
+                mTempVertexShape = (Shape as Canvas).Children.OfType<Shape>().FirstOrDefault(s => s.Tag == tempVertex);
+            }
         }
 
         public override void InvalidateTooltip()
