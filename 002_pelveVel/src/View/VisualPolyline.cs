@@ -34,13 +34,25 @@ namespace pelveVel.View
                 var brush = SolidStrokePen?.Brush as SolidColorBrush;
                 if (brush != null) {
                     if (brush.IsFrozen) {
-                        // Creates a new brush if the original one is frozen.
-                        SolidStrokePen = new Pen(new SolidColorBrush(value), SolidStrokePen.Thickness);
+                        // Creates a new pen and brush if the original one is frozen.
+                        SolidStrokePen = WithColor(SolidStrokePen, value);
                     } else {
                         brush.Color = value;
                     }
+                    DashStrokePen = WithColor(DashStrokePen, value);
+                    PointStrokePen = WithColor(PointStrokePen, value);
                 }
             }
+        }
+
+        private static Pen WithColor(Pen pen, Color color)
+        {
+            if (!(pen?.Brush is SolidColorBrush brush)) return pen;
+            if (!brush.IsFrozen) { brush.Color = color; return pen; }
+            Pen copy = pen.Clone();
+            ((SolidColorBrush)copy.Brush).Color = color;
+            if (pen.IsFrozen) copy.Freeze();
+            return copy;
         }
 
         /// <summary>Count of all points in segmented lines.</summary>
