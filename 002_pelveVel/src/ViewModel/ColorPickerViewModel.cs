@@ -181,17 +181,20 @@ namespace pelveVel.ViewModel
 
         public void ChangeColorRectItemSelectMode(FSRectangle rectObj)
         {
-            Log.DebugFormat(TAG, "COLOR: {0} --> {1}", cur_sel_item.Description, rectObj.Description);
+            Log.DebugFormat(TAG, "COLOR: {0} --> {1}", cur_sel_item?.Description, rectObj.Description);
 
             // 같으면 가만 놔둔다.
-            if (cur_sel_item.Equals(rectObj))
+            if (cur_sel_item != null && cur_sel_item.Equals(rectObj))
             {
                 return;
             }
 
-            cur_sel_item.Selected = RECT_MODE.UNDEFINED;
+            if (cur_sel_item != null)
+            {
+                cur_sel_item.Selected = RECT_MODE.UNDEFINED;
 
-            cur_sel_item.InvokePropertyModify();
+                cur_sel_item.InvokePropertyModify();
+            }
 
             //------------------------------
             // assign new selected item !!
