@@ -33,7 +33,8 @@ namespace pelveVel.ViewModel
         private static SettingProfile AppSettingProfile = ((App)App.Current).AppSettingProfile;
 
         /// <summary>
-        /// Progress share spent per stored route: maxProgress divided by the selected route count.
+        /// Progress share spent per stored route: maxProgress divided by the selected route count,
+        /// then by that selected route's stored route count.
         /// It is set by both Get methods and spread evenly over waypoints in _AddDataToSegment.
         /// Example: maxProgress 90 with 3 routes gives 30.
         /// </summary>
@@ -174,14 +175,16 @@ namespace pelveVel.ViewModel
                 int nRouteCount = 0;
                 int nNewRouteCount = 0;
                 // Zero routes give 100; otherwise maxProgress is split evenly. Example:
-                // maxProgress 100 with 4 routes gives 25, spent by each stored route row passed to
-                // _AddDataToSegment.
+                // maxProgress 100 with 4 routes gives 25, shared among that route's stored route
+                // rows passed to _AddDataToSegment.
                 dProgressVal = (exportRoutes.Count == 0) ? 100 : maxProgress / exportRoutes.Count;
 
                 // idx numbers the stored routes that produced points for the "n/total" message,
                 // and szTimeTag keeps the last such route's span for the closing message.
                 int idx = 1;
                 string szTimeTag = "";
+                try
+                {
                 foreach (RouteListViewDataItem route_item_tmp in exportRoutes)
                 {
                     Log.DebugFormat("DEV", "EXPORT_GPX-route_item:  {0}~{1}", route_item_tmp.StartTime, route_item_tmp.EndTime);
@@ -205,6 +208,7 @@ namespace pelveVel.ViewModel
                         foreach (GtRoute row in route_rows)
                         {
                             wpoint_list = new List<GtWaypoint>();
+                            dProgressVal = maxProgress / exportRoutes.Count / route_rows.Count;
                             // RowID is the paging cursor. It is 0 for the first page, then each
                             // call's returned value is passed back so the next page continues
                             // after it.
@@ -245,8 +249,11 @@ namespace pelveVel.ViewModel
                     }
                 }
                 Log.DebugFormat("DEV", "==> route_data.Count: {0}", nNewRouteCount);
-
-                ((System.Data.Entity.DbContext)_dbContext).Dispose();
+                }
+                finally
+                {
+                    ((System.Data.Entity.DbContext)_dbContext).Dispose();
+                }
 
                 // Closing message repeats the total on both sides ({1}/{1}) so it reads as
                 // complete, with the last route's tag, which is empty if no route produced points.
@@ -292,6 +299,8 @@ namespace pelveVel.ViewModel
                 Log.DebugFormat("DEV", "RES-route_item:  {0}~{1}", route_item_tmp.StartTime, route_item_tmp.EndTime);
             }
 
+            try
+            {
             foreach (RouteListViewDataItem route_item_tmp in exportRoutes)
             {
                 Log.DebugFormat("DEV", "EXPORT_CSV-route_item:  {0}~{1}", route_item_tmp.StartTime, route_item_tmp.EndTime);
@@ -343,7 +352,11 @@ namespace pelveVel.ViewModel
                     wpoint_list = null;
                 }
             }
-            ((System.Data.Entity.DbContext)_dbContext).Dispose();
+            }
+            finally
+            {
+                ((System.Data.Entity.DbContext)_dbContext).Dispose();
+            }
 
             ExportTrackMsgContent = string.Format("{0} ({1}/{1})", szTimeTag, exportRoutes.Count);
             InvokePropertyChanged("ExportTrackMsgContent");
