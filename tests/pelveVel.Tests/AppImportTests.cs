@@ -31,6 +31,13 @@ namespace pelveVel.Tests
         {
             ObreLin.ObreLin.Init(mFolder);
             var dev = GtDbUtils.AddDeviceItem(new GtDeviceInfo(GtModel.G2S) { DeviceID = "0103-00188C123456" });
+            // the attribute dialog: a stored ID picked, then a new one typed, gives a new device and leaves the stored one
+            var attrDialog = new ImportGPXAttrViewModel { devInfoList = new[] { dev } };
+            attrDialog.DeviceID = dev.DeviceID;
+            attrDialog.DeviceID = "0103-00188C654321";
+            attrDialog.AliasName = "Hike";
+            Assert.NotSame(dev, attrDialog.UpdateDeviceInfo());
+            Assert.Equal("0103-00188C123456", dev.DeviceID);
             var meta = new GtDeviceMetaInfo { DeviceID = dev.DeviceID, Model = GtModel.G2S };
             var route1 = new[] { AppFileTests.Point(0, 52.5), AppFileTests.Point(1, 52.501, GtWaypointFlag.LANDMARK) };
             var route2 = new[] { AppFileTests.Point(20, 52.6), AppFileTests.Point(21, 52.601), AppFileTests.Point(22, 52.602) };

@@ -91,6 +91,8 @@ namespace pelveVel.ViewModel
             }
             else
             {
+                devInfo = null;
+
                 Manufacturer = "";
                 InvokePropertyChanged("Manufacturer");
 
