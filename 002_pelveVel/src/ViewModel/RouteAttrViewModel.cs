@@ -46,9 +46,11 @@ namespace pelveVel.ViewModel
             this.InvokePropertyChanged("TimeRange");
 
             GtDbContext db_context = GtDbManager.Instance.NewDbContext;
+            int nReviseRedundantCount = 0;
+            try
+            {
 
             group_all_waypoints = new List<GtWaypoint>();
-            int nReviseRedundantCount = 0;
             this.nOptLevelCount = 0;
 
             // Threshold for the counting loop below: the group's OptLevel, raised to
@@ -104,7 +106,11 @@ namespace pelveVel.ViewModel
                 } 
             }
             
-            db_context.Dispose();
+            }
+            finally
+            {
+                db_context.Dispose();
+            }
 
             // Setting IsOptimize already runs UpdateContentValue with the current OptSmoothLevel;
             // the explicit call below then recounts with the level that fits the group.
