@@ -591,12 +591,13 @@ namespace pelveVel.ViewModel
                     double totalDistance = 0.0d;
                     if (routeItem.routeDB.Waypoints != null)
                     {
-                        GtWaypoint previousGtWp = (routeItem.routeDB.Waypoints.Count() > 0) ? routeItem.routeDB.Waypoints.First() : null;
+                        GtWaypoint previousGtWp = null;
                         foreach (GtWaypoint gtWp in routeItem.routeDB.Waypoints)
                         {
                             if (includeHide || !gtWp.IsHidden)
                             {
-                                totalDistance += GpxPoint.GetDistance(previousGtWp.Latitude, previousGtWp.Longitude, gtWp.Latitude, gtWp.Longitude);
+                                if (previousGtWp != null)
+                                    totalDistance += GpxPoint.GetDistance(previousGtWp.Latitude, previousGtWp.Longitude, gtWp.Latitude, gtWp.Longitude);
                                 previousGtWp = gtWp;
                             }
                         }
