@@ -18,12 +18,26 @@ namespace pelveVel.ViewModel
 {
     public class TreeDataNodeItem : ViewModelBase
     {
+        private static long lastIdTicks;
+        private static readonly object idLock = new object();
+
         public TreeDataNodeItem()
         {
-            UniqueID = string.Format("{0}", System.DateTime.Now.Ticks);
+            UniqueID = NewUniqueID();
             NodeType = NODE_TYPE.DEVICE;
             IsPlugIn = false;
             NodeItems = new System.Collections.ObjectModel.ObservableCollection<TreeDataNodeItem>();
+        }
+
+        internal static string NewUniqueID()
+        {
+            long ticks = System.DateTime.Now.Ticks;
+            lock (idLock)
+            {
+                if (ticks <= lastIdTicks) ticks = lastIdTicks + 1;
+                lastIdTicks = ticks;
+            }
+            return string.Format("{0}", ticks);
         }
 
         public TreeDataNodeItem Parent { get; set; }
