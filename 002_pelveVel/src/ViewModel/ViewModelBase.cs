@@ -35,7 +35,7 @@ namespace pelveVel.ViewModel
         protected bool IsModify<T>(T field, T value)
         {
             if (field == null) return true;
-            return EqualityComparer<T>.Default.Equals(field, value);
+            return !EqualityComparer<T>.Default.Equals(field, value);
         }
 
         // About Unit
