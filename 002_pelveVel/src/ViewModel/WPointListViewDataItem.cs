@@ -186,7 +186,7 @@ namespace pelveVel.ViewModel
             get
             {
                 if (!string.IsNullOrEmpty(wp.TimezoneID))
-                    return wp.TimezoneID.Split('/')[1];
+                    return wp.TimezoneID.Substring(wp.TimezoneID.LastIndexOf('/') + 1);
                 return "-";
             }
         }
