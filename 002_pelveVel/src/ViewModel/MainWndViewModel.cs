@@ -1213,7 +1213,7 @@ namespace pelveVel.ViewModel
 
             if (unique_id == null)
             {
-                unique_id = string.Format("{0}", DateTime.Now.Ticks);
+                unique_id = TreeDataNodeItem.NewUniqueID();
             }
 
             TreeDataNodeItem usrdef_group_node = new TreeDataNodeItem()
