@@ -8,7 +8,7 @@ using Application = System.Windows.Application;
 namespace pelveVel.View
 {
     /// <summary>
-    /// ExternMapWnd.xaml 的互動邏輯
+    /// ExternalMapWnd.xaml 的互動邏輯
     /// </summary>
     public partial class ExternalMapWnd : Window
     {
