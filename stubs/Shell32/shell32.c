@@ -3,7 +3,7 @@
  * user's Downloads folder (the program's update checker saves there). It is not the real library: it
  * knows only the Downloads folder, found as $XDG_DOWNLOAD_DIR or else $HOME/Downloads, and answers any
  * other folder with E_INVALIDARG. The path (ASCII) goes back as a UTF-16 string from malloc, which
- * Mono's Marshal.FreeCoTaskMem frees. Built by 001_ObreLin/ObreLin.csproj on Linux (gcc) as
+ * Mono's Marshal.FreeCoTaskMem frees. Built by ObreLin/ObreLin.csproj on Linux (gcc) as
  * libshell32.so, mapped for Mono by ObreLin.dll.config.
  */
 #include <stdio.h>

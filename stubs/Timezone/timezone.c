@@ -3,7 +3,7 @@
  * serves it). It is not the real library: it has no map of zone borders, and gives for a position
  * the nautical time zone of its longitude (UTC offset = longitude / 15 degrees, rounded), as the
  * IANA id "Etc/GMT", "Etc/GMT-8" (8 hours east) or "Etc/GMT+5" (5 hours west), with an empty country.
- * Built by 001_ObreLin/ObreLin.csproj on Linux (gcc) as libTimezone.so, mapped for Mono by
+ * Built by ObreLin/ObreLin.csproj on Linux (gcc) as libTimezone.so, mapped for Mono by
  * ObreLin.dll.config.
  */
 #include <stdio.h>
