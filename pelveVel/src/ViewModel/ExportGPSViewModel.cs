@@ -252,7 +252,7 @@ namespace pelveVel.ViewModel
                 }
                 finally
                 {
-                    ((System.Data.Entity.DbContext)_dbContext).Dispose();
+                    _dbContext.Dispose();
                 }
 
                 // Closing message repeats the total on both sides ({1}/{1}) so it reads as
@@ -355,7 +355,7 @@ namespace pelveVel.ViewModel
             }
             finally
             {
-                ((System.Data.Entity.DbContext)_dbContext).Dispose();
+                _dbContext.Dispose();
             }
 
             ExportTrackMsgContent = string.Format("{0} ({1}/{1})", szTimeTag, exportRoutes.Count);
