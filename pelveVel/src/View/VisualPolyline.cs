@@ -33,12 +33,8 @@ namespace pelveVel.View
             set {
                 var brush = SolidStrokePen?.Brush as SolidColorBrush;
                 if (brush != null) {
-                    if (brush.IsFrozen) {
-                        // Creates a new pen and brush if the original one is frozen.
-                        SolidStrokePen = WithColor(SolidStrokePen, value);
-                    } else {
-                        brush.Color = value;
-                    }
+                    // Creates a new pen and brush where the original one is frozen.
+                    SolidStrokePen = WithColor(SolidStrokePen, value);
                     DashStrokePen = WithColor(DashStrokePen, value);
                     PointStrokePen = WithColor(PointStrokePen, value);
                 }
