@@ -259,6 +259,14 @@ namespace pelveVel.Tests
             Assert.Equal(GtStatus.ERR_DENIED, await device.ClearRecordsAsync(null));
             Assert.Equal(GtStatus.ERR_AUTH_FAIL, await device.UnlockAsync("0000"));
             Assert.True(device.IsLocked);
+
+            // a port closed under the unlock gives its own status, not a cancellation
+            var portStream = typeof(UsbComPort).GetField("mPortStream", BindingFlags.NonPublic | BindingFlags.Instance);
+            var closed = File.Create(Path.Combine(mFolder, "closed"));
+            closed.Dispose();
+            portStream.SetValue(device.Port, closed);
+            Assert.Equal(GtStatus.ERR_NOT_OPEN, await device.UnlockAsync("1234"));
+            portStream.SetValue(device.Port, logger);
             Assert.Equal(GtStatus.ERR_NONE, await device.UnlockAsync("1234"));
             Assert.False(device.IsLocked);
 

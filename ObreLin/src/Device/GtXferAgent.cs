@@ -65,9 +65,12 @@ namespace ObreLin.Device
             this.Port = otherPort;
         }
 
-        protected virtual async void Dispose(bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
-            await CloseAsync();
+            if (IsOpen)
+            {
+                mXfer.Close(Port);
+            }
             Port?.Dispose();
         }
 
@@ -304,12 +307,12 @@ namespace ObreLin.Device
                     return mXfer.DoUnlockDevice(password);
                 }).ContinueWith(task =>
                 {
-                    if (task.Result == GtStatus.ERR_NONE && !Device.mIsExtraInfoDone)
+                    if (task.GetAwaiter().GetResult() == GtStatus.ERR_NONE && !Device.mIsExtraInfoDone)
                     {
                         GetPostProperties();
                     }
                     return task.Result;
-                }, TaskContinuationOptions.NotOnFaulted | TaskContinuationOptions.NotOnCanceled | TaskContinuationOptions.ExecuteSynchronously);
+                }, TaskContinuationOptions.ExecuteSynchronously);
             }
             catch (Exception ex)
             {

@@ -70,8 +70,8 @@ namespace pelveVel.View
 
             if (mainWnd != null)
             {
-                await Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action<MainWindow>(MainWindow.CloseExternalMapWnd), mainWnd);
                 e.Cancel = true;
+                await Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action<MainWindow>(MainWindow.CloseExternalMapWnd), mainWnd);
             }
         }
 

@@ -24,7 +24,7 @@ internal static class GtMapHelps
 		return new Point(src.X, src.Y);
 	}
 
-	public static void FromPoint(this GPoint src, Point point)
+	public static void FromPoint(ref this GPoint src, Point point)
 	{
 		src.X = (long)point.X;
 		src.Y = (long)point.Y;

@@ -1494,7 +1494,7 @@ namespace pelveVel.View
             }
 
             mainWindow.externalMapWnd = null;
-            // Closed by the user, the window may already be gone when this runs.
+            // Closed by the user, the window waits for this, its close cancelled.
             if (wnd.IsVisible)
             {
                 wnd.mainWnd = null;     // lets the window's Closing handler close it

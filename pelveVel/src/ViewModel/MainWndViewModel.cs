@@ -824,7 +824,7 @@ namespace pelveVel.ViewModel
 
         private async Task DoDayModeAction (Window window)
         {
-            if ((window != null) && (_prev_query_mode != DISPLAY_MODE.QUERY_UNDEF))
+            if ((window != null) && (_prev_query_mode != DISPLAY_MODE.QUERY_DAY))
             {
                 Log.DebugFormat(TAG, "MainWndViewModel::DoDayModeAction() ... IsIncludeHide: {0}", (IsIncludeHide ? "ON" : "OFF"));
 
@@ -1740,9 +1740,35 @@ namespace pelveVel.ViewModel
                 //
                 RouteCacheDataItem.AddAllRouteItemsToCache(memUsageInfo, AppSettingProfile.MaxMemUsagePercentageForCache, RouteListView_QueryDbItems);
 
-                RouteListView_QueryDbItems.Clear();
-                RouteListView_GroupItemList.Clear();
-                WPointListView_ItemList.Clear();
+                dtTime = DateTime.Now;
+                bool isSameQuery = (
+                    ((dtTime.Ticks / 10e5 - prevQueryTimeSec) < 1.0) &&
+                    (prevQueryMode == query_group) &&
+                    (prevQueryBgnTime.ToFileTime() == queryBgnTime.ToFileTime()) &&
+                    (prevQueryEndTime.ToFileTime() == queryEndTime.ToFileTime())
+                    );
+                if (isSameQuery) {
+                    if (prevQueryDevices.Count == queryDevices.Count)
+                    {
+                        for (int i = 0; i < prevQueryDevices.Count; i++)
+                        {
+                            if (!prevQueryDevices[i].Equals(queryDevices[i]))
+                            {
+                                isSameQuery = false;
+                                break;
+                            }
+                        }
+                    } else
+                    {
+                        isSameQuery = false;
+                    }
+                }
+                if (!isSameQuery)
+                {
+                    RouteListView_QueryDbItems.Clear();
+                    RouteListView_GroupItemList.Clear();
+                    WPointListView_ItemList.Clear();
+                }
 
                 if (queryDevices.Count == 0)
                 {
@@ -1750,29 +1776,6 @@ namespace pelveVel.ViewModel
                 }
                 else
                 {
-                    dtTime = DateTime.Now;
-                    bool isSameQuery = (
-                        ((dtTime.Ticks / 10e5 - prevQueryTimeSec) < 1.0) &&
-                        (prevQueryMode == query_group) &&
-                        (prevQueryBgnTime.ToFileTime() == queryBgnTime.ToFileTime()) &&
-                        (prevQueryEndTime.ToFileTime() == queryEndTime.ToFileTime())
-                        );
-                    if (isSameQuery) {
-                        if (prevQueryDevices.Count == queryDevices.Count)
-                        {
-                            for (int i = 0; i < prevQueryDevices.Count; i++)
-                            {
-                                if (!prevQueryDevices[i].Equals(queryDevices[i]))
-                                {
-                                    isSameQuery = false;
-                                    break;
-                                }
-                            }
-                        } else
-                        {
-                            isSameQuery = false;
-                        }
-                    }
                     if (isSameQuery)
                     {
                         Log.DebugFormat(TAG, "--> MainWndViewModel::QueryAllRouteDataAsync() ... Same Query Condition ... SKIP...");
